@@ -120,7 +120,7 @@ namespace GemBox.Spreadsheet
 
         private static Color ColorOf(IColor color)
         {
-            byte[] rgb = color is ExtendedColor extended ? extended.RGBWithTint : (color as HSSFColor)?.GetTriplet();
+            byte[] rgb = color is ExtendedColor extended ? extended.RGBWithTint ?? extended.RGB : (color as HSSFColor)?.GetTriplet();
             return rgb == null ? Color.Empty : Color.FromArgb(rgb[0], rgb[1], rgb[2]);
         }
     }
