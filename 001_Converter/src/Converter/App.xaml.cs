@@ -183,7 +183,7 @@ namespace Converter
                         c.swCopyOrganStaining = Convert.ToBoolean(prop.PropertyValue);
                         break;
                     case "ServerSideBarcodeParsingUseBarcode":
-                        c.OutputBarcodeSource = Convert.ToBoolean(prop.PropertyValue) ? BarcodeSource.Barcode : BarcodeSource.SlideName;
+                        c.OutputBarcodeSource = Convert.ToBoolean(prop.PropertyValue) ? BarcodeSource.BS_SERVERPARSING : BarcodeSource.BS_SLIDENAME;
                         break;
                     case "TiledTiffFileGeneration":
                         c.swTiledTiffFileGeneration = int.Parse(prop.PropertyValue.ToString());
@@ -684,7 +684,7 @@ namespace Converter
                     {
                         filename += " - " + cmd.InputSlide.annotationdata.annotationname;
                     }
-                    if (cmd.OutputServerFolderType == ServerFolderType.NORMALFOLDER)
+                    if (cmd.OutputServerFolderType == ServerFolderType.SFT_CCFOLDER)
                     {
                         if (cmd.OutputServerFolder.id == null)
                         {
@@ -755,7 +755,7 @@ namespace Converter
                     {
                         return new Tuple<bool, int>(false, 0);
                     }
-                    if (cmd.OutputServerFolderType == ServerFolderType.NORMALFOLDER)
+                    if (cmd.OutputServerFolderType == ServerFolderType.SFT_CCFOLDER)
                     {
                         if (cmd.OutputServerFolder.id == null)
                         {
@@ -992,7 +992,7 @@ namespace Converter
         public static Options GetOptions(string[] argsarray)
         {
             var options = new Options();
-            Parser.Default.ParseArguments(argsarray, options);
+            Parser.Default.ParseArguments<Options>(argsarray).WithParsed(o => options = o);
             return options;
         }
         public static Options AppOptions { get; set; }

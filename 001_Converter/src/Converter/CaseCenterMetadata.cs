@@ -1,4 +1,3 @@
-using Converter.Common;
 using System;
 using System.Linq;
 using System.Windows;
@@ -20,7 +19,7 @@ namespace Converter
         {
             try
             {
-                if (slide.inputtype == FileType.LOCAL)
+                if (slide.inputtype == FileType.FT_LOCAL)
                 {
                     FileInfo fileslide = new FileInfo(slide.path);
                     FileInfo fileText = new FileInfo(System.IO.Path.Combine(fileslide.DirectoryName, System.IO.Path.GetFileNameWithoutExtension(fileslide.FullName).ToString()) + ".xml");

@@ -1,4 +1,3 @@
-using Converter.Common;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.ConstrainedExecution;
 using System.Security.Cryptography;
 using System.Windows;
-using System.Windows.Forms;
 using Converter;
 
 namespace Converter

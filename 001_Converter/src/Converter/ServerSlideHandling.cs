@@ -1,5 +1,4 @@
 using ClCHand.wrapper;
-using SlidePortalXMLDocumentGenerator;
 using System;
 using System.Collections.Generic;
 using System.Linq;
