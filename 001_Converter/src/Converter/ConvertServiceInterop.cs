@@ -19,7 +19,8 @@ namespace Converter {
         ConnectionError = 10,
         Warning = 11,
         Searching = 12,
-        NotConnected = 13
+        NotConnected = 13,
+        NotProcessable = 14
     }
 
     /// <summary>
