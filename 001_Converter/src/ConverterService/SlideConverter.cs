@@ -485,8 +485,8 @@ namespace ConverterService
         }
 
         /// <summary>
-        /// The engine's TDH_FILE_FORMAT result is returned directly as SlideFormat. NOT_IMPLEMENTED
-        /// is returned for any exception, including a null checker.
+        /// The engine's TDH_FILE_FORMAT result is cast to SlideFormat, whose values it shares.
+        /// NOT_IMPLEMENTED is returned for any exception, including a null checker.
         /// </summary>
         public SlideFormat GetSlideFormat(string strFullPath)
         {
@@ -495,7 +495,7 @@ namespace ConverterService
             try
             {
                 m_FormatChecker.CheckFileFormat(strFullPath, out eSlideFormat);
-                return eSlideFormat;
+                return (SlideFormat)eSlideFormat;
             }
             catch (System.Exception)
             {
@@ -510,7 +510,7 @@ namespace ConverterService
             try
             {
                 m_FormatChecker.CheckTiffFormat(strFullPath, out eSlideFormat);
-                return eSlideFormat;
+                return (SlideFormat)eSlideFormat;
             }
             catch (System.Exception)
             {
