@@ -31,42 +31,37 @@ namespace SlideConverter2Interface.wrapper
 
     public class SlideConverter2TaskClass : SlideConverter2Task
     {
-        internal string SourcePath { get; private set; }
-        internal object SourceObject { get; private set; }
-        internal string DestinationPath { get; private set; }
-        internal object DestinationObject { get; private set; }
+        internal string SourcePath;
+        internal object SourceObject;
+        internal string DestinationPath;
+        internal object DestinationObject;
 
         public void SourceSet(SCT_SOURCE_DESC_FORMAT eFormat, object oDescriptor, out object oCount)
         {
-            object first = First(oDescriptor, out oCount);
-            if (eFormat == SCT_SOURCE_DESC_FORMAT.SCT_SOURCE_DESC_FORMAT_PATH)
-            {
-                SourcePath = (string)first;
-            }
-            else
-            {
-                SourceObject = first;
-            }
+            Set(eFormat == SCT_SOURCE_DESC_FORMAT.SCT_SOURCE_DESC_FORMAT_PATH, oDescriptor, out oCount, ref SourcePath, ref SourceObject);
         }
 
         public void DestinationSet(SCT_DESTINATION_DESC_FORMAT eFormat, object oDescriptor, out object oCount)
         {
-            object first = First(oDescriptor, out oCount);
-            if (eFormat == SCT_DESTINATION_DESC_FORMAT.SCT_DESTINATION_DESC_FORMAT_PATH)
-            {
-                DestinationPath = (string)first;
-            }
-            else
-            {
-                DestinationObject = first;
-            }
+            Set(eFormat == SCT_DESTINATION_DESC_FORMAT.SCT_DESTINATION_DESC_FORMAT_PATH, oDescriptor, out oCount, ref DestinationPath, ref DestinationObject);
         }
 
-        private static object First(object oDescriptor, out object oCount)
+        /// <summary>
+        /// Keeps the first descriptor of an array (or the descriptor itself) as path or as slide.
+        /// </summary>
+        private static void Set(bool bPath, object oDescriptor, out object oCount, ref string path, ref object slide)
         {
             Array descriptors = oDescriptor as Array;
             oCount = descriptors != null ? descriptors.Length : 1;
-            return descriptors != null ? (descriptors.Length > 0 ? descriptors.GetValue(0) : null) : oDescriptor;
+            object first = descriptors != null ? (descriptors.Length > 0 ? descriptors.GetValue(0) : null) : oDescriptor;
+            if (bPath)
+            {
+                path = (string)first;
+            }
+            else
+            {
+                slide = first;
+            }
         }
     }
 
