@@ -11,7 +11,6 @@ using System.IO;
 using System.Threading;
 using Converter.Properties;
 using System.Linq;
-using ConverterWrapper;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using System.Windows.Threading;
@@ -636,7 +635,7 @@ namespace Converter
 
         private void SetCommandStopped(Command c)
         {
-            if (c.Status == ConvertStatus.InQueue)
+            if (c.Status == ConvertStatus.Queued)
             {
                 c.Status = ConvertStatus.Stopped;
             }

@@ -1,6 +1,3 @@
-using Converter.Common;
-using Converter.Common.Service;
-using Converter.Dialogs;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -83,7 +80,7 @@ namespace Converter
                         // other state, for example Error or Stopped, are skipped and not retried.
                         if (m_bIsAutoStart)
                         {
-                            if (!(m_cmdCurrent.Status == ConvertStatus.WaitingForStart))
+                            if (!(m_cmdCurrent.Status == ConvertStatus.Queued))
                             {
                                 ConvertNext(newIndex);
                             }
@@ -246,7 +243,7 @@ namespace Converter
                 {
                     if (m_bIsAutoStart)
                     {
-                        if (m_cmdCurrent.Status == ConvertStatus.WaitingForStart)
+                        if (m_cmdCurrent.Status == ConvertStatus.Queued)
                         {
                             StartConvertingSlide(m_cmdCurrent);
                         }

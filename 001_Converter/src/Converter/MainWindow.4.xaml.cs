@@ -545,7 +545,7 @@ namespace Converter
         public void SetConvertExportAnnotationPerSlide(ConverterService.SlideConverter converter, Command c)
         {
             converter.SetAnnotation(
-                (c.InputSlide.annotationdata.type == AnnotationType.CIRCLE ? ConverterService.SlideConverter.AnnotationType.CIRCLE : ConverterService.SlideConverter.AnnotationType.POLYLINE),
+                (c.InputSlide.annotationdata.type == AnnotationType.CIRCLE ? ConverterService.SlideConverter.AnnotationType.Circle : ConverterService.SlideConverter.AnnotationType.Polygon),
                 c.InputSlide.annotationdata.annotationname,
                 c.InputSlide.annotationdata.annotationid,
                 c.InputSlide.annotationdata.annotationcoords);

@@ -6,23 +6,16 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Shapes;
 using System.Windows.Interop;
-using WpfToolbar;
-using CLCLib;
 using System.ComponentModel;
 using Microsoft.Win32;
-using Selection;
-using LocalStorageModle;
-using Util;
 using System.IO;
 using System.Windows.Threading;
 using ClCHand.wrapper;
-using CaseGarvatiaProcessor;
 using ConverterService;
 
 
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Activation;
-using System.Runtime.Remoting.Channels.Tcp;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Lifetime;
 
@@ -32,7 +25,6 @@ using CommandLine;
 using System.Windows.Forms;
 using System.Windows.Markup;
 using System.Xml.Linq;
-using OpenTkSample;
 
 
 namespace Converter
@@ -165,7 +157,7 @@ namespace Converter
                                                 };
                                                 files.Add(data);
                                             }
-                                        }else if(_slideformat == SlideFormat.UNKNOWN)
+                                        }else if(_slideformat == SlideFormat.NOT_IMPLEMENTED)
                                         {
                                             SlideData data = new SlideData
                                             {
@@ -863,7 +855,7 @@ namespace Converter
                                                         files.Add(data);
                                                     }
                                                 }
-                                                else if(_slideformat == SlideFormat.UNKNOWN)
+                                                else if(_slideformat == SlideFormat.NOT_IMPLEMENTED)
                                                 {
                                                     SlideData data = new SlideData();
                                                     data.inputtype = FileType.FT_LOCAL;

@@ -7,7 +7,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
-using ConverterControl;
 using ConverterService;
 using System.IO;
 using System.ComponentModel;
@@ -445,7 +444,7 @@ namespace Converter
                     // inside this loop would change SelectedItems while it is being enumerated.
                     foreach (Command item in listFilesSelected.SelectedItems)
                     {
-                        if (item.Status == ConvertStatus.NotStarted || item.Status == ConvertStatus.Finished || item.Status == ConvertStatus.Error ||
+                        if (item.Status == ConvertStatus.Queued || item.Status == ConvertStatus.Finished || item.Status == ConvertStatus.Error ||
                             item.Status == ConvertStatus.Stopped || item.Status == ConvertStatus.Warning || item.Status == ConvertStatus.NotConnected)
                         {
                             selectedCommands.Add(item);
@@ -568,9 +567,9 @@ namespace Converter
                         }                            
                     }
 
-                    // Only NotStarted and NotConnected carry over to a locally targeted command.
+                    // Only Queued and NotConnected carry over to a locally targeted command.
                     // Any other status is left at the new command's default.
-                    if (cmdEdit.Status == ConvertStatus.NotStarted || cmdEdit.Status == ConvertStatus.NotConnected)
+                    if (cmdEdit.Status == ConvertStatus.Queued || cmdEdit.Status == ConvertStatus.NotConnected)
                     {
                         newCmd.Status = cmdEdit.Status;
                         newCmd.ProgressText = App.returnStatusText(cmdEdit.Status);
@@ -584,7 +583,7 @@ namespace Converter
 
                     // For MRXS add file name to path.
                     // For other formats targetpath is the complete file path.
-                    if (switchesDialog.m_cmdEdit.OutputServerFolderType == OutputServerFolderType.FOLDER_NORMAL)
+                    if (switchesDialog.m_cmdEdit.OutputServerFolderType == ServerFolderType.SFT_CCFOLDER)
                     {
                         newCmd.OutputFile = switchesDialog.m_cmdEdit.OutputServerPath + "/" + System.IO.Path.GetFileNameWithoutExtension(cmdEdit.InputSlide.name);
 

@@ -23,7 +23,6 @@ using ClCHand.wrapper;
 using ConverterInterop;
 using CommandLine;
 
-using ConverterService.Api.Comandline;
 
 using Converter.Properties;
 using SlideIOModuleInterface.wrapper;
@@ -282,8 +281,8 @@ namespace Converter
         {
             // Barcode is the placement source only when checked; otherwise the slide name is used.
             if (chbxServerUseBarcode.IsChecked == true)
-                return BarcodeSource.BCS_BARCODE;
-            return BarcodeSource.BCS_SLIDENAME;
+                return BarcodeSource.BS_SERVERPARSING;
+            return BarcodeSource.BS_SLIDENAME;
         }
 
         /// <summary>

@@ -161,7 +161,7 @@ namespace Converter
 
             this.Loaded += (s, args) =>
             {
-                if (VersionInformation.ReleaseStatus.Equals("RTM", StringComparison.OrdinalIgnoreCase) == false)
+                if (VersionInformation._StabilityFlag.Equals("RTM", StringComparison.OrdinalIgnoreCase) == false)
                 {
                     this.Title = this.Title + " – " + Properties.Resources.labelUnreleasedVersion;
                 }

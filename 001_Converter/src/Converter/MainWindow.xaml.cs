@@ -60,8 +60,6 @@ namespace Converter
 
         public ServerTreeClass m_ServerTree;
 
-        public ObservableCollection<Command> m_Commands;
-
         public FolderData m_SelectedServerOutputFolder;
 
         public ServerConnection m_connectionSelectedOutput;
@@ -188,7 +186,7 @@ namespace Converter
             c.Progress = 0;
             InitConverter();
             c.conversionStart = DateTime.Now;
-            c.ProgressText = SlideConverter.returnStatusText(m_eStatus);
+            c.ProgressText = App.returnStatusText(m_eStatus);
 
             //using an observable collection for commands instead of using command list as converter thread progress total
             progressAllValue.Maximum = m_Commands.Count();
@@ -245,7 +243,7 @@ namespace Converter
                         if (!infoSuccess)
                         {
                             c.Status = ConvertStatus.Error;
-                            c.errormessage = SlideConverter.returnStatusText(ConvertStatus.DownloadError);
+                            c.errormessage = App.returnStatusText(ConvertStatus.DownloadError);
                         }
                     }
                     else
@@ -260,7 +258,7 @@ namespace Converter
                             if (ConnectionPoolSingleton.Instance.IsHResultSlotExpiredOrDoesNotExist((uint)hresult))
                             {
                                 c.Status = ConvertStatus.NotConnected;
-                                c.errormessage = SlideConverter.returnStatusText(c.Status);
+                                c.errormessage = App.returnStatusText(c.Status);
                             }
                             else
                             {
@@ -270,7 +268,7 @@ namespace Converter
                                 // The hresult is appended as eight hex digits, for example -1
                                 // becomes "(0xFFFFFFFF)", and the generic download text is used
                                 // when no message could be formatted.
-                                c.errormessage = ((message ?? SlideConverter.returnStatusText(ConvertStatus.DownloadError)) + "\n(0x" + hresult.ToString("X8")+")");
+                                c.errormessage = ((message ?? App.returnStatusText(ConvertStatus.DownloadError)) + "\n(0x" + hresult.ToString("X8")+")");
                             }
                         }
                     }
@@ -295,7 +293,7 @@ namespace Converter
                         if (ConnectionPoolSingleton.Instance.IsHResultSlotExpiredOrDoesNotExist((uint)res.Item2))
                         {
                             c.Status = ConvertStatus.NotConnected;
-                            c.errormessage = SlideConverter.returnStatusText(c.Status);
+                            c.errormessage = App.returnStatusText(c.Status);
                         }
                         else
                         {
@@ -304,9 +302,9 @@ namespace Converter
                             c.Status = ConvertStatus.Error;
                             // A zero code or a missing formatted message falls back to the generic
                             // upload error text.
-                            c.errormessage = ((message != null && res.Item2 != 0) ? message : SlideConverter.returnStatusText(ConvertStatus.UploadError)) + "\n(0x" + res.Item2.ToString("X8") + ")";
+                            c.errormessage = ((message != null && res.Item2 != 0) ? message : App.returnStatusText(ConvertStatus.UploadError)) + "\n(0x" + res.Item2.ToString("X8") + ")";
                         }
-                        c.ProgressText = SlideConverter.returnStatusText(c.Status);
+                        c.ProgressText = App.returnStatusText(c.Status);
                         c.finishedsuccess = false;
                         m_eStatus = ConvertStatus.Error;
                         CleanupConvert(c);
@@ -363,7 +361,7 @@ namespace Converter
                 {
                     c.Status = ConvertStatus.InitError;
                     m_cmdCurrent.Status = ConvertStatus.InitError;
-                    c.errormessage = SlideConverter.returnStatusText(ConvertStatus.UploadError);
+                    c.errormessage = App.returnStatusText(ConvertStatus.UploadError);
                     return false;
                 }
             }
@@ -375,7 +373,7 @@ namespace Converter
                 {
                     c.Status = ConvertStatus.InitError;
                     m_cmdCurrent.Status = ConvertStatus.InitError;
-                    c.errormessage = SlideConverter.returnStatusText(ConvertStatus.UploadError);
+                    c.errormessage = App.returnStatusText(ConvertStatus.UploadError);
                     return false;
                 }
             }
@@ -387,7 +385,7 @@ namespace Converter
             {
                 c.Status = ConvertStatus.InitError;
                 m_cmdCurrent.Status = ConvertStatus.InitError;
-                c.errormessage = SlideConverter.returnStatusText(ConvertStatus.UploadError);
+                c.errormessage = App.returnStatusText(ConvertStatus.UploadError);
                 return false;
             }
 
@@ -491,7 +489,7 @@ namespace Converter
                             ConnectionPoolSingleton.Instance.RemoveConnectionIfSlotExpiredOrDoesNotExist((uint)ex.HResult, inputConnection);
                             c.Status = ConvertStatus.InitError;
                             m_cmdCurrent.Status = ConvertStatus.InitError;
-                            c.errormessage = SlideConverter.returnStatusText(ConvertStatus.UploadError);
+                            c.errormessage = App.returnStatusText(ConvertStatus.UploadError);
                             return false;
                         }
 
@@ -504,7 +502,7 @@ namespace Converter
                     else
                     {
                         // use sdpf barcode from c.InputSlide.path in case of multi slide file, otherwise barcode_value
-                        if (c.OutputBarcodeSource == 0 || c.OutputServerFolderType == ServerFolderType.SFT_DIRECT)
+                        if (c.OutputBarcodeSource == 0 || c.OutputServerFolderType == ServerFolderType.SFT_CCFOLDER)
                         {
                             if (c.InputSlide.ccdata != null)
                             {
@@ -626,7 +624,7 @@ namespace Converter
                 }
 
                 //Create and fill output slide
-                if (c.OutputServerFolderType == ServerFolderType.SFT_DIRECT)
+                if (c.OutputServerFolderType == ServerFolderType.SFT_CCFOLDER)
                 {
                     try
                     {
@@ -638,7 +636,7 @@ namespace Converter
                         ConnectionPoolSingleton.Instance.RemoveConnectionIfSlotExpiredOrDoesNotExist((uint)ex.HResult, outputConnection);
                         c.Status = ConvertStatus.InitError;
                         m_cmdCurrent.Status = ConvertStatus.InitError;
-                        c.errormessage = SlideConverter.returnStatusText(ConvertStatus.UploadError);
+                        c.errormessage = App.returnStatusText(ConvertStatus.UploadError);
                         return false;
                     }
                 }
@@ -654,7 +652,7 @@ namespace Converter
                         ConnectionPoolSingleton.Instance.RemoveConnectionIfSlotExpiredOrDoesNotExist((uint)ex.HResult, outputConnection);
                         c.Status = ConvertStatus.InitError;
                         m_cmdCurrent.Status = ConvertStatus.InitError;
-                        c.errormessage = SlideConverter.returnStatusText(ConvertStatus.UploadError);
+                        c.errormessage = App.returnStatusText(ConvertStatus.UploadError);
                         return false;
                     }
                     try
@@ -706,7 +704,7 @@ namespace Converter
                             ConnectionPoolSingleton.Instance.RemoveConnectionIfSlotExpiredOrDoesNotExist((uint)ex.HResult, outputConnection);
                             c.Status = ConvertStatus.InitError;
                             m_cmdCurrent.Status = ConvertStatus.InitError;
-                            c.errormessage = SlideConverter.returnStatusText(ConvertStatus.UploadError);
+                            c.errormessage = App.returnStatusText(ConvertStatus.UploadError);
                             return false;
                         }
                         // A slide placed directly in the root gets no folder part. Otherwise the
@@ -724,7 +722,7 @@ namespace Converter
                         ConnectionPoolSingleton.Instance.RemoveConnectionIfSlotExpiredOrDoesNotExist((uint)ex.HResult, outputConnection);
                         c.Status = ConvertStatus.InitError;
                         m_cmdCurrent.Status = ConvertStatus.InitError;
-                        c.errormessage = SlideConverter.returnStatusText(ConvertStatus.UploadError);
+                        c.errormessage = App.returnStatusText(ConvertStatus.UploadError);
                         return false;
                     }
                 }
@@ -740,7 +738,7 @@ namespace Converter
                 ConnectionPoolSingleton.Instance.RemoveConnectionIfSlotExpiredOrDoesNotExist((uint)ex.HResult, outputConnection);
                 c.Status = ConvertStatus.InitError;
                 m_cmdCurrent.Status = ConvertStatus.InitError;
-                c.errormessage = SlideConverter.returnStatusText(ConvertStatus.UploadError);
+                c.errormessage = App.returnStatusText(ConvertStatus.UploadError);
                 return false;
             }
 

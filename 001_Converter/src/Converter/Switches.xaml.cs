@@ -472,7 +472,7 @@ namespace Converter
                             m_connectionSelectedOutput.secure,
                             (servername1, username1, password1, secureconnection1, fullservername1, sessionid1, connectionresult1, connection1) =>
                             {
-                                if ((ConverterService.ConnectionPool.ConnectionResult)connectionresult1 == ConverterService.ConnectionPool.ConnectionResult.SUCCESS_CONNECTION_SERVER)
+                                if ((ConverterService.ConnectionPool.ConnectionResult)connectionresult1 == ConverterService.ConnectionPool.ConnectionResult.Ok)
                                 {
                                     // Server type 0 means a direct folder. Any other value selects
                                     // the parsed folder.
@@ -561,7 +561,7 @@ namespace Converter
                             m_connectionSelectedOutput.secure,
                             (servername1, username1, password1, secureconnection1, fullservername1, sessionid1, connectionresult1, connection1) =>
                             {
-                                if ((ConverterService.ConnectionPool.ConnectionResult)connectionresult1 == ConverterService.ConnectionPool.ConnectionResult.SUCCESS_CONNECTION_SERVER)
+                                if ((ConverterService.ConnectionPool.ConnectionResult)connectionresult1 == ConverterService.ConnectionPool.ConnectionResult.Ok)
                                 {
                                     HandleEndConnectServer(connection1 as ClCHand.wrapper.SeClientConnectionHandler,
                                         DefaultParameters.AperioInput.Default.AperioInput_outputserverfolder,
@@ -608,7 +608,7 @@ namespace Converter
                             m_connectionSelectedOutput.secure,
                             (servername1, username1, password1, secureconnection1, fullservername1, sessionid1, connectionresult1, connection1) =>
                             {
-                                if ((ConverterService.ConnectionPool.ConnectionResult)connectionresult1 == ConverterService.ConnectionPool.ConnectionResult.SUCCESS_CONNECTION_SERVER)
+                                if ((ConverterService.ConnectionPool.ConnectionResult)connectionresult1 == ConverterService.ConnectionPool.ConnectionResult.Ok)
                                 {
                                     HandleEndConnectServer(connection1 as ClCHand.wrapper.SeClientConnectionHandler,
                                         DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputserverfolder,
@@ -658,7 +658,7 @@ namespace Converter
                             m_connectionSelectedOutput.secure,
                             (servername1, username1, password1, secureconnection1, fullservername1, sessionid1, connectionresult1, connection1) =>
                             {
-                                if ((ConverterService.ConnectionPool.ConnectionResult)connectionresult1 == ConverterService.ConnectionPool.ConnectionResult.SUCCESS_CONNECTION_SERVER)
+                                if ((ConverterService.ConnectionPool.ConnectionResult)connectionresult1 == ConverterService.ConnectionPool.ConnectionResult.Ok)
                                 {
                                     HandleEndConnectServer(connection1 as ClCHand.wrapper.SeClientConnectionHandler,
                                         DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputserverfolder,
@@ -702,7 +702,7 @@ namespace Converter
                             m_connectionSelectedOutput.secure,
                             (servername1, username1, password1, secureconnection1, fullservername1, sessionid1, connectionresult1, connection1) =>
                             {
-                                if ((ConverterService.ConnectionPool.ConnectionResult)connectionresult1 == ConverterService.ConnectionPool.ConnectionResult.SUCCESS_CONNECTION_SERVER)
+                                if ((ConverterService.ConnectionPool.ConnectionResult)connectionresult1 == ConverterService.ConnectionPool.ConnectionResult.Ok)
                                 {
                                     HandleEndConnectServer(connection1 as ClCHand.wrapper.SeClientConnectionHandler,
                                         DefaultParameters.TiffInput.Default.TiffInput_outputserverfolder,
@@ -750,7 +750,7 @@ namespace Converter
                             m_connectionSelectedOutput.secure,
                             (servername1, username1, password1, secureconnection1, fullservername1, sessionid1, connectionresult1, connection1) =>
                             {
-                                if ((ConverterService.ConnectionPool.ConnectionResult)connectionresult1 == ConverterService.ConnectionPool.ConnectionResult.SUCCESS_CONNECTION_SERVER)
+                                if ((ConverterService.ConnectionPool.ConnectionResult)connectionresult1 == ConverterService.ConnectionPool.ConnectionResult.Ok)
                                 {
                                     HandleEndConnectServer(connection1 as ClCHand.wrapper.SeClientConnectionHandler,
                                         DefaultParameters.ImageInput.Default.ImageInput_outputserverfolder,
@@ -2407,8 +2407,8 @@ namespace Converter
             FolderData folder, 
             string ofolder, 
             SlideFormat oformat, 
-            bool? deleteinput, 
-            bool? anonymizeslide)
+            bool? deleteinput = null, 
+            bool? anonymizeslide = null)
         {
             this.InitializeComponent();
             // This stays NOT_IMPLEMENTED unless OK succeeds outside external mode. A caller can

@@ -6,11 +6,6 @@ namespace Converter
 {
     public partial class MainWindow : System.Windows.Window
     {
-        #region Properties
-        public FolderData m_SelectedServerOutputFolder;
-        public ServerConnection m_connectionSelectedOutput;
-        #endregion Properties
-
         #region Private functions
         /// <summary>
         /// Sets the output login info.
@@ -335,7 +330,7 @@ namespace Converter
                 // when input is a server, connect it
                 string strError = string.Empty;
                 string newSessionID = string.Empty;
-                ConverterService.ConnectionPool.ConnectionResult result = ConverterService.ConnectionPool.ConnectionResult.OK;
+                ConverterService.ConnectionPool.ConnectionResult result = ConverterService.ConnectionPool.ConnectionResult.Ok;
 
                 ClCHand.wrapper.SeClientConnectionHandler newClient = ConverterService.ConnectionPoolSingleton.Instance.ConnectServer(c.InputSlide.servername, c.InputSlide.username, c.InputSlide.password, c.InputSlide.secureconnection, out strError, out newSessionID, out result);
                 if (newClient == null)
@@ -353,7 +348,7 @@ namespace Converter
                 // and the same goes for the output connection
                 string strError = string.Empty;
                 string newSessionID = string.Empty;
-                ConverterService.ConnectionPool.ConnectionResult result = ConverterService.ConnectionPool.ConnectionResult.OK;
+                ConverterService.ConnectionPool.ConnectionResult result = ConverterService.ConnectionPool.ConnectionResult.Ok;
 
                 ClCHand.wrapper.SeClientConnectionHandler newClient = ConverterService.ConnectionPoolSingleton.Instance.ConnectServer(c.OutputServerFolder.servername, c.OutputServerFolder.username, c.OutputServerFolder.password, c.OutputServerFolder.secureconnection, out strError, out newSessionID, out result);
                 if (newClient == null)
