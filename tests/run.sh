@@ -4,3 +4,5 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build Slides.sln
 dotnet test Slides.sln --no-build
+# Form1 of LicenceManipulation (net48 Windows Forms) runs under Mono and Xvfb: its tests are run by xunit.console.
+xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/LicenceManipulation.MonoTests/bin/Debug/net48/LicenceManipulation.MonoTests.dll
