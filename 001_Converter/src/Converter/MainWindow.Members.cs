@@ -214,6 +214,46 @@ namespace Converter
         }
 
         /// <summary>
+        /// Closing during a conversion stops the queue first; the queue walk closes the window once
+        /// the current slide has stopped.
+        /// </summary>
+        private void Window_Closing(object sender, CancelEventArgs e)
+        {
+            if (m_bIsConverting)
+            {
+                e.Cancel = true;
+                m_bIsClose = true;
+                StopAllConversions();
+            }
+        }
+
+        private void btnRefresh_Click(object sender, RoutedEventArgs e)
+        {
+            RefreshTree();
+        }
+
+        /// <summary>
+        /// Picks the server output folder; ServerFolderWindow hands it back through SetCCPath.
+        /// </summary>
+        private void btnSelectOutputServerFolder_Click(object sender, RoutedEventArgs e)
+        {
+            ServerFolderWindow servfolderwin = new ServerFolderWindow(false, m_connectionSelectedOutput, m_SelectedServerOutputFolder);
+            servfolderwin.Owner = this;
+            servfolderwin.actwindow = this;
+            servfolderwin.isMain = true;
+            servfolderwin.ShowDialog();
+        }
+
+        /// <summary>
+        /// Opens the application settings: logging, automatic start, removal of finished items,
+        /// the program called after converting and the per-format defaults of external calls.
+        /// </summary>
+        private void btnSettings_Click(object sender, RoutedEventArgs e)
+        {
+            new SettingsWindow(ms_Licence) { Owner = this }.ShowDialog();
+        }
+
+        /// <summary>
         /// Logs in to another server for the server input, as ServerFolderWindow's switch button
         /// does.
         /// </summary>

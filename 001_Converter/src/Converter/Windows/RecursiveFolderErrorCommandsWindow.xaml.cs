@@ -11,7 +11,7 @@ namespace Converter.Windows
         {
             InitializeComponent();
 
-            Title = Title + ": " + c.InputSlide.displayname;
+            Title = Title + ": " + c.InputSlide.name;
             listErrorCommands.ItemsSource = c.errorcommands;
         }
 
