@@ -326,7 +326,8 @@ namespace Converter
 
             HandleAnonymizeSlideCheckboxVisibilityState();
 
-            if (treeviewInputFolder.Visibility == Visibility.Visible && SelectedItemFullPath != null)
+            // Only the local input is filtered again; server and viewer input are MRXS only.
+            if (btnSource.IsChecked == false && SelectedItemFullPath != null)
             {
                 ClearListFiles();
                 CancelRecursiveSearch();
