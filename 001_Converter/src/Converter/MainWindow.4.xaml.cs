@@ -540,7 +540,7 @@ namespace Converter
 
         /// <summary>
         /// Expects annotationdata to be set; SetSettings calls it only in that case. Any type other
-        /// than CIRCLE is sent as POLYLINE.
+        /// than CIRCLE is sent as a polygon.
         /// </summary>
         public void SetConvertExportAnnotationPerSlide(ConverterService.SlideConverter converter, Command c)
         {
