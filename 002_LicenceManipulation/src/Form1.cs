@@ -43,7 +43,7 @@ namespace LicenceManipulation
             {
                 // Get the MachineID
                 PropertyInfo machineIdProp = getPropertyUsingReflection(CurrentLicenseObject.GetType(), "MachineID");
-                string machineIDstring = getValueTypeUsingReflection(machineIdProp).ToString();
+                string machineIDstring = getValueTypeUsingReflection(machineIdProp, CurrentLicenseObject).ToString();
                 machineID.Text = "MachineID = " + machineIDstring.ToString();
 
                 // Get the list of currently installed licenses

@@ -3,7 +3,6 @@
 // DICOMOBJECTS_LICENCE_STORE (by default DicomObjects/Licences under the user's local application
 // data), holding one file a licence: <name>.lic, whose text is the MachineID it was issued for.
 // Nothing here writes a licence: only a file put into the store (as the tests do) is one.
-// MachineID is static, as LicenceManipulation reads it without an instance.
 using System;
 using System.IO;
 using System.Linq;
@@ -23,8 +22,11 @@ namespace DicomObjects
             this.issuedFor = issuedFor;
         }
 
+        /// <summary>The MachineID this licence was issued for; the current licence's is this machine's.</summary>
+        public string MachineID => issuedFor;
+
         /// <summary>This machine's ID, derived from its name.</summary>
-        public static string MachineID
+        internal static string ThisMachineID
         {
             get
             {
@@ -46,7 +48,7 @@ namespace DicomObjects
 
         /// <summary>The licence issued for this machine, else an unlicensed one for it; never null.</summary>
         public static DicomLicense CurrentLicense =>
-            InstalledLicenses.FirstOrDefault(l => l.issuedFor == MachineID) ?? new DicomLicense(null, MachineID);
+            InstalledLicenses.FirstOrDefault(l => l.issuedFor == ThisMachineID) ?? new DicomLicense(null, ThisMachineID);
 
         public void Delete()
         {

@@ -9,7 +9,7 @@ namespace DicomObjects
     {
         public void Show()
         {
-            MessageBox.Show("The licence server refused a licence for MachineID " + DicomLicense.MachineID + ".",
+            MessageBox.Show("The licence server refused a licence for MachineID " + DicomLicense.ThisMachineID + ".",
                             "DicomObjects licence", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
