@@ -19,8 +19,7 @@ namespace Converter {
         ConnectionError = 10,
         Warning = 11,
         Searching = 12,
-        NotConnected = 13,
-        NotProcessable = 14
+        NotConnected = 13
     }
 
     /// <summary>

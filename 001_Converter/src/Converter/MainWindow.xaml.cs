@@ -148,9 +148,9 @@ namespace Converter
                     && (m_cmdCurrent.Status != ConvertStatus.NotConnected)
                     && (m_cmdCurrent.Status != ConvertStatus.Warning))
                 {
-                    // With auto start on, the first command is also routed through ConvertNext,
-                    // except when it is NotProcessable, which is started directly.
-                    if ((m_bIsAutoStart == true) && (m_cmdCurrent.Status != ConvertStatus.NotProcessable))
+                    // With auto start on, a first command that is not Queued is passed to
+                    // ConvertNext; a Queued one is started directly, as ConvertNext does.
+                    if ((m_bIsAutoStart == true) && (m_cmdCurrent.Status != ConvertStatus.Queued))
                     {
                         ConvertNext(0);
                     }
