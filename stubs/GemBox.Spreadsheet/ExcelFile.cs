@@ -91,7 +91,7 @@ namespace GemBox.Spreadsheet
                     {
                         ExcelCell target = sheet.Rows[r].Cells[cell.ColumnIndex];
                         target.Value = ValueOf(cell, cell.CellType);
-                        if (cell.CellStyle.FillPattern != NPOI.SS.UserModel.FillPattern.NoFill)
+                        if (IsFilled(cell))
                         {
                             target.Style.FillPattern.PatternStyle = FillPatternStyle.Solid;
                             target.Style.FillPattern.PatternForegroundColor = ColorOf(cell.CellStyle.FillForegroundColorColor);
@@ -99,6 +99,15 @@ namespace GemBox.Spreadsheet
                     }
                 }
             }
+        }
+
+        private static bool IsFilled(ICell cell)
+        {
+            // An xlsx <patternFill/> without patternType is no fill; NPOI cannot read its FillPattern.
+            if (cell.CellStyle is XSSFCellStyle style
+                && !((XSSFWorkbook)cell.Sheet.Workbook).GetStylesSource().GetFillAt((int)style.GetCoreXf().fillId).GetCTFill().patternFill.IsSetPatternType())
+                return false;
+            return cell.CellStyle.FillPattern != NPOI.SS.UserModel.FillPattern.NoFill;
         }
 
         private static object ValueOf(ICell cell, CellType type)

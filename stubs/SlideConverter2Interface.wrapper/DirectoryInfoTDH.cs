@@ -31,6 +31,7 @@ namespace SlideConverter2Interface.wrapper
         /// </summary>
         public void CheckFileFormat(string path, out TDH_FILE_FORMAT format)
         {
+            m_bSmallImage = false;
             if (Directory.Exists(path))
             {
                 if (File.Exists(Path.Combine(path, "Slidedat.ini")))
@@ -62,7 +63,7 @@ namespace SlideConverter2Interface.wrapper
                         else if (IsTiff(head))
                             CheckTiffFormat(path, out format);
                         else
-                            format = RasterFormat(head);
+                            m_bSmallImage = (format = RasterFormat(head)) != TDH_FILE_FORMAT.TDH_FF_NOT_IMPLEMENTED;
                         break;
                 }
             }
@@ -75,6 +76,7 @@ namespace SlideConverter2Interface.wrapper
 
         public void CheckTiffFormat(string path, out TDH_FILE_FORMAT format)
         {
+            m_bSmallImage = false;
             byte[] head = ReadHead(Exists(path), 65536);
             if (IsTiff(head))
             {
@@ -115,7 +117,7 @@ namespace SlideConverter2Interface.wrapper
         }
 
         /// <summary>
-        /// Tells whether the image of the last CheckTiffFormat is small, as an id/value column.
+        /// Tells whether the image of the last checked file is small, as an id/value column.
         /// </summary>
         public object GetMetadata()
         {

@@ -162,9 +162,13 @@ namespace ConverterService.Tests
         {
             FormatChecker checker = new FormatChecker();
 
-            Assert.Equal(SlideFormat.SIMPLE_TIFF, checker.GetTiffFormat(Write(TempPath("small.tif"), Tiff(1))));
+            string small = Write(TempPath("small.tif"), Tiff(1));
+            Assert.Equal(SlideFormat.SIMPLE_TIFF, checker.GetTiffFormat(small));
             Assert.True(checker.IsImageSmall());
             Assert.Equal(SlideFormat.TIFF, checker.GetTiffFormat(Write(TempPath("pyramid.tif"), Tiff(3))));
+            Assert.False(checker.IsImageSmall());
+            checker.GetTiffFormat(small);
+            Assert.Equal(SlideFormat.SVS, checker.GetSlideFormat(Write(TempPath("slide.svs"), Tiff(1))));
             Assert.False(checker.IsImageSmall());
         }
     }

@@ -40,6 +40,17 @@ namespace ProjectImport.Tests
             Assert.Contains("key=\"Diagnosis\" value=\"Carcinoma\"", xml.ToString());
         }
 
+        [Fact]
+        public void Import_ReadsXlsxWhoseEmptyFillHasNoPatternType()
+        {
+            byte[] bytes = Workbooks.WithoutPatternTypeNone(Workbooks.Write(Workbooks.Project(), Format.EXCEL_XLSX));
+
+            MIVATIXProject project = new ProjectImporter().Import(bytes, Format.EXCEL_XLSX);
+
+            Assert.Equal("#FFFF0000", project.RecipientBlocks[0].Cores.Single(c => c.Id == "1").Color);
+            Assert.Null(project.RecipientBlocks[0].Cores.Single(c => c.Id == "2").Color);
+        }
+
         public static IEnumerable<object[]> Faults() => new[]
         {
             Fault("no Lookup sheet", typeof(SpreadSheetValidationException), s => s.Remove("Lookup")),

@@ -73,6 +73,27 @@ namespace ProjectImport.Tests
         }
 
         /// <summary>
+        /// The xlsx with its empty fill written as common spreadsheet writers do: &lt;patternFill/&gt;,
+        /// without patternType.
+        /// </summary>
+        public static byte[] WithoutPatternTypeNone(byte[] xlsx)
+        {
+            var stream = new MemoryStream();
+            stream.Write(xlsx, 0, xlsx.Length);
+            using (var zip = new ZipArchive(stream, ZipArchiveMode.Update, true))
+            {
+                ZipArchiveEntry entry = zip.GetEntry("xl/styles.xml");
+                string styles;
+                using (var reader = new StreamReader(entry.Open()))
+                    styles = reader.ReadToEnd().Replace(" patternType=\"none\"", "");
+                entry.Delete();
+                using (var writer = new StreamWriter(zip.CreateEntry("xl/styles.xml").Open()))
+                    writer.Write(styles);
+            }
+            return stream.ToArray();
+        }
+
+        /// <summary>
         /// content.xml only, ending, as office programs write it, with a long run of repeated empty
         /// rows and cells.
         /// </summary>
