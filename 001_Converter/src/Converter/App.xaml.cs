@@ -1058,7 +1058,8 @@ namespace Converter
         /// <summary>
         /// args[1] is either a handoff XML or a slide file path. args[0] is the executable. The
         /// saved queue is loaded only once per process, before any external command is added, so
-        /// that new commands are appended to it.
+        /// that new commands are appended to it; today's conversion log is loaded with it, for
+        /// visible and silent runs alike.
         /// </summary>
         public static void initApp(string[] argsarray, Options options, bool visible)
         {
@@ -1067,6 +1068,24 @@ namespace Converter
             if (!QueueLoaded)
             {
                 appWindow.LoadQueue();
+
+                if (Settings.Default.Logfolder == string.Empty)
+                {
+                    Settings.Default.Logfolder = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                    Settings.Default.Save();
+                }
+
+                // Old log files are only pruned when a positive maximum age is set; 0 or less
+                // keeps all of them.
+                if (Settings.Default.MaxAgeOfLogFilesInDays > 0)
+                {
+                    ConversionLog.Instance.UpdateLogFolder(Settings.Default.Logfolder, Settings.Default.MaxAgeOfLogFilesInDays);
+                }
+
+                if (Settings.Default.Logging)
+                {
+                    ConversionLog.Instance.Load();
+                }
 
                 QueueLoaded = true;
             }

@@ -646,6 +646,19 @@ namespace Converter
 
         #region Cleanup and next convert 
         /// <summary>
+        /// FinalReleaseComObject releases a native slide at once instead of waiting for garbage
+        /// collection, so the files or server session can be reused by the next job. A slide that
+        /// is no COM object has nothing to release.
+        /// </summary>
+        private static void ReleaseSlide(object slide)
+        {
+            if (System.Runtime.InteropServices.Marshal.IsComObject(slide))
+            {
+                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(slide);
+            }
+        }
+
+        /// <summary>
         /// Runs on the UI thread after each job. It releases the COM slide handles and settles the
         /// final status: a failed or stopped job has its partial output deleted locally or on the
         /// server, and a complete one is marked Finished. It then optionally deletes the input,
@@ -669,10 +682,7 @@ namespace Converter
                 try
                 {
                     m_slideInput.CloseSlide();
-                    // FinalReleaseComObject releases the native slide at once instead of waiting
-                    // for garbage collection, so the files or server session can be reused by the
-                    // next job.
-                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(m_slideInput);
+                    ReleaseSlide(m_slideInput);
                     m_slideInput = null;
                 }
                 catch
@@ -688,7 +698,7 @@ namespace Converter
                 try
                 {
                     m_slideOutput.CloseSlide();
-                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(m_slideOutput);
+                    ReleaseSlide(m_slideOutput);
                     m_slideOutput = null;
                 }
                 catch
@@ -736,7 +746,7 @@ namespace Converter
                         try
                         {
                             m_slideOutput.CloseSlide();
-                            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(m_slideOutput);
+                            ReleaseSlide(m_slideOutput);
                             m_slideOutput = null;
                         }
                         catch
@@ -776,7 +786,7 @@ namespace Converter
                     try
                     {
                         m_slideOutput.CloseSlide();
-                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(m_slideOutput);
+                        ReleaseSlide(m_slideOutput);
                         m_slideOutput = null;
                     }
                     catch
@@ -826,7 +836,7 @@ namespace Converter
                         try
                         {
                             m_slideOutput.CloseSlide();
-                            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(m_slideOutput);
+                            ReleaseSlide(m_slideOutput);
                             m_slideOutput = null;
                         }
                         catch
@@ -868,7 +878,7 @@ namespace Converter
                         try
                         {
                             m_slideOutput.CloseSlide();
-                            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(m_slideOutput);
+                            ReleaseSlide(m_slideOutput);
                             m_slideOutput = null;
                         }
                         catch
@@ -897,7 +907,7 @@ namespace Converter
                         try
                         {
                             m_slideOutput.CloseSlide();
-                            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(m_slideOutput);
+                            ReleaseSlide(m_slideOutput);
                             m_slideOutput = null;
                         }
                         catch
@@ -921,8 +931,11 @@ namespace Converter
 
               
                 // The queue entry is removed only on success, so failed or stopped jobs stay in
-                // the saved queue.
-                c.DeleteQueueNode();
+                // the saved queue. A folder job's child command has no queue entry of its own.
+                if (c.QueueNode != null)
+                {
+                    c.DeleteQueueNode();
+                }
               
             }
 
@@ -934,7 +947,7 @@ namespace Converter
                     try
                     {
                         m_slideInput.CloseSlide();
-                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(m_slideInput);
+                        ReleaseSlide(m_slideInput);
                         m_slideInput = null;
                     }
                     catch
@@ -1094,9 +1107,9 @@ namespace Converter
                     cmdline = cmdline.Replace("<FORMAT>", strFormat);
                     // Splits on runs of spaces that are outside double quotes and takes the first
                     // part as the program, so a quoted path containing spaces stays whole. The
-                    // arguments are everything after it; the +1 skips one separating space.
+                    // arguments are everything after it, or none; the +1 skips one separating space.
                     string strCmdPath = System.Text.RegularExpressions.Regex.Split(cmdline, " +(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)")[0];
-                    string strCmdPars = cmdline.Substring(strCmdPath.Length + 1);
+                    string strCmdPars = cmdline.Length > strCmdPath.Length ? cmdline.Substring(strCmdPath.Length + 1) : "";
                     System.Diagnostics.Process.Start(strCmdPath, strCmdPars);
                 }
                 catch

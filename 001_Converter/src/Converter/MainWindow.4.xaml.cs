@@ -732,7 +732,7 @@ namespace Converter
             {
                 // c itself is part of m_Commands, so it must already be Finished for the result to
                 // be true.
-                if (m_Commands.Where(x => x.InputSlide.path.ToLower() == c.InputSlide.path.ToLower() && x.Status != ConvertStatus.Finished).ToList().Count == 0)
+                if (m_Commands.Where(x => x.InputType == c.InputType && x.InputSlide.path.ToLower() == c.InputSlide.path.ToLower() && x.Status != ConvertStatus.Finished).ToList().Count == 0)
                 {
                     res = true;
                 }
@@ -743,7 +743,7 @@ namespace Converter
             }
             else if (c.InputType == FileType.FT_SERVER)
             {
-                if (m_Commands.Where(x => x.InputSlide.id.ToLower() == c.InputSlide.id.ToLower() && x.Status != ConvertStatus.Finished).ToList().Count == 0)
+                if (m_Commands.Where(x => x.InputType == c.InputType && x.InputSlide.id.ToLower() == c.InputSlide.id.ToLower() && x.Status != ConvertStatus.Finished).ToList().Count == 0)
                 {
                     res = true;
                 }

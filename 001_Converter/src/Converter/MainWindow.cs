@@ -191,12 +191,6 @@ namespace Converter
                 sliderThreadNumber.ValueChanged += sliderThreadNumber_ValueChanged;
                 sliderThreadPriority.ValueChanged += sliderThreadPriority_ValueChanged;
 
-                if (Settings.Default.Logfolder == string.Empty)
-                {
-                    Settings.Default.Logfolder = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                    Settings.Default.Save();
-                }
-
                 if (Settings.Default.DefaultOutputType == 0)
                 {
                     chbxLocalOutput.IsChecked = true;
@@ -239,18 +233,6 @@ namespace Converter
                 if (msgCaseViewerInput.Visibility != Visibility.Visible)
                 {
                     selectFolder(Settings.Default.LastFolder);
-                }
-
-                // Old log files are only pruned when a positive maximum age is set; 0 or less
-                // keeps all of them.
-                if (Settings.Default.MaxAgeOfLogFilesInDays > 0)
-                {
-                    ConversionLog.Instance.UpdateLogFolder(Settings.Default.Logfolder, Settings.Default.MaxAgeOfLogFilesInDays);
-                }
-
-                if (Settings.Default.Logging)
-                {
-                    ConversionLog.Instance.Load();
                 }
 
                 txtOutputServerFolder.Text = string.Empty;

@@ -353,6 +353,7 @@ namespace Converter
         /// </summary>
         private bool InitUpload(Command c, SeClientConnectionHandler clientInput, SeClientConnectionHandler clientOutput)
         {
+            m_strOutputSlideID = null; // only this job's slide, once created below
             SeClientConnectionHandler inputConnection = null;
             if (c.InputType == FileType.FT_SERVER)
             {
