@@ -938,13 +938,20 @@ namespace Converter
         /// <summary>
         /// Toggling recursion restarts the search for the last folder. The list is cleared before
         /// the running search is cancelled and a new one started, so stale results are never shown
-        /// with the new setting.
+        /// with the new setting. In server view the selected server folder is listed again.
         /// </summary>
         private void chbxInputFolderRecursive_Checked(object sender, RoutedEventArgs e)
         {
             ClearListFiles();
             CancelRecursiveSearch();
-            FilterInput(GetInputFormat(), Properties.Settings.Default.LastFolder.ToString());
+            if (btnSource.IsChecked != true)
+            {
+                FilterInput(GetInputFormat(), Properties.Settings.Default.LastFolder.ToString());
+            }
+            else if (selectedserverfolder != null)
+            {
+                selectedFolder(selectedserverfolder);
+            }
         }
 
         private void chbxInputFolderRecursive_Unchecked(object sender, RoutedEventArgs e)
@@ -952,9 +959,7 @@ namespace Converter
             // The spinner is hidden first; FilterInput is expected to show it again if it starts a
             // new search.
             spinnerFiles.Visibility = Visibility.Hidden;
-            ClearListFiles();
-            CancelRecursiveSearch();
-            FilterInput(GetInputFormat(), Properties.Settings.Default.LastFolder.ToString());
+            chbxInputFolderRecursive_Checked(sender, e);
         }
     }
 }

@@ -188,7 +188,7 @@ namespace Converter
             return listfolders;
         }
         /// <summary>
-        /// Returns the file names in the folder whose full path matches any of the given patterns,
+        /// Returns the file names in the folder whose extension, in any case, is one of the given,
         /// or null on the caught exceptions. An IOException or an invalid pattern is not caught
         /// here and reaches the caller.
         /// </summary>
@@ -199,12 +199,10 @@ namespace Converter
 
             try 
             {
-                // The entries are joined as regex alternatives, so each one is a regular
-                // expression tested anywhere in the full path. For example, "\.svs$" and "\.tif$"
-                // become "\.svs$|\.tif$". An entry without an anchor could also match a folder
-                // name in the path.
-                var filter = string.Join("|", fileformat);
-                foreach (var file in Directory.GetFiles(inputdir).Where(s => System.Text.RegularExpressions.Regex.IsMatch(s, filter)).ToArray())
+                // The bare extensions are joined as regex alternatives tested, ignoring case,
+                // against the end of the name. For example, "svs" and "tif" become "\.(svs|tif)$".
+                var filter = @"\.(" + string.Join("|", fileformat) + ")$";
+                foreach (var file in Directory.GetFiles(inputdir).Where(s => System.Text.RegularExpressions.Regex.IsMatch(s, filter, System.Text.RegularExpressions.RegexOptions.IgnoreCase)).ToArray())
                 {
                     listfiles.Add(System.IO.Path.GetFileName(file).ToString());
                 }                
@@ -739,6 +737,16 @@ namespace Converter
                 InitSelectAll();
                 m_bIsManualExpand = false;
                 m_ServerTree.refreshserver();
+                // A cancelled login builds no tree, so no restore enables the controls again.
+                if (!m_ServerTree.IsLoggedIn)
+                {
+                    loader.Visibility = Visibility.Hidden;
+                    treeviewServerFolder.IsEnabled = true;
+                    treeviewServerFolder.Opacity = 1;
+                    menuToolbar.IsEnabled = true;
+                    borderList.IsEnabled = true;
+                    borderList.Opacity = 1;
+                }
             }            
         }
         public void SelectServerFolderPath(FolderData root)
@@ -795,6 +803,13 @@ namespace Converter
             }
             else
             {
+                // Enabled before the new login, since a cancelled one builds no tree to restore.
+                loader.Visibility = Visibility.Hidden;
+                treeviewServerFolder.IsEnabled = true;
+                treeviewServerFolder.Opacity = 1;
+                menuToolbar.IsEnabled = true;
+                borderList.IsEnabled = true;
+                borderList.Opacity = 1;
                 treeviewServerFolder.Items.Clear();
                 ClearListFiles();
                 InitSelectAll();

@@ -78,19 +78,20 @@ namespace Converter
 
                 // Recursive mode keeps each slide's path relative to the selected input folder.
                 // For example, with input C:\in, slide C:\in\a\b.svs and output D:\out, the
-                // destination becomes D:\out\a\b.svs before the extension is set.
-                if (IsRecursive())
+                // destination becomes D:\out\a\b.svs before the extension is set. A folder add
+                // takes the plain branch, since its path is the selected folder itself.
+                if (IsRecursive() && !folderadd)
                 {
                     //   $recurse keep original relative path
                     string beginsource = selectedoutputfolder;
                     // A drive root such as "C:\" already ends in a backslash, so only non-root
-                    // folders need the extra "\\" stripped along with the prefix.
-                    if (Path.GetPathRoot(inputfolder) != inputfolder)
+                    // folders need the extra separator stripped along with the prefix. A server
+                    // folder is never a root and its URL is no Windows path.
+                    if (file.inputtype == FileType.FT_SERVER || Path.GetPathRoot(inputfolder) != inputfolder)
                     {
-                        // Replace removes every occurrence of the prefix, not only the leading
-                        // one. A folder name that repeats inside the relative path is also
-                        // removed.
-                        string orgfilename = source.Replace(inputfolder + "\\", string.Empty);
+                        // The folder and the separator after it ("\" locally, "/" on a server)
+                        // are cut off the start, and the rest takes the output's separator.
+                        string orgfilename = source.Substring(inputfolder.Length + 1).Replace(file.inputtype == FileType.FT_SERVER ? "/" : "\\", slash);
                         switch (informat)
                         {
                             // MRXS and DICOM inputs keep their relative path as is. Only other

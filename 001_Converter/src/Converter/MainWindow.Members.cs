@@ -346,6 +346,18 @@ namespace Converter
             Settings.Default.Save();
 
             HandleAnonymizeSlideCheckboxVisibilityState();
+
+            // As after the options dialog, every output format except MRXS forces local output and
+            // hides the server folder picker; MRXS shows it.
+            if ((e.AddedItems[0] as ComboBoxItem).Name != "outMrxs")
+            {
+                chbxLocalOutput.IsChecked = true;
+                containerOutputServerFolder.Visibility = Visibility.Hidden;
+            }
+            else
+            {
+                containerOutputServerFolder.Visibility = Visibility.Visible;
+            }
         }
     }
 }

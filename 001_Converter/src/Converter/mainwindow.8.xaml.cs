@@ -139,6 +139,8 @@ namespace Converter
                 c.InputSlide = new SlideData();
                 c.InputSlide.isFolderAdd = true;
                 c.InputSlide.path = ChoosenInput.path;
+                // The queue's Input column shows the folder as its display path, with "[...]".
+                c.InputSlide.displayname = c.InputSlide.displaypath;
                 c.InputSlide.name = ChoosenInput.name;
                 c.InputSlide.inputtype = FileType.FT_SERVER;
                 c.InputSlide.servername = ChoosenInput.servername;
@@ -158,6 +160,7 @@ namespace Converter
                 c.InputSlide = new SlideData();
                 c.InputSlide.isFolderAdd = true;
                 c.InputSlide.path = path;
+                c.InputSlide.displayname = c.InputSlide.displaypath;
                 c.InputSlide.name = str;
                 c.InputSlide.inputtype = FileType.FT_LOCAL;
                 c.InputSlide.caller = CallerApp.Manual;

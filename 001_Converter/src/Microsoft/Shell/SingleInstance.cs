@@ -80,6 +80,12 @@ namespace Microsoft.Shell {
                         {
                             args.Add(reader.ReadString());
                         }
+                        // The listener starts before Main creates the App; the arguments read
+                        // meanwhile are held until it exists.
+                        while (Application.Current == null)
+                        {
+                            Thread.Sleep(100);
+                        }
                         Application.Current.Dispatcher.BeginInvoke(new Action(() => ((TApplication)Application.Current).SignalExternalCommandLineArgs(args)));
                     }
                 }
