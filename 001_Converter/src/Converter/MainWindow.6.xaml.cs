@@ -740,12 +740,7 @@ namespace Converter
                 // A cancelled login builds no tree, so no restore enables the controls again.
                 if (!m_ServerTree.IsLoggedIn)
                 {
-                    loader.Visibility = Visibility.Hidden;
-                    treeviewServerFolder.IsEnabled = true;
-                    treeviewServerFolder.Opacity = 1;
-                    menuToolbar.IsEnabled = true;
-                    borderList.IsEnabled = true;
-                    borderList.Opacity = 1;
+                    EnableServerBrowsing();
                 }
             }            
         }
@@ -804,12 +799,7 @@ namespace Converter
             else
             {
                 // Enabled before the new login, since a cancelled one builds no tree to restore.
-                loader.Visibility = Visibility.Hidden;
-                treeviewServerFolder.IsEnabled = true;
-                treeviewServerFolder.Opacity = 1;
-                menuToolbar.IsEnabled = true;
-                borderList.IsEnabled = true;
-                borderList.Opacity = 1;
+                EnableServerBrowsing();
                 treeviewServerFolder.Items.Clear();
                 ClearListFiles();
                 InitSelectAll();

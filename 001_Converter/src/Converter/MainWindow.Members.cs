@@ -191,14 +191,22 @@ namespace Converter
                 }
                 InitSelectAll();
 
-                loader.Visibility = Visibility.Hidden;
-                treeviewServerFolder.IsEnabled = true;
-                treeviewServerFolder.Opacity = 1;
-                menuToolbar.IsEnabled = true;
-                borderList.IsEnabled = true;
-                borderList.Opacity = 1;
+                EnableServerBrowsing();
             };
             bw.RunWorkerAsync();
+        }
+
+        /// <summary>
+        /// Hides the loader and enables the server tree, the toolbar and the file list again.
+        /// </summary>
+        private void EnableServerBrowsing()
+        {
+            loader.Visibility = Visibility.Hidden;
+            treeviewServerFolder.IsEnabled = true;
+            treeviewServerFolder.Opacity = 1;
+            menuToolbar.IsEnabled = true;
+            borderList.IsEnabled = true;
+            borderList.Opacity = 1;
         }
 
         private void treeviewServerFolder_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
