@@ -159,12 +159,7 @@ namespace Converter
         {
             bool recursive = IsRecursive();
 
-            loader.Visibility = Visibility.Visible;
-            treeviewServerFolder.IsEnabled = false;
-            treeviewServerFolder.Opacity = 0.2;
-            menuToolbar.IsEnabled = false;
-            borderList.IsEnabled = false;
-            borderList.Opacity = 0.2;
+            EnableServerBrowsing(false);
 
             BackgroundWorker bw = new BackgroundWorker();
             bw.DoWork += (s, e) =>
@@ -197,16 +192,17 @@ namespace Converter
         }
 
         /// <summary>
-        /// Hides the loader and enables the server tree, the toolbar and the file list again.
+        /// Hides the loader and enables the server tree, the toolbar and the file list, or shows
+        /// the loader and disables and dims them while the server is read.
         /// </summary>
-        private void EnableServerBrowsing()
+        private void EnableServerBrowsing(bool enable = true)
         {
-            loader.Visibility = Visibility.Hidden;
-            treeviewServerFolder.IsEnabled = true;
-            treeviewServerFolder.Opacity = 1;
-            menuToolbar.IsEnabled = true;
-            borderList.IsEnabled = true;
-            borderList.Opacity = 1;
+            loader.Visibility = enable ? Visibility.Hidden : Visibility.Visible;
+            treeviewServerFolder.IsEnabled = enable;
+            treeviewServerFolder.Opacity = enable ? 1 : 0.2;
+            menuToolbar.IsEnabled = enable;
+            borderList.IsEnabled = enable;
+            borderList.Opacity = enable ? 1 : 0.2;
         }
 
         private void treeviewServerFolder_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
