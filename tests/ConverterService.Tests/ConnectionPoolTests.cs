@@ -118,5 +118,19 @@ namespace ConverterService.Tests
             Assert.Equal(TestServer.Name, server);
             Assert.Same(pool.GetConnection(TestServer.Name, "alice", false), handler);
         }
+
+        [Fact]
+        public void BeginConnectServer_SkipsTheCallbackWhenTheWorkerThrows()
+        {
+            ConnectionPool pool = new ConnectionPool();
+            bool called = false;
+
+            // Without a server name the worker throws before it connects.
+            Assert.True(pool.BeginConnectServer(null, "alice", "secret", false, (s, user, password, secure, fullServer, session, connectionResult, clc) => called = true));
+            Assert.True(SpinWait.SpinUntil(() => !pool.IsPendingBeginConnectServer, 10000));
+            Thread.Sleep(500);
+
+            Assert.False(called);
+        }
     }
 }

@@ -32,8 +32,8 @@ namespace ConverterService
         private List<ConnectionParams> m_listConnections;
         private BackgroundWorker m_bwConnectServer;
         /// <summary>
-        /// Only guards Add; reads, scans and removals run without it, so concurrent use from the
-        /// background worker and other threads can still race.
+        /// Guards every scan, add and removal of the list, which the background worker and other
+        /// threads share.
         /// </summary>
         private readonly object m_Lock;
 
@@ -115,36 +115,39 @@ namespace ConverterService
             eConnectionResultOut = ConnectionResult.Ok;
 
             int i;
-            for (i = 0; i < m_listConnections.Count; ++i)
+            lock (m_Lock)
             {
-                ClCHandlerConnectionType eType = default(ClCHandlerConnectionType);
-                string strEnteredServerName = null;
-                bool bSecureConnection = false;
-                string strFullServerName = null;
-                string strSessionID = null;
-                bool bRead = false;
-                string strAuthentification = null;
-                string strPassword = null;
-
-                m_listConnections[i].Connection.GetConnectionParams(
-                    ref eType,
-                    ref strEnteredServerName, ref bSecureConnection,
-                    ref strSessionID, ref strAuthentification, ref bRead,
-                    ref strFullServerName, ref strPassword);
-
-                // The empty-name guard keeps a handler with no entered server name from matching;
-                // the stored typed name also counts as a match.
-                if (strEnteredServerName != string.Empty && (strEnteredServerName == strServerNameEntered || m_listConnections[i].ServerNameEntered == strServerNameEntered) && strAuthentification == strUserNameEntered && bSecureConnection == bSecureConnectionEntered)
+                for (i = 0; i < m_listConnections.Count; ++i)
                 {
-                    strFullServerNameOut = strEnteredServerName;
-                    strSessionIDOut = strSessionID;
-                    clcReturn = m_listConnections[i].Connection;
-                    break;
+                    ClCHandlerConnectionType eType = default(ClCHandlerConnectionType);
+                    string strEnteredServerName = null;
+                    bool bSecureConnection = false;
+                    string strFullServerName = null;
+                    string strSessionID = null;
+                    bool bRead = false;
+                    string strAuthentification = null;
+                    string strPassword = null;
+
+                    m_listConnections[i].Connection.GetConnectionParams(
+                        ref eType,
+                        ref strEnteredServerName, ref bSecureConnection,
+                        ref strSessionID, ref strAuthentification, ref bRead,
+                        ref strFullServerName, ref strPassword);
+
+                    // The empty-name guard keeps a handler with no entered server name from matching;
+                    // the stored typed name also counts as a match.
+                    if (strEnteredServerName != string.Empty && (strEnteredServerName == strServerNameEntered || m_listConnections[i].ServerNameEntered == strServerNameEntered) && strAuthentification == strUserNameEntered && bSecureConnection == bSecureConnectionEntered)
+                    {
+                        strFullServerNameOut = strEnteredServerName;
+                        strSessionIDOut = strSessionID;
+                        clcReturn = m_listConnections[i].Connection;
+                        break;
+                    }
                 }
             }
 
             //Entered server name was not found in ConnectionPool -> start a new connection
-            if (i == m_listConnections.Count)
+            if (clcReturn == null)
             {
                 try
                 {
@@ -162,7 +165,7 @@ namespace ConverterService
                         ref strSingleSignOnFirst, ref strSingleSignOnSecond); // without SingleSignOn
 
                     // Servers at or below this version are rejected with WrongVersion; the new
-                    // handler is not pooled or released.
+                    // handler is released, not pooled.
                     if (newHandler.GetServerVersion() > 2.0703067252)
                     {
                         //get connection params
@@ -185,38 +188,41 @@ namespace ConverterService
                         // The server may normalize the typed name, so recheck the pool with the
                         // names the server reports; a match means an equivalent session already
                         // exists.
-                        for (j = 0; j < m_listConnections.Count; ++j)
+                        lock (m_Lock)
                         {
-                            ClCHandlerConnectionType existingType = default(ClCHandlerConnectionType);
-                            string existingEnteredServerName = null;
-                            bool existingbSecureConnection = false;
-                            string existingFullServerName = null;
-                            string existingSessionID = null;
-                            bool existingbRead = false;
-                            string existingAuthentification = null;
-                            string existingPassword = null;
-
-                            m_listConnections[j].Connection.GetConnectionParams(
-                                ref existingType,
-                                ref existingEnteredServerName, ref existingbSecureConnection,
-                                ref existingSessionID, ref existingAuthentification,
-                                ref existingbRead, ref existingFullServerName, ref existingPassword);
-
-                            if ((strEnteredServerName == existingEnteredServerName || m_listConnections[j].ServerNameEntered == strEnteredServerName) && existingAuthentification == strAuthentification && bSecureConnection == existingbSecureConnection)
+                            for (j = 0; j < m_listConnections.Count; ++j)
                             {
-                                // The duplicate handler is released at once so only one live
-                                // session per key stays pooled.
-                                Marshal.FinalReleaseComObject(newHandler);
-                                newHandler = null;
-                                strFullServerNameOut = existingEnteredServerName;
-                                strSessionIDOut = existingSessionID;
-                                clcReturn = m_listConnections[j].Connection;
-                                break;
+                                ClCHandlerConnectionType existingType = default(ClCHandlerConnectionType);
+                                string existingEnteredServerName = null;
+                                bool existingbSecureConnection = false;
+                                string existingFullServerName = null;
+                                string existingSessionID = null;
+                                bool existingbRead = false;
+                                string existingAuthentification = null;
+                                string existingPassword = null;
+
+                                m_listConnections[j].Connection.GetConnectionParams(
+                                    ref existingType,
+                                    ref existingEnteredServerName, ref existingbSecureConnection,
+                                    ref existingSessionID, ref existingAuthentification,
+                                    ref existingbRead, ref existingFullServerName, ref existingPassword);
+
+                                if ((strEnteredServerName == existingEnteredServerName || m_listConnections[j].ServerNameEntered == strEnteredServerName) && existingAuthentification == strAuthentification && bSecureConnection == existingbSecureConnection)
+                                {
+                                    // The duplicate handler is released at once so only one live
+                                    // session per key stays pooled.
+                                    Marshal.FinalReleaseComObject(newHandler);
+                                    newHandler = null;
+                                    strFullServerNameOut = existingEnteredServerName;
+                                    strSessionIDOut = existingSessionID;
+                                    clcReturn = m_listConnections[j].Connection;
+                                    break;
+                                }
                             }
                         }
 
                         //Entered order not yet in ConnectionPool -> Add to list and return it
-                        if (j == m_listConnections.Count)
+                        if (clcReturn == null)
                         {
                             strFullServerNameOut = strEnteredServerName;
                             strSessionIDOut = strSessionID;
@@ -240,6 +246,7 @@ namespace ConverterService
                     }
                     else
                     {
+                        Marshal.FinalReleaseComObject(newHandler);
                         eConnectionResultOut = ConnectionResult.WrongVersion;
                     }
                 }
@@ -329,11 +336,12 @@ namespace ConverterService
         }
 
         /// <summary>
-        /// Skipped when no callback is set or the worker threw, because e.Result is null then.
+        /// Skipped when no callback is set or the worker threw; e.Result rethrows the worker's
+        /// error, so it is read only when there is none.
         /// </summary>
         private void bwBeginConnectServer_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (EndConnectServerAction != null && e.Result != null)
+            if (EndConnectServerAction != null && e.Error == null && e.Result != null)
             {
                 object[] aiRetVal = e.Result as object[];
 
@@ -358,7 +366,7 @@ namespace ConverterService
         /// <summary>
         /// Reuses a pooled handler for the server, user and SSL flag; otherwise attaches to the
         /// given session, giving 30 as the timeout. Returns null if attaching fails, and the failed
-        /// handler is not pooled.
+        /// handler is released, not pooled.
         /// </summary>
         public SeClientConnectionHandler AttachServer(string strServerNameEntered, string strUserNameEntered, bool bSecureConnectionEntered, string strSessionIDEntered)
         {
@@ -393,6 +401,11 @@ namespace ConverterService
                 }
                 catch
                 {
+                    try
+                    {
+                        Marshal.FinalReleaseComObject(clcReturn);
+                    }
+                    catch { }
                     clcReturn = null;
                 }
             }
@@ -410,31 +423,34 @@ namespace ConverterService
             SeClientConnectionHandler clcReturn = null;
 
             int i;
-            for (i = 0; i < m_listConnections.Count; ++i)
+            lock (m_Lock)
             {
-                ClCHandlerConnectionType eType = default(ClCHandlerConnectionType);
-                string strEnteredServerName = null;
-                bool bSecureConnection = false;
-                string strFullServerName = null;
-                string strSessionID = null;
-                bool bRead = false;
-                string strAuthentification = null;
-                string strPassword = null;
-
-                m_listConnections[i].Connection.GetConnectionParams(
-                    ref eType,
-                    ref strEnteredServerName, ref bSecureConnection,
-                    ref strSessionID, ref strAuthentification, ref bRead,
-                    ref strFullServerName, ref strPassword);
-
-                if (strSessionID == strSessionIDEntered)
+                for (i = 0; i < m_listConnections.Count; ++i)
                 {
-                    clcReturn = m_listConnections[i].Connection;
-                    break;
+                    ClCHandlerConnectionType eType = default(ClCHandlerConnectionType);
+                    string strEnteredServerName = null;
+                    bool bSecureConnection = false;
+                    string strFullServerName = null;
+                    string strSessionID = null;
+                    bool bRead = false;
+                    string strAuthentification = null;
+                    string strPassword = null;
+
+                    m_listConnections[i].Connection.GetConnectionParams(
+                        ref eType,
+                        ref strEnteredServerName, ref bSecureConnection,
+                        ref strSessionID, ref strAuthentification, ref bRead,
+                        ref strFullServerName, ref strPassword);
+
+                    if (strSessionID == strSessionIDEntered)
+                    {
+                        clcReturn = m_listConnections[i].Connection;
+                        break;
+                    }
                 }
             }
 
-            if (i == m_listConnections.Count)
+            if (clcReturn == null)
             {
                 clcReturn = new SeClientConnectionHandlerClass();
                 bool bPasswordExpired = false;
@@ -483,6 +499,11 @@ namespace ConverterService
                 }
                 catch
                 {
+                    try
+                    {
+                        Marshal.FinalReleaseComObject(clcReturn);
+                    }
+                    catch { }
                     clcReturn = null;
                 }
             }
@@ -506,27 +527,30 @@ namespace ConverterService
 
             try
             {
-                foreach (ConnectionParams x in m_listConnections)
+                lock (m_Lock)
                 {
-                    ClCHandlerConnectionType eType = default(ClCHandlerConnectionType);
-                    string strEnteredServerName = null;
-                    bool bSecureConnection = false;
-                    string strFullServerName = null;
-                    string strSessionID = null;
-                    bool bRead = false;
-                    string strAuthentification = null;
-                    string strPassword = null;
-
-                    x.Connection.GetConnectionParams(
-                        ref eType,
-                        ref strEnteredServerName, ref bSecureConnection,
-                        ref strSessionID, ref strAuthentification, ref bRead,
-                        ref strFullServerName, ref strPassword);
-
-                    if ((strEnteredServerName == strServerNameEntered || x.ServerNameEntered == strServerNameEntered) && strAuthentification == strUserNameEntered && bSecureConnection == bSecureConnectionEntered)
+                    foreach (ConnectionParams x in m_listConnections)
                     {
-                        clcReturn = x.Connection;
-                        break;
+                        ClCHandlerConnectionType eType = default(ClCHandlerConnectionType);
+                        string strEnteredServerName = null;
+                        bool bSecureConnection = false;
+                        string strFullServerName = null;
+                        string strSessionID = null;
+                        bool bRead = false;
+                        string strAuthentification = null;
+                        string strPassword = null;
+
+                        x.Connection.GetConnectionParams(
+                            ref eType,
+                            ref strEnteredServerName, ref bSecureConnection,
+                            ref strSessionID, ref strAuthentification, ref bRead,
+                            ref strFullServerName, ref strPassword);
+
+                        if ((strEnteredServerName == strServerNameEntered || x.ServerNameEntered == strServerNameEntered) && strAuthentification == strUserNameEntered && bSecureConnection == bSecureConnectionEntered)
+                        {
+                            clcReturn = x.Connection;
+                            break;
+                        }
                     }
                 }
             }
@@ -546,32 +570,35 @@ namespace ConverterService
         {
             List<ConnectionParams> listNotConnected = new List<ConnectionParams>();
 
-            m_listConnections.ForEach(x =>
+            lock (m_Lock)
             {
-                ClCHandlerConnectionType eType = default(ClCHandlerConnectionType);
-                string strEnteredServerName = null;
-                bool bSecureConnection = false;
-                string strFullServerName = null;
-                string strSessionID = null;
-                bool bRead = false;
-                string strAuthentification = null;
-                string strPassword = null;
-
-                x.Connection.GetConnectionParams(
-                    ref eType,
-                    ref strEnteredServerName, ref bSecureConnection,
-                    ref strSessionID, ref strAuthentification,
-                    ref bRead, ref strFullServerName, ref strPassword);
-
-                if (eType == ClCHandlerConnectionType.ClCHandlerNone)
+                m_listConnections.ForEach(x =>
                 {
-                    listNotConnected.Add(x);
-                }
-            });
+                    ClCHandlerConnectionType eType = default(ClCHandlerConnectionType);
+                    string strEnteredServerName = null;
+                    bool bSecureConnection = false;
+                    string strFullServerName = null;
+                    string strSessionID = null;
+                    bool bRead = false;
+                    string strAuthentification = null;
+                    string strPassword = null;
 
-            // Removal runs after the scan because List.ForEach throws if the list changes while
-            // enumerating.
-            listNotConnected.ForEach(x => m_listConnections.RemoveAll(y => y == x));
+                    x.Connection.GetConnectionParams(
+                        ref eType,
+                        ref strEnteredServerName, ref bSecureConnection,
+                        ref strSessionID, ref strAuthentification,
+                        ref bRead, ref strFullServerName, ref strPassword);
+
+                    if (eType == ClCHandlerConnectionType.ClCHandlerNone)
+                    {
+                        listNotConnected.Add(x);
+                    }
+                });
+
+                // Removal runs after the scan because List.ForEach throws if the list changes while
+                // enumerating.
+                listNotConnected.ForEach(x => m_listConnections.RemoveAll(y => y == x));
+            }
 
             return (listNotConnected.Count > 0);
         }
@@ -582,11 +609,14 @@ namespace ConverterService
         /// </summary>
         public bool RemoveConnection(SeClientConnectionHandler clc)
         {
-            List<ConnectionParams> listFound = m_listConnections.FindAll(x => x.Connection == clc);
+            lock (m_Lock)
+            {
+                List<ConnectionParams> listFound = m_listConnections.FindAll(x => x.Connection == clc);
 
-            listFound.ForEach(x => m_listConnections.RemoveAll(y => y == x));
+                listFound.ForEach(x => m_listConnections.RemoveAll(y => y == x));
 
-            return (listFound.Count > 0);
+                return (listFound.Count > 0);
+            }
         }
 
         public bool RemoveConnection(string strServerNameEntered, string strUserNameEntered, bool bSecureConnectionEntered)
@@ -598,32 +628,35 @@ namespace ConverterService
 
             List<ConnectionParams> listToBeRemoved = new List<ConnectionParams>();
 
-            m_listConnections.ForEach(x =>
+            lock (m_Lock)
             {
-                ClCHandlerConnectionType eType = default(ClCHandlerConnectionType);
-                string strEnteredServerName = null;
-                bool bSecureConnection = false;
-                string strFullServerName = null;
-                string strSessionID = null;
-                bool bRead = false;
-                string strAuthentification = null;
-                string strPassword = null;
-
-                x.Connection.GetConnectionParams(
-                    ref eType,
-                    ref strEnteredServerName, ref bSecureConnection,
-                    ref strSessionID, ref strAuthentification, ref bRead, 
-                    ref strFullServerName, ref strPassword);
-
-                // Handlers with an empty entered server name are always removed, whatever the
-                // other arguments.
-                if ((strEnteredServerName == string.Empty) || (strServerNameEntered == strEnteredServerName || strServerNameEntered == x.ServerNameEntered) && (strUserNameEntered == strAuthentification && bSecureConnectionEntered == bSecureConnection))
+                m_listConnections.ForEach(x =>
                 {
-                    listToBeRemoved.Add(x);
-                }
-            });
+                    ClCHandlerConnectionType eType = default(ClCHandlerConnectionType);
+                    string strEnteredServerName = null;
+                    bool bSecureConnection = false;
+                    string strFullServerName = null;
+                    string strSessionID = null;
+                    bool bRead = false;
+                    string strAuthentification = null;
+                    string strPassword = null;
 
-            listToBeRemoved.ForEach(x => m_listConnections.RemoveAll(y => y == x));
+                    x.Connection.GetConnectionParams(
+                        ref eType,
+                        ref strEnteredServerName, ref bSecureConnection,
+                        ref strSessionID, ref strAuthentification, ref bRead, 
+                        ref strFullServerName, ref strPassword);
+
+                    // Handlers with an empty entered server name are always removed, whatever the
+                    // other arguments.
+                    if ((strEnteredServerName == string.Empty) || (strServerNameEntered == strEnteredServerName || strServerNameEntered == x.ServerNameEntered) && (strUserNameEntered == strAuthentification && bSecureConnectionEntered == bSecureConnection))
+                    {
+                        listToBeRemoved.Add(x);
+                    }
+                });
+
+                listToBeRemoved.ForEach(x => m_listConnections.RemoveAll(y => y == x));
+            }
 
             return (listToBeRemoved.Count > 0);
         }
