@@ -67,7 +67,7 @@ namespace MIVATIX.Provider.Project.Import.SpreadSheet
                     SpreadSheetUtils.GetValue(out value, vAttribute.Index, hAttribute.Index, layoutSheet);
                     if (SpreadSheetUtils.HasValue(value))
                     {
-                        string trimmed = value.ToString();
+                        string trimmed = value.ToString().Trim();
                         LayoutEntry layoutEntry = new LayoutEntry();
                         layoutEntry.ColumnKey = hAttribute.Id;
                         layoutEntry.RowKey = vAttribute.Id;
