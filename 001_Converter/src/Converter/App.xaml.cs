@@ -369,7 +369,8 @@ namespace Converter
                                     outputpath = ouput.Attributes["folder"].Value;
                                     outputfile = ouput.Attributes["file"].Value;
                                     // When output attributes are missing, this catch drops just
-                                    // this annotation. The rest of the file is still parsed.
+                                    // this annotation, with an entry in the error log. The rest of
+                                    // the file is still parsed.
                                     try
                                     {
                                         switch (ouput.Attributes["format"].Value)
@@ -455,9 +456,9 @@ namespace Converter
                                         Tuple<SlideData, bool, string, string, ConverterService.SlideFormat> Tuple = new Tuple<SlideData, bool, string, string, ConverterService.SlideFormat>(s, true, outputpath, outputfile, outputformat);
                                         slides.Add(Tuple);
                                     }
-                                    catch
+                                    catch (Exception ex)
                                     {
-
+                                        ErrorLogSingleton.Instance.AddExceptionToLogFile(ex);
                                     }
                                 }
                                 else

@@ -539,9 +539,10 @@ namespace Converter
                     //handle mrxs differently in case output has more than one slide
                     if (newCmd.InputFormat != SlideFormat.MRXS && switchesDialog.m_cmdEdit.OutputFormat == SlideFormat.MRXS)
                     {
+                        // The annotation goes before the input's extension, which is stripped below.
                         if (newCmd.InputSlide.annotationdata != null)
                         {
-                            inputName = inputName + " - " + annotationname;
+                            inputName = System.IO.Path.GetFileNameWithoutExtension(inputName) + " - " + annotationname + System.IO.Path.GetExtension(inputName);
                         }
                         newCmd.OutputFile = System.IO.Path.Combine(outputFolder, System.IO.Path.GetFileNameWithoutExtension(inputName));
                     }

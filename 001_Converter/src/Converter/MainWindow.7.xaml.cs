@@ -133,10 +133,9 @@ namespace Converter
                                 {
                                     string filepath = Path.GetFileNameWithoutExtension(orgfilename);
                                     string extnsn = Path.GetExtension(orgfilename);
-                                    // Every occurrence of the extension text is removed, not just
-                                    // the trailing one. A name such as "x.svs.svs" would lose
-                                    // both.
-                                    string completepath = orgfilename.Replace(extnsn, string.Empty);
+                                    // Only the trailing extension is removed, so "x.svs.svs"
+                                    // becomes "x.svs"; a name without one stays whole.
+                                    string completepath = orgfilename.Substring(0, orgfilename.Length - extnsn.Length);
                                     destination = selectedoutputfolder + slash + completepath;
                                 }
                                 else
@@ -933,7 +932,7 @@ namespace Converter
         {
             this.Opacity = 0.5;
             // The window is dimmed during login. Every exception is swallowed, and then the
-            // opacity stays at 0.5.
+            // opacity is restored.
             try {
                 if (m_connectionSelectedOutput != null)
                 {
@@ -1002,6 +1001,7 @@ namespace Converter
             }
             catch
             {
+                this.Opacity = 1f;
             }
         }
     }

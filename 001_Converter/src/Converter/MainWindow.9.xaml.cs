@@ -436,12 +436,14 @@ namespace Converter
         void bw_selectServerFolder_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // Re-enables on-demand loading for later user expansions. Selecting the item raises
-            // SelectedItemChanged, which updates the OK button.
+            // SelectedItemChanged, which updates the OK button. A failed restore, or one with no
+            // folder to remember, selects nothing.
             manualexpand = true;
-            FolderData item = e.Result as FolderData;
+            FolderData item = e.Error == null ? e.Result as FolderData : null;
             if (tree.IsLoggedIn)
             {
-                item.IsSelected = true;
+                if (item != null)
+                    item.IsSelected = true;
                 loader.Visibility = Visibility.Hidden;
                 panelToolbarInput.IsEnabled = true;
                 treeServer.IsEnabled = true;
@@ -658,8 +660,8 @@ namespace Converter
                         ColorRed(textboxUserName);
                     }
                     Console.WriteLine(Properties.Resources.labelErrorServerConnectionError);
+                    txtError.Text = Properties.Resources.labelErrorServerConnectionError;
                 }
-                txtError.Text = Properties.Resources.labelErrorServerConnectionError;
             });
         }
 

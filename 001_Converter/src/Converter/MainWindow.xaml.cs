@@ -121,13 +121,14 @@ namespace Converter
                 m_bIsConverting = true;
 
                 // The overall progress is reset before the empty check, so an empty queue still
-                // shows "0/0".
+                // shows "0/0"; with nothing to convert the queue stays idle.
                 progressAllValue.Value = 0;
                 progressAllValue.Maximum = m_Commands.Count();
                 progressAllValue.Tag = 0 + "/" + m_Commands.Count();
 
                 if (m_Commands.Count == 0)
                 {
+                    m_bIsConverting = false;
                     return;
                 }
 
@@ -434,12 +435,18 @@ namespace Converter
                         try
                         {
                             // The local slide is opened only to load its structure and read the
-                            // parameter, then closed again.
+                            // parameter, then closed again, also when the read fails.
                             SeSlideInOutClass slideInput = new SeSlideInOutClass();
                             slideInput.OpenSlide(c.InputSlide.path, CSeSlideOpenMode.ssoLoadSlideStructure);
 
-                            scanner_id = (string)slideInput.get_LayerOtherParamValue("Scan data layer", "SCANNER_HARDWARE_ID");
-                            slideInput.CloseSlide();
+                            try
+                            {
+                                scanner_id = (string)slideInput.get_LayerOtherParamValue("Scan data layer", "SCANNER_HARDWARE_ID");
+                            }
+                            finally
+                            {
+                                slideInput.CloseSlide();
+                            }
                         }
                         catch
                         {
@@ -516,9 +523,16 @@ namespace Converter
                                     SeSlideInOutClass slideInput = new SeSlideInOutClass();
                                     slideInput.OpenSlide(c.InputSlide.path, CSeSlideOpenMode.ssoLoadSlideStructure);
 
-                                    // A read failure is swallowed, so the barcode stays empty.
-                                    barcode = (string)slideInput.get_LevelOtherParamValue("Scan data layer", "ScanDataLayer_SlideBarcode", "BARCODE_VALUE");//this is a workaround and might not work for all images!
-                                    slideInput.CloseSlide();
+                                    // A read failure is swallowed, so the barcode stays empty;
+                                    // the slide is closed either way.
+                                    try
+                                    {
+                                        barcode = (string)slideInput.get_LevelOtherParamValue("Scan data layer", "ScanDataLayer_SlideBarcode", "BARCODE_VALUE");//this is a workaround and might not work for all images!
+                                    }
+                                    finally
+                                    {
+                                        slideInput.CloseSlide();
+                                    }
                                 }
                                 catch
                                 { }

@@ -841,7 +841,7 @@ namespace Converter
                               where int.Parse((string)el.Attribute("id")) == id
                               select el;
 
-            foreach (XElement el in removeitems)
+            foreach (XElement el in removeitems.ToList())
             {
                 el.Remove();
             }

@@ -214,7 +214,9 @@ namespace Converter
                     this.treeFolderSelect.Items.Clear();
                     foreach (var drive in DriveInfo.GetDrives())
                     {
-                        treeFolderSelect.Items.Add(CreateTreeItem(drive));
+                        // Only ready drives, as initDrives lists them.
+                        if (drive.IsReady)
+                            treeFolderSelect.Items.Add(CreateTreeItem(drive));
                     }
                     if (SelectedItemFullPath != null)
                     {
@@ -223,6 +225,7 @@ namespace Converter
                 }
                 catch (Exception ex)
                 {
+                    new ConfirmWindow(ConfirmWindow.DialogType.eOk, Converter.Properties.Resources.labelConvertStatusError, Converter.Properties.Resources.labelErrorCreationFailed) { Owner = this }.ShowDialog();
                 }
             }
         }

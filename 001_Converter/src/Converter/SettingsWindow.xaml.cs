@@ -207,11 +207,11 @@ namespace Converter
                 }
 
                 // Writes and deletes a probe file to prove the folder is writable, since a folder
-                // can exist yet refuse new files. Any existing "log.xml" in the folder is
-                // overwritten and then removed.
+                // can exist yet refuse new files. The probe's random name leaves the folder's
+                // files alone.
                 try
                 {
-                    string path = Path.Combine(this.txtLog.Text, "log.xml");
+                    string path = Path.Combine(this.txtLog.Text, Path.GetRandomFileName());
                     using (File.Create(path))
                     { }
                     File.Delete(path);
@@ -276,9 +276,8 @@ namespace Converter
             string cleaned = strSource.Trim();
             cleaned = cleaned.TrimEnd(separator);
 
-            // Last() would throw if the text was only backslashes or spaces; checkLog rejects such
-            // text first when logging is on.
-            if (cleaned.Last() == ':')
+            // Text of only backslashes or spaces cleans to an empty path.
+            if (cleaned.EndsWith(":"))
             {
                 cleaned += @"\";
             }
@@ -347,11 +346,15 @@ namespace Converter
 
         /// <summary>
         /// Deletes every file and every subfolder recursively under the path in the text box, not
-        /// the saved setting, so unsaved edits to the path decide what is emptied. A missing folder
-        /// makes GetFiles throw.
+        /// the saved setting, so unsaved edits to the path decide what is emptied. An empty path or
+        /// a missing folder has nothing to empty.
         /// </summary>
         private void emptyLogFolder()
         {
+            if (!Directory.Exists(txtLog.Text))
+            {
+                return;
+            }
             DirectoryInfo dir = new DirectoryInfo(txtLog.Text);
             foreach (FileInfo fi in dir.GetFiles())
             {

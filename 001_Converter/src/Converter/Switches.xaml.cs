@@ -1127,9 +1127,17 @@ namespace Converter
         {
             c.swTiffCompressionChange = getTiffCompressionProperty();
             c.swTiffCompressionType = getTiffCompressionTypeProperty();
-            c.swTiffCompressionRate = int.Parse(getTiffCompressionRateProperty());
+            // A rate is taken only where its box is enabled (the TIFF rate for JPEG alone), which
+            // is where the checks judge it; otherwise the job keeps its rate.
+            if (switchTiffCompressionRate.IsEnabled && getTiffCompressionTypeProperty() == 3)
+            {
+                c.swTiffCompressionRate = int.Parse(getTiffCompressionRateProperty());
+            }
             c.swTiledTiffCompressionType = getTiledTiffCompressionTypeProperty();
-            c.swTiledTiffCompressionRate = int.Parse(getTiledTiffCompressionRateProperty());
+            if (switchTiledTiffCompressionRate.IsEnabled)
+            {
+                c.swTiledTiffCompressionRate = int.Parse(getTiledTiffCompressionRateProperty());
+            }
             c.swTiledTiffColor = getTiledTiffColorProperty();
             c.swTiledTiffFileGeneration = getTiledTiffFileGenerationProperty();
             c.swTiffType = getTiffTypeProperty();
@@ -1143,15 +1151,19 @@ namespace Converter
             c.swRotate = getRotateProperty();
             c.swTransferOnly = getTransferOnlyProperty();
             c.swDeleteInput = getDeleteInputProperty();
-            c.swDicomMaxFrame = int.Parse(getMaxFrameProperty());
-            c.swDicomOpticalPath = int.Parse(getOpticalPathProperty());
-            c.swDicomBasicOffset = getBasicOffsetProperty();
-            c.swDicomPixelAcc = int.Parse(getPixelAccuracyProperty());
-            c.swDicomXYAcc = int.Parse(getXYAccuracyProperty());
-            c.swDicomDepthAcc = int.Parse(getDepthAccuracyProperty());
-            c.swDicomPlanePos = getPlanePosSharedProperty();
-            c.swDicomOpticalRef = getOpticalRefSharedProperty();
-            c.swDicomTilePool = int.Parse(getTilePoolProperty());
+            // The DICOM values are checked, and so taken, only for DICOM output.
+            if (getOutputFormat() == SlideFormat.DICOM)
+            {
+                c.swDicomMaxFrame = int.Parse(getMaxFrameProperty());
+                c.swDicomOpticalPath = int.Parse(getOpticalPathProperty());
+                c.swDicomBasicOffset = getBasicOffsetProperty();
+                c.swDicomPixelAcc = int.Parse(getPixelAccuracyProperty());
+                c.swDicomXYAcc = int.Parse(getXYAccuracyProperty());
+                c.swDicomDepthAcc = int.Parse(getDepthAccuracyProperty());
+                c.swDicomPlanePos = getPlanePosSharedProperty();
+                c.swDicomOpticalRef = getOpticalRefSharedProperty();
+                c.swDicomTilePool = int.Parse(getTilePoolProperty());
+            }
             c.swDicomUtcBias = getUtcBiasProperty();
             c.swXResolution = double.Parse(getXResolutionProperty(), System.Globalization.CultureInfo.CurrentCulture);
             c.swYResolution = double.Parse(getYResolutionProperty(), System.Globalization.CultureInfo.CurrentCulture);
@@ -1160,7 +1172,10 @@ namespace Converter
             c.swZoomlevelResolution = getZoomlevelResolutionProperty();
             c.swCopyOrganStaining = getCopyOrganStainingProperty();
             c.swAlwaysJpegInMrxsOutput = getAlwaysJpegInMrxsOutputProperty();
-            c.swJpegInMrxsCompressionRate = int.Parse(getJpegInMrxsCompressionRateProperty());
+            if (switchJpegCompressionInMrxsRate.IsEnabled)
+            {
+                c.swJpegInMrxsCompressionRate = int.Parse(getJpegInMrxsCompressionRateProperty());
+            }
             c.swAnonymizeSlide = getAnonymizeSlideProperty();
         }
         private string CreateServerDisplayName(string strServerName, bool bSecureConnection)
@@ -2826,7 +2841,7 @@ namespace Converter
             char[] TrimEndings = { '\\' };
             string strPath = strSource.Trim();
             strPath = strPath.TrimEnd(TrimEndings);
-            if (strPath.Last() == ':')
+            if (strPath.EndsWith(":"))
                 strPath += "\\";
             return strPath;
         }
@@ -3086,22 +3101,31 @@ namespace Converter
                         }
                         if (slideInOut != null)
                         {
-                            object[,] objSlideIO = new object[2, 1];
-                            objSlideIO[0, 0] = "idSlideIO";
-                            objSlideIO[1, 0] = slideInOut;
-                            SlideReaderTDHInterface.wrapper.SlideReaderTDHClass reader = new SlideReaderTDHInterface.wrapper.SlideReaderTDHClass();
-                            object ses = new object();
-                            reader.OpenReadSession(cmd.InputSlide.path, objSlideIO, ref ses);
-                            object query = new object();
-                            query = SlideConverter2Interface.wrapper.TDH_CONVERT_PARAMETERS.TDH_TEMP_FLAGS_SET_SETTINGS_COMBINE_STACK | SlideConverter2Interface.wrapper.TDH_CONVERT_PARAMETERS.TDH_ZOOMLEVEL_SIZE;
-                            object outobj = new object();
-                            reader.GetSettings(query, ref outobj);
-                            // Row 0 holds widths and row 1 holds heights, one column per zoom
-                            // level. For example, a 1:2 label becomes "1:2 (50000 x 40000)".
-                            var outdata = (outobj as object[,])[1, 0] as int[,];
-                            for (int i = 0; i < outdata.GetLength(1); i++)
+                            // The slide is closed again once its zoom level sizes are read,
+                            // or the read fails.
+                            try
                             {
-                                data[i].label = data[i].label + " (" + outdata[0, i] + " x " + outdata[1, i] + ")";
+                                object[,] objSlideIO = new object[2, 1];
+                                objSlideIO[0, 0] = "idSlideIO";
+                                objSlideIO[1, 0] = slideInOut;
+                                SlideReaderTDHInterface.wrapper.SlideReaderTDHClass reader = new SlideReaderTDHInterface.wrapper.SlideReaderTDHClass();
+                                object ses = new object();
+                                reader.OpenReadSession(cmd.InputSlide.path, objSlideIO, ref ses);
+                                object query = new object();
+                                query = SlideConverter2Interface.wrapper.TDH_CONVERT_PARAMETERS.TDH_TEMP_FLAGS_SET_SETTINGS_COMBINE_STACK | SlideConverter2Interface.wrapper.TDH_CONVERT_PARAMETERS.TDH_ZOOMLEVEL_SIZE;
+                                object outobj = new object();
+                                reader.GetSettings(query, ref outobj);
+                                // Row 0 holds widths and row 1 holds heights, one column per zoom
+                                // level. For example, a 1:2 label becomes "1:2 (50000 x 40000)".
+                                var outdata = (outobj as object[,])[1, 0] as int[,];
+                                for (int i = 0; i < outdata.GetLength(1); i++)
+                                {
+                                    data[i].label = data[i].label + " (" + outdata[0, i] + " x " + outdata[1, i] + ")";
+                                }
+                            }
+                            finally
+                            {
+                                slideInOut.CloseSlide();
                             }
                         }
                     }

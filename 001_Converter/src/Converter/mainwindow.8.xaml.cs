@@ -554,12 +554,13 @@ namespace Converter
             if (cmdSelected.InputType == FileType.FT_SERVER && cmdSelected.OutputType == FileType.FT_LOCAL)
             {
                 // LoginInfoInstance is static and shared with ServerLoginWindow: it prefills the
-                // dialog, and after login holds the entered username and password.
+                // dialog, and after login holds the entered username and password. When a pooled
+                // connection spares the dialog, it keeps the command's own.
                 ServerLoginWindow.LoginInfoInstance = new ServerLoginWindow.LoginInfo
                 {
                     servername = cmdSelected.InputSlide.servername,
                     username = cmdSelected.InputSlide.username,
-                    password = string.Empty,
+                    password = cmdSelected.InputSlide.password,
                     secureconnection = cmdSelected.InputSlide.secureconnection
                 };
                 bool loginSuccessful = true;
@@ -575,7 +576,9 @@ namespace Converter
                                                                              cmdSelected.InputSlide.secureconnection) != null);
                     if (bShowLoginDialogIfNoConnection && !loginSuccessful)
                     {
-                        // login dialog if not connected after connect server failed
+                        // login dialog if not connected after connect server failed; it opens
+                        // with an empty password
+                        ServerLoginWindow.LoginInfoInstance.password = string.Empty;
                         ServerLoginWindow loginWindow = new ServerLoginWindow {
                             Owner = this,
                             textboxServerName = { IsEnabled = false },
@@ -630,7 +633,7 @@ namespace Converter
                 {
                     servername = cmdSelected.OutputServerFolder.servername,
                     username = cmdSelected.OutputServerFolder.username,
-                    password = string.Empty,
+                    password = cmdSelected.OutputServerFolder.password,
                     secureconnection = cmdSelected.OutputServerFolder.secureconnection
                 };
                 bool loginSuccessful = true;
@@ -647,7 +650,9 @@ namespace Converter
                                                                              cmdSelected.OutputServerFolder.secureconnection) != null);
                     if (bShowLoginDialogIfNoConnection && !loginSuccessful)
                     {
-                        // login dialog if not connected after connect server failed
+                        // login dialog if not connected after connect server failed; it opens
+                        // with an empty password
+                        ServerLoginWindow.LoginInfoInstance.password = string.Empty;
                         ServerLoginWindow loginWindow = new ServerLoginWindow
                         {
                             Owner = this,
@@ -697,7 +702,7 @@ namespace Converter
                 {
                     servername = cmdSelected.InputSlide.servername,
                     username = cmdSelected.InputSlide.username,
-                    password = string.Empty,
+                    password = cmdSelected.InputSlide.password,
                     secureconnection = cmdSelected.InputSlide.secureconnection
                 };
                 bool loginSuccessful = true;
@@ -713,7 +718,9 @@ namespace Converter
                                                                              cmdSelected.InputSlide.secureconnection) != null);
                     if (bShowLoginDialogIfNoConnection && !loginSuccessful)
                     {
-                        // login dialog if not connected after connect server failed
+                        // login dialog if not connected after connect server failed; it opens
+                        // with an empty password
+                        ServerLoginWindow.LoginInfoInstance.password = string.Empty;
                         ServerLoginWindow loginWindow = new ServerLoginWindow
                         {
                             Owner = this,
@@ -727,20 +734,21 @@ namespace Converter
                 }
 
                 // The input login is copied out before LoginInfoInstance is replaced for the
-                // output login; otherwise the input credentials would be lost.
+                // output login; otherwise the input credentials would be lost. A failed attempt
+                // that was then cancelled leaves no login to copy.
                 ServerLoginWindow.LoginInfo loginInfoInput = new ServerLoginWindow.LoginInfo
                 {
-                    servername = ServerLoginWindow.LoginInfoInstance.servername,
-                    username = ServerLoginWindow.LoginInfoInstance.username,
-                    password = ServerLoginWindow.LoginInfoInstance.password,
-                    secureconnection = ServerLoginWindow.LoginInfoInstance.secureconnection
+                    servername = ServerLoginWindow.LoginInfoInstance?.servername,
+                    username = ServerLoginWindow.LoginInfoInstance?.username,
+                    password = ServerLoginWindow.LoginInfoInstance?.password,
+                    secureconnection = ServerLoginWindow.LoginInfoInstance?.secureconnection == true
                 };
 
                 ServerLoginWindow.LoginInfoInstance = new ServerLoginWindow.LoginInfo
                 {
                     servername = cmdSelected.OutputServerFolder.servername,
                     username = cmdSelected.OutputServerFolder.username,
-                    password = string.Empty,
+                    password = cmdSelected.OutputServerFolder.password,
                     secureconnection = cmdSelected.OutputServerFolder.secureconnection
                 };
                 bool loginSuccessful2 = true;
@@ -756,7 +764,9 @@ namespace Converter
                                                                              cmdSelected.OutputServerFolder.secureconnection) != null);
                     if (bShowLoginDialogIfNoConnection && !loginSuccessful2)
                     {
-                        // login dialog if not connected after connect server failed
+                        // login dialog if not connected after connect server failed; it opens
+                        // with an empty password
+                        ServerLoginWindow.LoginInfoInstance.password = string.Empty;
                         ServerLoginWindow loginWindow = new ServerLoginWindow
                         {
                             Owner = this,
@@ -771,10 +781,10 @@ namespace Converter
 
                 ServerLoginWindow.LoginInfo loginInfoOutput = new ServerLoginWindow.LoginInfo
                 {
-                    servername = ServerLoginWindow.LoginInfoInstance.servername,
-                    username = ServerLoginWindow.LoginInfoInstance.username,
-                    password = ServerLoginWindow.LoginInfoInstance.password,
-                    secureconnection = ServerLoginWindow.LoginInfoInstance.secureconnection
+                    servername = ServerLoginWindow.LoginInfoInstance?.servername,
+                    username = ServerLoginWindow.LoginInfoInstance?.username,
+                    password = ServerLoginWindow.LoginInfoInstance?.password,
+                    secureconnection = ServerLoginWindow.LoginInfoInstance?.secureconnection == true
                 };
 
                 // Both logins must succeed; if one fails, no command is requeued, even for the
