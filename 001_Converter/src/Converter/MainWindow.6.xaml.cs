@@ -767,13 +767,13 @@ namespace Converter
         }
         /// <summary>
         /// Restores manual expansion. Delete-input is disabled unless the folder grants write
-        /// permission. If the session is no longer logged in, the tree is cleared and the server
-        /// switch flow starts.
+        /// permission. A failed restore selects nothing and enables browsing again. If the session
+        /// is no longer logged in, the tree is cleared and the server switch flow starts.
         /// </summary>
         private void bw_selectServerFolder_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             m_bIsManualExpand = true;
-            var selectFolder = e.Result as FolderData;
+            var selectFolder = e.Error == null ? e.Result as FolderData : null;
             InitSelectAll();
 
             if (m_ServerTree.IsLoggedIn)
@@ -795,6 +795,10 @@ namespace Converter
                     
                     selectFolder.IsSelected = true;                    
                     selectedFolder(selectFolder);                    
+                }
+                else
+                {
+                    EnableServerBrowsing();
                 }
             }
             else
