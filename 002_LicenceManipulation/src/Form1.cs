@@ -36,19 +36,19 @@ namespace LicenceManipulation
             // Get current license
             PropertyInfo CurrentLicense = getPropertyUsingReflection(DicomLicense, "CurrentLicense");
             // Null instance and no index, because CurrentLicense is read as a static property.
-            object CurrentLicenseObject = getValueTypeUsingReflection(CurrentLicense,null,null);
+            object CurrentLicenseObject = getValueUsingReflection(CurrentLicense,null,null);
 
             // If we managed to load a current license !!! then it works !! 
             if (CurrentLicenseObject != null)
             {
                 // Get the MachineID
                 PropertyInfo machineIdProp = getPropertyUsingReflection(CurrentLicenseObject.GetType(), "MachineID");
-                string machineIDstring = getValueTypeUsingReflection(machineIdProp, CurrentLicenseObject).ToString();
-                machineID.Text = "MachineID = " + machineIDstring.ToString();
+                string machineIDstring = getValueUsingReflection(machineIdProp, CurrentLicenseObject).ToString();
+                machineID.Text = "MachineID = " + machineIDstring;
 
                 // Get the list of currently installed licenses
                 PropertyInfo InstalledLicenses = getPropertyUsingReflection(DicomLicense, "InstalledLicenses");
-                object InstalledLicencedObject = getValueTypeUsingReflection(InstalledLicenses);
+                object InstalledLicencedObject = getValueUsingReflection(InstalledLicenses);
 
                 // For each item - add it to the items in the list box
                 foreach (object o in (Array)InstalledLicencedObject)
@@ -82,7 +82,7 @@ namespace LicenceManipulation
         {
             // Get the dialog object
             PropertyInfo DicomLicenseDialog = getPropertyUsingReflection(DicomLicense, "Dialog");
-            object DicomLicenseDialogObject = getValueTypeUsingReflection(DicomLicenseDialog);
+            object DicomLicenseDialogObject = getValueUsingReflection(DicomLicenseDialog);
 
             // Show the dialog
             runMethod(DicomLicenseDialogObject,"Show");
@@ -109,11 +109,11 @@ namespace LicenceManipulation
                 {
                     // The list is only reloaded after the loop, so CheckedItems stays stable while
                     // each one is deleted.
-                    object label = checkedListBox1.CheckedItems[i];
+                    object licence = checkedListBox1.CheckedItems[i];
 
                     // Items that are plain strings, such as the startup error messages, have no
                     // parameterless Delete method, so runMethod finds nothing and skips them.
-                    runMethod(label, "Delete");
+                    runMethod(licence, "Delete");
                 }
 
                 // Update list box etc
@@ -131,7 +131,7 @@ namespace LicenceManipulation
             return objectType.GetProperty(PropertyName);
         }
 
-        private object getValueTypeUsingReflection(PropertyInfo property, object obj = null, object[] objIndex = null)
+        private object getValueUsingReflection(PropertyInfo property, object obj = null, object[] objIndex = null)
         {
             if (property == null)
                 return null;
@@ -143,26 +143,26 @@ namespace LicenceManipulation
         /// A Type argument means a static method. Only a parameterless overload can match, because
         /// Invoke is always given no arguments. A missing method is silently ignored.
         /// </summary>
-        private void runMethod(object objectType, string MethodToRun, Type[] TypeArray = null)
+        private void runMethod(object target, string MethodToRun, Type[] TypeArray = null)
         {
-            if (objectType == null)
+            if (target == null)
                 return;
 
             if (TypeArray == null) TypeArray = new Type[] { };
 
-            MethodInfo DeleteAllLicensesMethod;
+            MethodInfo method;
 
             // If it is a type we need to get Static method
-            if (objectType is Type)
-                DeleteAllLicensesMethod = (objectType as Type).GetMethod(MethodToRun,TypeArray);
+            if (target is Type)
+                method = (target as Type).GetMethod(MethodToRun,TypeArray);
             else
-                DeleteAllLicensesMethod = objectType.GetType().GetMethod(MethodToRun, TypeArray);
+                method = target.GetType().GetMethod(MethodToRun, TypeArray);
             
-            if (DeleteAllLicensesMethod != null)
+            if (method != null)
             {
                 // For a static method Invoke ignores the target, so passing the Type itself is
                 // harmless.
-                DeleteAllLicensesMethod.Invoke(objectType, null);
+                method.Invoke(target, null);
             }
 
         }
@@ -183,13 +183,11 @@ namespace LicenceManipulation
             else
             {
                 // Locate DLL
-                OpenFileDialog OpenDllDialog = new OpenFileDialog();
-                OpenDllDialog.Title = "Locate DicomObjects dll";
-                OpenDllDialog.Filter = "DLL|*.dll";
-
                 // If it was not in the current directory try the GUI
-                using (OpenFileDialog fileDialog = OpenDllDialog)
+                using (OpenFileDialog fileDialog = new OpenFileDialog())
                 {
+                    fileDialog.Title = "Locate DicomObjects dll";
+                    fileDialog.Filter = "DLL|*.dll";
                     if (fileDialog.ShowDialog() == DialogResult.OK)
                     {
                         if (string.IsNullOrEmpty(fileDialog.FileName) == false)
