@@ -386,17 +386,17 @@ namespace ConverterService
         /// </summary>
         public bool SetAnnotation(AnnotationType eAnnotationType, string strAnnotationName, string strAnnotationGUID, Int64[] aAnnotationCoords)
         {
-            string[] temparray1 = { strAnnotationName };
-            string[] temparray2 = { strAnnotationGUID };
+            string[] aAnnotationName = { strAnnotationName };
+            string[] aAnnotationGUID = { strAnnotationGUID };
 
             // The annotation payload is a 2x3 table: row 0 holds the field index 0, 1 or 2, and
             // row 1 holds the matching value. Name and GUID are each wrapped in a one-element
             // string array, and the coordinates go in as given.
             object[,] annotation = new object[2, 3];
             annotation[0, 0] = 0;
-            annotation[1, 0] = temparray1;
+            annotation[1, 0] = aAnnotationName;
             annotation[0, 1] = 1;
-            annotation[1, 1] = temparray2;
+            annotation[1, 1] = aAnnotationGUID;
             annotation[0, 2] = 2;
             annotation[1, 2] = aAnnotationCoords;
 
