@@ -229,7 +229,7 @@ namespace ConverterService
 
                             // The caller's typed name is stored, not the server-reported one, so
                             // later lookups by the typed name still match.
-                            ConnectionParams newPool = new ConnectionParams
+                            ConnectionParams newParams = new ConnectionParams
                             {
                                 Connection = newHandler,
                                 ServerNameEntered = strServerNameEntered,
@@ -238,7 +238,7 @@ namespace ConverterService
                             //NOTICE: add to private list is "atomic"
                             lock (m_Lock)
                             {
-                                m_listConnections.Add(newPool);
+                                m_listConnections.Add(newParams);
                             }
 
                             clcReturn = newHandler;
@@ -387,7 +387,7 @@ namespace ConverterService
                         strSessionIDEntered, 30, false, 
                         ref bPasswordExpired, ref bAdministrator, ref bAdditionalFlag, 0, ref strSingleSignOnFirst, ref strSingleSignOnSecond);
 
-                    ConnectionParams newPool = new ConnectionParams
+                    ConnectionParams newParams = new ConnectionParams
                     {
                         Connection = clcReturn,
                         ServerNameEntered = strServerNameEntered,
@@ -396,7 +396,7 @@ namespace ConverterService
                     //NOTICE: add to private list is "atomic"
                     lock (m_Lock)
                     {
-                        m_listConnections.Add(newPool);
+                        m_listConnections.Add(newParams);
                     }
                 }
                 catch
@@ -484,7 +484,7 @@ namespace ConverterService
                     // session ID. A duplicate is returned to the caller but not pooled.
                     if (GetConnection(strServerNameEntered, newAuthentification, bSecureConnectionEntered) == null)
                     {
-                        ConnectionParams newPool = new ConnectionParams
+                        ConnectionParams newParams = new ConnectionParams
                         {
                             Connection = clcReturn,
                             ServerNameEntered = strServerNameEntered,
@@ -493,7 +493,7 @@ namespace ConverterService
                         //NOTICE: add to private list is "atomic"
                         lock (m_Lock)
                         {
-                            m_listConnections.Add(newPool);
+                            m_listConnections.Add(newParams);
                         }
                     }
                 }
