@@ -1523,33 +1523,27 @@ namespace Converter
         {
             // Slider text follows the current culture, so the comma is swapped for a dot before
             // invariant parsing. For example, a culture printing 1.5 as "1,5" still yields 1.5.
-            var value = double.Parse(switchBrightness.Value.ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
-            return value;
+            return double.Parse(switchBrightness.Value.ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
         }
         public double getHamamatsuContrastProperty()
         {
-            var value = double.Parse(switchContrast.Value.ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
-            return value;
+            return double.Parse(switchContrast.Value.ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
         }
         public double getHamamatsuGammaProperty()
         {
-            var value = double.Parse(switchGamma.Value.ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
-            return value;
+            return double.Parse(switchGamma.Value.ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
         }
         public bool getRotateProperty()
         {
-            bool value = (bool)switchRotate.IsChecked;
-            return value;
+            return (bool)switchRotate.IsChecked;
         }
         public bool getTransferOnlyProperty()
         {
-            bool value = (bool)switchTransferOnly.IsChecked;
-            return value;
+            return (bool)switchTransferOnly.IsChecked;
         }
         public bool getDeleteInputProperty()
         {
-            bool value = (bool)switchDelete.IsChecked;
-            return value;
+            return (bool)switchDelete.IsChecked;
         }
         public string getMaxFrameProperty()
         {
@@ -1561,8 +1555,7 @@ namespace Converter
         }
         public bool getBasicOffsetProperty()
         {
-            bool value = (bool)switchDicomBasicOffsetTable.IsChecked;
-            return value;
+            return (bool)switchDicomBasicOffsetTable.IsChecked;
         }
         public int getUtcBiasProperty()
         {
@@ -1582,13 +1575,11 @@ namespace Converter
         }
         public bool getPlanePosSharedProperty()
         {
-            bool value = (bool)switchDicomPlanePosShared.IsChecked;
-            return value;
+            return (bool)switchDicomPlanePosShared.IsChecked;
         }
         public bool getOpticalRefSharedProperty()
         {
-            bool value = (bool)switchDicomOpticalRefShared.IsChecked;
-            return value;
+            return (bool)switchDicomOpticalRefShared.IsChecked;
         }
         public string getTilePoolProperty()
         {
@@ -1596,8 +1587,7 @@ namespace Converter
         }
         public bool getTiffCompressionProperty()
         {
-            bool value = (bool)switchTiffCompression.IsChecked;
-            return value;
+            return (bool)switchTiffCompression.IsChecked;
         }
         /// <summary>
         /// Returns 0 whenever compression is off or nothing is selected. Otherwise 1 is BMP and 3
@@ -1605,8 +1595,7 @@ namespace Converter
         /// </summary>
         public int getTiffCompressionTypeProperty()
         {
-            bool value = getTiffCompressionProperty();
-            if (value)
+            if (getTiffCompressionProperty())
             {
                 if (switchTiffCompressionType.SelectedValue != null)
                 {
@@ -1686,8 +1675,7 @@ namespace Converter
         }
         public int getTiledTiffColorProperty()
         {
-            bool value = (bool)switchTiledTiffColorGrayscale.IsChecked;
-            if (value)
+            if ((bool)switchTiledTiffColorGrayscale.IsChecked)
             {
                 return 1;
             }
@@ -1699,8 +1687,7 @@ namespace Converter
 
         public int getOutputTileSizeProperty()
         {
-            String sTile = switchTileSize.SelectedValue.ToString();
-            switch (sTile)
+            switch (switchTileSize.SelectedValue.ToString())
             {
                 case "tilesize256x256":
                 {
@@ -1744,8 +1731,7 @@ namespace Converter
         }
         public bool getTiffZeroBasedIndexProperty()
         {
-            bool value = (bool)switchTiffZeroBasedIndex.IsChecked;
-            return value;
+            return (bool)switchTiffZeroBasedIndex.IsChecked;
         }
         public string getXResolutionProperty()
         {
@@ -1757,13 +1743,11 @@ namespace Converter
         }
         public bool getArchiveAnnotationsProperty()
         {
-            bool value = (bool)switchArchiveAnnotations.IsChecked;
-            return value;
+            return (bool)switchArchiveAnnotations.IsChecked;
         }
         public bool getExportAnnotationMetadata()
         {
-            bool value = (bool)switchExportAnnotationMetadata.IsChecked;
-            return value;
+            return (bool)switchExportAnnotationMetadata.IsChecked;
         }
         public int getZoomlevelResolutionProperty()
         {
@@ -1771,8 +1755,7 @@ namespace Converter
         }
         public bool getCopyOrganStainingProperty()
         {
-            bool value = (bool)switchCopyOrganStaining.IsChecked;
-            return value;
+            return (bool)switchCopyOrganStaining.IsChecked;
         }
         public bool getBarcodeParsingUseBarcodeProperty()
         {
@@ -2868,9 +2851,9 @@ namespace Converter
             System.Windows.Forms.FolderBrowserDialog dialogFolderSelection = new System.Windows.Forms.FolderBrowserDialog();
             dialogFolderSelection.ShowDialog();
             // An empty path means the dialog was cancelled, and the current folder is kept.
-            if (dialogFolderSelection.SelectedPath.ToString() != "")
+            if (dialogFolderSelection.SelectedPath != "")
             {
-                setOutputFolder(dialogFolderSelection.SelectedPath.ToString());
+                setOutputFolder(dialogFolderSelection.SelectedPath);
             }
         }
         private void btnAddCommands_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -3111,8 +3094,7 @@ namespace Converter
                                 SlideReaderTDHInterface.wrapper.SlideReaderTDHClass reader = new SlideReaderTDHInterface.wrapper.SlideReaderTDHClass();
                                 object ses = new object();
                                 reader.OpenReadSession(cmd.InputSlide.path, objSlideIO, ref ses);
-                                object query = new object();
-                                query = SlideConverter2Interface.wrapper.TDH_CONVERT_PARAMETERS.TDH_TEMP_FLAGS_SET_SETTINGS_COMBINE_STACK | SlideConverter2Interface.wrapper.TDH_CONVERT_PARAMETERS.TDH_ZOOMLEVEL_SIZE;
+                                object query = SlideConverter2Interface.wrapper.TDH_CONVERT_PARAMETERS.TDH_TEMP_FLAGS_SET_SETTINGS_COMBINE_STACK | SlideConverter2Interface.wrapper.TDH_CONVERT_PARAMETERS.TDH_ZOOMLEVEL_SIZE;
                                 object outobj = new object();
                                 reader.GetSettings(query, ref outobj);
                                 // Row 0 holds widths and row 1 holds heights, one column per zoom
@@ -3187,11 +3169,7 @@ namespace Converter
         }
         public void setCCPath(FolderData folder, string path, string serverpath, string directorypath)
         {
-            FolderData newdfolder = new FolderData();
-            newdfolder = folder;
-            // The folder reference is stored as given. The new FolderData created above is
-            // discarded.
-            this.m_folderdataSelected = newdfolder;
+            this.m_folderdataSelected = folder;
             txtOutputServer.Text = serverpath;
             txtOutputServerFolder.Text = directorypath;
         }
