@@ -3065,15 +3065,15 @@ namespace Converter
                         {
                             if (cmd.InputServerFolder != null && cmd.InputSlide != null && cmd.InputSlide.id != null)
                             {
-                                string a, b;
-                                ConverterService.ConnectionPool.ConnectionResult r;
+                                string fullServerName, sessionId;
+                                ConverterService.ConnectionPool.ConnectionResult connectionResult;
                                 ClCHand.wrapper.SeClientConnectionHandler clc = ConverterService.ConnectionPoolSingleton.Instance.ConnectServer(
                                     cmd.InputServerFolder.servername,
                                     cmd.InputServerFolder.username,
                                     cmd.InputServerFolder.password,
                                     cmd.InputServerFolder.secureconnection,
-                                    out a, out b,
-                                    out r
+                                    out fullServerName, out sessionId,
+                                    out connectionResult
                                 );
                                 if (clc != null)
                                 {
@@ -3318,8 +3318,8 @@ namespace Converter
             string imageSource = (bLoggedIn) ? "Resources/Icons/cc-mu-btnico-logout.png" : "Resources/Icons/cc-mu-btnico-login.png";
 
             // The icon is loaded through a pack URI built from this assembly's name.
-            string strTemp = string.Format("pack://application:,,,/{0};component/{1}", AssmName, imageSource);
-            this.OutputServerSessionImage.Source = new BitmapImage(new Uri(strTemp));
+            string strPackUri = string.Format("pack://application:,,,/{0};component/{1}", AssmName, imageSource);
+            this.OutputServerSessionImage.Source = new BitmapImage(new Uri(strPackUri));
         }
 
 
