@@ -453,12 +453,12 @@ namespace Converter
 
                     // Output type 0 is local and 1 is server. Other values leave the radio buttons
                     // as they are.
-                    if (DefaultParameters.MrxsInput.Default.MrxsInput_outputtype == 0) // LOCAL OUTPUT
+                    if (DefaultParameters.MrxsInput.Default.MrxsInput_outputtype == (int)FileType.FT_LOCAL) // LOCAL OUTPUT
                     {
                         chbxLocalOutput.IsChecked = true;
                         chbxServerDirectFolder.IsChecked = true;
                     }
-                    else if (DefaultParameters.MrxsInput.Default.MrxsInput_outputtype == 1) // SERVER OUTPUT
+                    else if (DefaultParameters.MrxsInput.Default.MrxsInput_outputtype == (int)FileType.FT_SERVER) // SERVER OUTPUT
                     {
                         chbxServerOutput.IsChecked = true;
 
@@ -477,7 +477,7 @@ namespace Converter
                                     // Server type 0 means a direct folder. Any other value selects
                                     // the parsed folder.
                                     HandleEndConnectServer(connection1 as ClCHand.wrapper.SeClientConnectionHandler, DefaultParameters.MrxsInput.Default.MrxsInput_outputserverfolder,
-                                        DefaultParameters.MrxsInput.Default.MrxsInput_outputservertype == 0);
+                                        DefaultParameters.MrxsInput.Default.MrxsInput_outputservertype == (int)ServerFolderType.SFT_CCFOLDER);
                                 }
                             }
                         );
@@ -547,11 +547,11 @@ namespace Converter
                         secure = DefaultParameters.AperioInput.Default.AperioInput_outputsecureconnection,
                         client = null
                     };
-                    if (DefaultParameters.AperioInput.Default.AperioInput_outputtype == 0) // LOCAL OUTPUT
+                    if (DefaultParameters.AperioInput.Default.AperioInput_outputtype == (int)FileType.FT_LOCAL) // LOCAL OUTPUT
                     {
                         chbxLocalOutput.IsChecked = true;
                     }
-                    else if (DefaultParameters.AperioInput.Default.AperioInput_outputtype == 1) //  SERVER OUTPUT
+                    else if (DefaultParameters.AperioInput.Default.AperioInput_outputtype == (int)FileType.FT_SERVER) //  SERVER OUTPUT
                     {
                         chbxServerOutput.IsChecked = true;
                         ConverterService.ConnectionPoolSingleton.Instance.BeginConnectServer(
@@ -565,7 +565,7 @@ namespace Converter
                                 {
                                     HandleEndConnectServer(connection1 as ClCHand.wrapper.SeClientConnectionHandler,
                                         DefaultParameters.AperioInput.Default.AperioInput_outputserverfolder,
-                                        DefaultParameters.AperioInput.Default.AperioInput_outputservertype == 0);
+                                        DefaultParameters.AperioInput.Default.AperioInput_outputservertype == (int)ServerFolderType.SFT_CCFOLDER);
                                 }
                             }
                         );
@@ -593,12 +593,12 @@ namespace Converter
                         secure = DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputsecureconnection,
                         client = null
                     };
-                    if (DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputtype == 0) // LOCAL OUTPUT
+                    if (DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputtype == (int)FileType.FT_LOCAL) // LOCAL OUTPUT
                     {
                         chbxLocalOutput.IsChecked = true;
                         chbxServerDirectFolder.IsChecked = true;
                     }
-                    else if (DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputtype == 1) //  SERVER OUTPUT
+                    else if (DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputtype == (int)FileType.FT_SERVER) //  SERVER OUTPUT
                     {
                         chbxServerOutput.IsChecked = true;
                         ConverterService.ConnectionPoolSingleton.Instance.BeginConnectServer(
@@ -612,7 +612,7 @@ namespace Converter
                                 {
                                     HandleEndConnectServer(connection1 as ClCHand.wrapper.SeClientConnectionHandler,
                                         DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputserverfolder,
-                                        DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputservertype == 0);
+                                        DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputservertype == (int)ServerFolderType.SFT_CCFOLDER);
                                 }
                             }
                         );
@@ -643,12 +643,12 @@ namespace Converter
                         secure = DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputsecureconnection,
                         client = null
                     };
-                    if (DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputtype == 0) // LOCAL OUTPUT
+                    if (DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputtype == (int)FileType.FT_LOCAL) // LOCAL OUTPUT
                     {
                         chbxLocalOutput.IsChecked = true;
                         chbxServerDirectFolder.IsChecked = true;
                     }
-                    else if (DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputtype == 1) //  SERVER OUTPUT
+                    else if (DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputtype == (int)FileType.FT_SERVER) //  SERVER OUTPUT
                     {
                         chbxServerOutput.IsChecked = true;
                         ConverterService.ConnectionPoolSingleton.Instance.BeginConnectServer(
@@ -662,7 +662,7 @@ namespace Converter
                                 {
                                     HandleEndConnectServer(connection1 as ClCHand.wrapper.SeClientConnectionHandler,
                                         DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputserverfolder,
-                                        DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputservertype == 0);
+                                        DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputservertype == (int)ServerFolderType.SFT_CCFOLDER);
                                 }
                             }
                         );
@@ -687,12 +687,12 @@ namespace Converter
                         secure = DefaultParameters.TiffInput.Default.TiffInput_outputsecureconnection,
                         client = null
                     };
-                    if (DefaultParameters.TiffInput.Default.TiffInput_outputtype == 0) // LOCAL OUTPUT
+                    if (DefaultParameters.TiffInput.Default.TiffInput_outputtype == (int)FileType.FT_LOCAL) // LOCAL OUTPUT
                     {
                         chbxLocalOutput.IsChecked = true;
                         chbxServerDirectFolder.IsChecked = true;
                     }
-                    else if (DefaultParameters.TiffInput.Default.TiffInput_outputtype == 1) //  SERVER OUTPUT
+                    else if (DefaultParameters.TiffInput.Default.TiffInput_outputtype == (int)FileType.FT_SERVER) //  SERVER OUTPUT
                     {
                         chbxServerOutput.IsChecked = true;
                         ConverterService.ConnectionPoolSingleton.Instance.BeginConnectServer(
@@ -706,7 +706,7 @@ namespace Converter
                                 {
                                     HandleEndConnectServer(connection1 as ClCHand.wrapper.SeClientConnectionHandler,
                                         DefaultParameters.TiffInput.Default.TiffInput_outputserverfolder,
-                                        DefaultParameters.TiffInput.Default.TiffInput_outputservertype == 0);
+                                        DefaultParameters.TiffInput.Default.TiffInput_outputservertype == (int)ServerFolderType.SFT_CCFOLDER);
                                 }
                             }
                         );
@@ -735,12 +735,12 @@ namespace Converter
                         secure = DefaultParameters.ImageInput.Default.ImageInput_outputsecureconnection,
                         client = null
                     };
-                    if (DefaultParameters.ImageInput.Default.ImageInput_outputtype == 0) // LOCAL OUTPUT
+                    if (DefaultParameters.ImageInput.Default.ImageInput_outputtype == (int)FileType.FT_LOCAL) // LOCAL OUTPUT
                     {
                         chbxLocalOutput.IsChecked = true;
                         chbxServerDirectFolder.IsChecked = true;
                     }
-                    else if (DefaultParameters.ImageInput.Default.ImageInput_outputtype == 1) //  SERVER OUTPUT
+                    else if (DefaultParameters.ImageInput.Default.ImageInput_outputtype == (int)FileType.FT_SERVER) //  SERVER OUTPUT
                     {
                         chbxServerOutput.IsChecked = true;
                         ConverterService.ConnectionPoolSingleton.Instance.BeginConnectServer(
@@ -754,7 +754,7 @@ namespace Converter
                                 {
                                     HandleEndConnectServer(connection1 as ClCHand.wrapper.SeClientConnectionHandler,
                                         DefaultParameters.ImageInput.Default.ImageInput_outputserverfolder,
-                                        DefaultParameters.ImageInput.Default.ImageInput_outputservertype == 0);
+                                        DefaultParameters.ImageInput.Default.ImageInput_outputservertype == (int)ServerFolderType.SFT_CCFOLDER);
                                 }
                             }
                         );
@@ -828,28 +828,28 @@ namespace Converter
                                 DefaultParameters.MrxsInput.Default.MrxsInput_outputusername = string.Empty;
                                 DefaultParameters.MrxsInput.Default.MrxsInput_outputpassword = string.Empty;
                             }
-                            DefaultParameters.MrxsInput.Default.MrxsInput_outputtype = 1; // SERVER OUTPUT
+                            DefaultParameters.MrxsInput.Default.MrxsInput_outputtype = (int)FileType.FT_SERVER; // SERVER OUTPUT
 
                             // Server type 0 is a direct folder and also stores the folder id. Type
                             // 1 is barcode-parsed.
                             if (chbxServerDirectFolder.IsChecked == true)
                             {
-                                DefaultParameters.MrxsInput.Default.MrxsInput_outputservertype = 0;
+                                DefaultParameters.MrxsInput.Default.MrxsInput_outputservertype = (int)ServerFolderType.SFT_CCFOLDER;
                                 DefaultParameters.MrxsInput.Default.MrxsInput_outputserverfolder = this.m_folderdataSelected.id;
                             }
                             else
                             {
-                                DefaultParameters.MrxsInput.Default.MrxsInput_outputservertype = 1;
+                                DefaultParameters.MrxsInput.Default.MrxsInput_outputservertype = (int)ServerFolderType.SFT_CCBARCODEPARSE;
                             }
                         }
                         else
                         {
-                            DefaultParameters.MrxsInput.Default.MrxsInput_outputtype = 0; // LOCAL OUTPUT
+                            DefaultParameters.MrxsInput.Default.MrxsInput_outputtype = (int)FileType.FT_LOCAL; // LOCAL OUTPUT
                         }
                     }
                     else // tiff output session
                     {
-                        DefaultParameters.MrxsInput.Default.MrxsInput_outputtype = 0; // LOCAL OUTPUT
+                        DefaultParameters.MrxsInput.Default.MrxsInput_outputtype = (int)FileType.FT_LOCAL; // LOCAL OUTPUT
                     }
                     DefaultParameters.MrxsInput.Default.MrxsInput_outputformat = (int)getOutputFormat();
                     DefaultParameters.MrxsInput.Default.MrxsInput_outputfolder = getOutputFolder();
@@ -912,20 +912,20 @@ namespace Converter
                             DefaultParameters.AperioInput.Default.AperioInput_outputusername = string.Empty;
                             DefaultParameters.AperioInput.Default.AperioInput_outputpassword = string.Empty;
                         }
-                        DefaultParameters.AperioInput.Default.AperioInput_outputtype = 1; // SERVER OUTPUT
+                        DefaultParameters.AperioInput.Default.AperioInput_outputtype = (int)FileType.FT_SERVER; // SERVER OUTPUT
                         if (chbxServerDirectFolder.IsChecked == true)
                         {
-                            DefaultParameters.AperioInput.Default.AperioInput_outputservertype = 0;
+                            DefaultParameters.AperioInput.Default.AperioInput_outputservertype = (int)ServerFolderType.SFT_CCFOLDER;
                             DefaultParameters.AperioInput.Default.AperioInput_outputserverfolder = this.m_folderdataSelected.id;
                         }
                         else
                         {
-                            DefaultParameters.AperioInput.Default.AperioInput_outputservertype = 1;
+                            DefaultParameters.AperioInput.Default.AperioInput_outputservertype = (int)ServerFolderType.SFT_CCBARCODEPARSE;
                         }
                     }
                     else
                     {
-                        DefaultParameters.AperioInput.Default.AperioInput_outputtype = 0; // LOCAL OUTPUT
+                        DefaultParameters.AperioInput.Default.AperioInput_outputtype = (int)FileType.FT_LOCAL; // LOCAL OUTPUT
                     }
                     DefaultParameters.AperioInput.Default.AperioInput_outputformat = (int)getOutputFormat();
                     DefaultParameters.AperioInput.Default.AperioInput_outputfolder = getOutputFolder();
@@ -957,20 +957,20 @@ namespace Converter
                             DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputusername = string.Empty;
                             DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputpassword = string.Empty;
                         }
-                        DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputtype = 1; // SERVER OUTPUT
+                        DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputtype = (int)FileType.FT_SERVER; // SERVER OUTPUT
                         if (chbxServerDirectFolder.IsChecked == true)
                         {
-                            DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputservertype = 0;
+                            DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputservertype = (int)ServerFolderType.SFT_CCFOLDER;
                             DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputserverfolder = this.m_folderdataSelected.id;
                         }
                         else
                         {
-                            DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputservertype = 1;
+                            DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputservertype = (int)ServerFolderType.SFT_CCBARCODEPARSE;
                         }
                     }
                     else
                     {
-                        DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputtype = 0; // LOCAL OUTPUT
+                        DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputtype = (int)FileType.FT_LOCAL; // LOCAL OUTPUT
                     }
                     DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputformat = (int)getOutputFormat();
                     DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputfolder = getOutputFolder();
@@ -1005,20 +1005,20 @@ namespace Converter
                             DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputusername = string.Empty;
                             DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputpassword = string.Empty;
                         }
-                        DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputtype = 1; // SERVER OUTPUT
+                        DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputtype = (int)FileType.FT_SERVER; // SERVER OUTPUT
                         if (chbxServerDirectFolder.IsChecked == true)
                         {
-                            DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputservertype = 0;
+                            DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputservertype = (int)ServerFolderType.SFT_CCFOLDER;
                             DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputserverfolder = this.m_folderdataSelected.id;
                         }
                         else
                         {
-                            DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputservertype = 1;
+                            DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputservertype = (int)ServerFolderType.SFT_CCBARCODEPARSE;
                         }
                     }
                     else
                     {
-                        DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputtype = 0; // LOCAL OUTPUT
+                        DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputtype = (int)FileType.FT_LOCAL; // LOCAL OUTPUT
                     }
                     DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputformat = (int)getOutputFormat();
                     DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputfolder = getOutputFolder();
@@ -1048,20 +1048,20 @@ namespace Converter
                             DefaultParameters.TiffInput.Default.TiffInput_outputusername = string.Empty;
                             DefaultParameters.TiffInput.Default.TiffInput_outputpassword = string.Empty;
                         }
-                        DefaultParameters.TiffInput.Default.TiffInput_outputtype = 1; // SERVER OUTPUT
+                        DefaultParameters.TiffInput.Default.TiffInput_outputtype = (int)FileType.FT_SERVER; // SERVER OUTPUT
                         if (chbxServerDirectFolder.IsChecked == true)
                         {
-                            DefaultParameters.TiffInput.Default.TiffInput_outputservertype = 0;
+                            DefaultParameters.TiffInput.Default.TiffInput_outputservertype = (int)ServerFolderType.SFT_CCFOLDER;
                             DefaultParameters.TiffInput.Default.TiffInput_outputserverfolder = this.m_folderdataSelected.id;
                         }
                         else
                         {
-                            DefaultParameters.TiffInput.Default.TiffInput_outputservertype = 1;
+                            DefaultParameters.TiffInput.Default.TiffInput_outputservertype = (int)ServerFolderType.SFT_CCBARCODEPARSE;
                         }
                     }
                     else
                     {
-                        DefaultParameters.TiffInput.Default.TiffInput_outputtype = 0; // LOCAL OUTPUT
+                        DefaultParameters.TiffInput.Default.TiffInput_outputtype = (int)FileType.FT_LOCAL; // LOCAL OUTPUT
                     }
                     DefaultParameters.TiffInput.Default.TiffInput_outputformat = (int)getOutputFormat();
                     DefaultParameters.TiffInput.Default.TiffInput_outputfolder = getOutputFolder();
@@ -1093,20 +1093,20 @@ namespace Converter
                             DefaultParameters.ImageInput.Default.ImageInput_outputusername = string.Empty;
                             DefaultParameters.ImageInput.Default.ImageInput_outputpassword = string.Empty;
                         }
-                        DefaultParameters.ImageInput.Default.ImageInput_outputtype = 1; // SERVER OUTPUT
+                        DefaultParameters.ImageInput.Default.ImageInput_outputtype = (int)FileType.FT_SERVER; // SERVER OUTPUT
                         if (chbxServerDirectFolder.IsChecked == true)
                         {
-                            DefaultParameters.ImageInput.Default.ImageInput_outputservertype = 0;
+                            DefaultParameters.ImageInput.Default.ImageInput_outputservertype = (int)ServerFolderType.SFT_CCFOLDER;
                             DefaultParameters.ImageInput.Default.ImageInput_outputserverfolder = this.m_folderdataSelected.id;
                         }
                         else
                         {
-                            DefaultParameters.ImageInput.Default.ImageInput_outputservertype = 1;
+                            DefaultParameters.ImageInput.Default.ImageInput_outputservertype = (int)ServerFolderType.SFT_CCBARCODEPARSE;
                         }
                     }
                     else
                     {
-                        DefaultParameters.ImageInput.Default.ImageInput_outputtype = 0; // LOCAL OUTPUT
+                        DefaultParameters.ImageInput.Default.ImageInput_outputtype = (int)FileType.FT_LOCAL; // LOCAL OUTPUT
                     }
                     DefaultParameters.ImageInput.Default.ImageInput_outputformat = (int)getOutputFormat();
                     DefaultParameters.ImageInput.Default.ImageInput_outputfolder = getOutputFolder();
@@ -2622,7 +2622,7 @@ namespace Converter
             Command c = cmd;
             // Slides read from a server without write permission (`write == 0`) cannot be deleted
             // after conversion.
-            if (cmd.InputSlide.write == 0 && cmd.InputSlide.inputtype == FileType.FT_SERVER) {
+            if (cmd.InputSlide.write == BrowserPermission.PERMISSION_NONE && cmd.InputSlide.inputtype == FileType.FT_SERVER) {
                 this.switchDelete.IsEnabled = false;
             }
             c.InputSlide = cmd.InputSlide;
