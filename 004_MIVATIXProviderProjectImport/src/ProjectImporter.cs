@@ -60,8 +60,7 @@ namespace MIVATIX.Provider.Project.Import
 
             // The stream wraps the given array without copying it, so the caller should not change
             // the bytes until Import returns.
-            var stream = new MemoryStream(sourceBytes);
-            return Import(stream, sourceFormat);
+            return Import(new MemoryStream(sourceBytes), sourceFormat);
         }
 
         public MIVATIXProject Import(System.IO.Stream inputStream, Model.Format sourceFormat)
@@ -122,28 +121,28 @@ namespace MIVATIX.Provider.Project.Import
             // Collect donor and MIVATIX block information and assemble them.
             var donorBlocks = new Dictionary<string, SpreadSheet.Model.DonorBlock>();
             var recipientBlocks = new Dictionary<string, SpreadSheet.Model.MIVATIXBlock>();
-            foreach (SpreadSheet.Model.Core wp in rawSampleCollection.Values)
+            foreach (SpreadSheet.Model.Core core in rawSampleCollection.Values)
             {
                 // A core with no donor id is left out of every donor block but is still placed in
                 // its recipient block.
-                if (!string.IsNullOrEmpty(wp.DonorId))
+                if (!string.IsNullOrEmpty(core.DonorId))
                 {
-                    if (!donorBlocks.ContainsKey(wp.DonorId.ToString()))
+                    if (!donorBlocks.ContainsKey(core.DonorId))
                     {
-                        var vdonor = new SpreadSheet.Model.DonorBlock { Id = wp.DonorId.ToString(), Name = wp.DonorName };
+                        var vdonor = new SpreadSheet.Model.DonorBlock { Id = core.DonorId, Name = core.DonorName };
                         donorBlocks.Add(vdonor.Id, vdonor);
                     }
-                    donorBlocks[wp.DonorId.ToString()].Cores.Add(wp);
+                    donorBlocks[core.DonorId].Cores.Add(core);
                 }
 
                 // Every core goes into a recipient block, so each one must carry a block id; a
                 // null id would throw on the dictionary lookup.
-                if (!recipientBlocks.ContainsKey(wp.BlockId))
+                if (!recipientBlocks.ContainsKey(core.BlockId))
                 {
-                    var vblock = new MIVATIXBlock { Id = wp.BlockId, Name = wp.BlockName};
+                    var vblock = new MIVATIXBlock { Id = core.BlockId, Name = core.BlockName};
                     recipientBlocks.Add(vblock.Id, vblock);
                 }
-                recipientBlocks[wp.BlockId].Cores.Add(wp);
+                recipientBlocks[core.BlockId].Cores.Add(core);
             }
 
             // Step through the layout to get sector CoreLayout for every block.
@@ -159,9 +158,9 @@ namespace MIVATIX.Provider.Project.Import
             foreach (SpreadSheet.Model.DonorBlock block in donorBlocks.Values)
             {
                 var fblock = new Model.DonorBlock { Id = block.Id, Name = block.Name };
-                foreach (SpreadSheet.Model.Core ctx in block.Cores)
+                foreach (SpreadSheet.Model.Core core in block.Cores)
                 {
-                    foreach (DynamicAttribute attribute in ctx.DynamicAttributes)
+                    foreach (DynamicAttribute attribute in core.DynamicAttributes)
                     {
                         // Only the first value seen for each attribute key is kept per donor, so a
                         // later core that disagrees is silently ignored.
@@ -187,8 +186,7 @@ namespace MIVATIX.Provider.Project.Import
                 // Sector names are set to the sector ids, because the layout gives only an id.
                 foreach (SpreadSheet.Model.Sector sector in block.CoreLayout.sectors.Values)
                 {
-                    var fsector = new Model.Sector(sector.Id, sector.Id, sector.Left, sector.Top, sector.Width, sector.Height);
-                    fblock.Sectors.Add(fsector);
+                    fblock.Sectors.Add(new Model.Sector(sector.Id, sector.Id, sector.Left, sector.Top, sector.Width, sector.Height));
                 }
 
                 foreach (MIVATIX.Provider.Project.Import.SpreadSheet.Model.Core sample in block.Cores)
