@@ -32,20 +32,20 @@ namespace MIVATIX.Provider.Project.Import.SpreadSheet.Model
             }
             // Layout entries are 1-based while core positions are 0-based: entry column 1 becomes
             // Column 0.
-            Core sample1 = Block.Cores.Single((Core sample) => sample.Id.ToString().Equals(entry.Value));
-            sample1.Column = entry.Column-1;
-            sample1.Row = entry.Row -1;
+            Core core = Block.Cores.Single((Core sample) => sample.Id.ToString().Equals(entry.Value));
+            core.Column = entry.Column-1;
+            core.Row = entry.Row -1;
             // Cores without a sector name are placed on the grid but belong to no sector.
-            if(!string.IsNullOrEmpty(sample1.SectorName))
+            if(!string.IsNullOrEmpty(core.SectorName))
             {
-                if(!sectors.ContainsKey(sample1.SectorName))
+                if(!sectors.ContainsKey(core.SectorName))
                 {
                     Sector s = new Sector();
-                    s.Id = sample1.SectorName;
+                    s.Id = core.SectorName;
                     sectors.Add(s.Id, s);
                 }
-                sectors[sample1.SectorName].Cores.Add(sample1);
-                sectors[sample1.SectorName].AddEntry(entry);
+                sectors[core.SectorName].Cores.Add(core);
+                sectors[core.SectorName].AddEntry(entry);
             }
             base.AddEntry(entry);
         }

@@ -19,7 +19,7 @@ namespace MIVATIX.Provider.Project.Import.SpreadSheet.Model
 
         public override void AddEntry(LayoutEntry entry)
         {
-            if (!Block.Cores.Any((Core sample) => !string.IsNullOrEmpty(sample.DonorId)&&  sample.DonorId.ToString().Equals(entry.Value)))
+            if (!Block.Cores.Any((Core sample) => !string.IsNullOrEmpty(sample.DonorId)&&  sample.DonorId.Equals(entry.Value)))
             {
                 throw new SpreadSheetValidationException(
                 string.Format("Recipient block: \"{1}\" layout has invalid donorId: \"{0}\" ! There is no sample on the lookup sheet which has donorId: \"{0}\" and recipient block id: \"{1}\""
@@ -27,17 +27,17 @@ namespace MIVATIX.Provider.Project.Import.SpreadSheet.Model
             }
             // When several cores share the donor id, only the first one is used for the sector
             // grouping.
-            Core sample1 = Block.Cores.First((Core sample) => !string.IsNullOrEmpty(sample.DonorId)&& sample.DonorId.ToString().Equals(entry.Value));
-            if (!string.IsNullOrEmpty(sample1.SectorName))
+            Core core = Block.Cores.First((Core sample) => !string.IsNullOrEmpty(sample.DonorId)&& sample.DonorId.Equals(entry.Value));
+            if (!string.IsNullOrEmpty(core.SectorName))
             {
-                if (!sectors.ContainsKey(sample1.SectorName))
+                if (!sectors.ContainsKey(core.SectorName))
                 {
                     Sector s = new Sector();
-                    s.Id = sample1.SectorName;
+                    s.Id = core.SectorName;
                     sectors.Add(s.Id, s);
                 }
-                sectors[sample1.SectorName].Cores.Add(sample1);
-                sectors[sample1.SectorName].Entries.Add(entry);
+                sectors[core.SectorName].Cores.Add(core);
+                sectors[core.SectorName].Entries.Add(entry);
             }
             base.AddEntry(entry);
         }
