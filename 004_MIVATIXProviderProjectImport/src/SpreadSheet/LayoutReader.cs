@@ -47,8 +47,8 @@ namespace MIVATIX.Provider.Project.Import.SpreadSheet
                 throw new Exception(String.Format("Cannot find block layout sheet for block: {0}", layout.Block.Id.ToString()));
             }
 
-            // Both header collections are scanned from column 0, the vertical header column.
-            SpreadSheetUtils.CollectHorizontalHeaders(1, verticalHeaderColumnIndex, horizontalHeaders , layoutSheet);
+            // The horizontal headers are read along row 0 and the vertical headers down column 0.
+            SpreadSheetUtils.CollectHorizontalHeaders(1, horizontalHeaderRowIndex, horizontalHeaders , layoutSheet);
             SpreadSheetUtils.CollectVerticalHeaders(1, verticalHeaderColumnIndex, verticalHeaders, layoutSheet);
             ReadLayoutEntries(layout);
         }
