@@ -82,7 +82,7 @@ namespace MIVATIX.Provider.Project.Import.SpreadSheet
                 headers.Add(newHeader.Id, newHeader);
                 // The colour comes from the cell fill and not from its value, so it is read even
                 // when the cell holds no text.
-                if (attribute.Key == "Annotation Color")
+                if (attribute.Key == SampleSchema.AnnotationColor.Key)
                 {
                     ExcelCell cell = lookUpSheet.Rows[readingRowIndex].Cells[headers[key].Index];
                     return GetColorHex(cell);
@@ -104,7 +104,7 @@ namespace MIVATIX.Provider.Project.Import.SpreadSheet
                     }
                 }
             }
-            if(attribute.Key == "Annotation Color")
+            if(attribute.Key == SampleSchema.AnnotationColor.Key)
             {
                 ExcelCell cell = lookUpSheet.Rows[readingRowIndex].Cells[headers[key].Index];
                 return GetColorHex(cell);

@@ -57,7 +57,7 @@ namespace MIVATIX.Provider.Project.Import.SpreadSheet
             // Keys are trimmed and lower-cased so the reader can match sheet headers regardless of
             // case and surrounding spaces. Every schema column is listed so that only the
             // remaining columns end up as dynamic attributes.
-            Dictionary<string, CoreAttribute> optionalAttributes = new Dictionary<string, CoreAttribute>()
+            Dictionary<string, CoreAttribute> schemaAttributes = new Dictionary<string, CoreAttribute>()
             {
                 { SampleSchema.SampleId.Key.Trim().ToLower(),SampleSchema.SampleId },
                 { SampleSchema.BlockId.Key.Trim().ToLower(), SampleSchema.BlockId },
@@ -72,7 +72,7 @@ namespace MIVATIX.Provider.Project.Import.SpreadSheet
                 { SampleSchema.AnnotationComment.Key.Trim().ToLower(), SampleSchema.AnnotationComment },
                 { SampleSchema.SectorName.Key.Trim().ToLower(), SampleSchema.SectorName }
             };
-            sampleReader.CollectDynamicAttributes(sample.DynamicAttributes, optionalAttributes);
+            sampleReader.CollectDynamicAttributes(sample.DynamicAttributes, schemaAttributes);
             sampleReader.EndReadElement();
         }
     }
