@@ -56,7 +56,7 @@ namespace MIVATIX.Provider.Project.Import.SpreadSheet
         /// </summary>
         public void WriteAttribute(string value, CoreAttribute attribute)
         {
-            int? columnIndex = 0;
+            int columnIndex = 0;
             if (headers.ContainsKey(attribute.Key))
             {
                 columnIndex =  headers[attribute.Key].Index;
@@ -67,13 +67,13 @@ namespace MIVATIX.Provider.Project.Import.SpreadSheet
                     columnIndex  = headers.Values.Max((AttributeHeader header) => header.Index) + 1;
                 else
                     columnIndex = 0;
-                lookUpSheet.Rows[headerRowIndex].Cells[columnIndex.Value].Value = attribute.Key;
+                lookUpSheet.Rows[headerRowIndex].Cells[columnIndex].Value = attribute.Key;
 
                 headers.Add(attribute.Key,
-                   new AttributeHeader(columnIndex.Value,
+                   new AttributeHeader(columnIndex,
                        attribute.Key));
             }
-            lookUpSheet.Rows[writingRowIndex].Cells[columnIndex.Value].Value = value;
+            lookUpSheet.Rows[writingRowIndex].Cells[columnIndex].Value = value;
         }
 
         /// <summary>
