@@ -21,7 +21,7 @@ namespace Converter
         /// The banner check below compares against this constant, so changing it away from RTM (in
         /// any letter case) shows the red unreleased-version banner.
         /// </summary>
-        private const string ReleaseType = "RTM";
+        private const string ReleaseType = _calvoNor.VersionInformation._StabilityFlag;
 
         public AboutWindow()
         {
@@ -31,7 +31,7 @@ namespace Converter
 
             if (App.buildVersion == null)
             {
-                txtBuild.Text = "Build: " + "2.3.2.119024 RTM";
+                txtBuild.Text = "Build: " + _calvoNor.VersionInformation.ProductVersionInfo + " " + _calvoNor.VersionInformation._StabilityFlag;
             }
             else
             {
@@ -49,7 +49,7 @@ namespace Converter
 
             if (App.userVersion == null)
             {
-                txtVersion.Text = "Version: " + "2.3.2";
+                txtVersion.Text = "Version: " + _calvoNor.VersionInformation._UserVersion;
             }
             else
             {

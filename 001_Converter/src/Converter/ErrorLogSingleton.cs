@@ -35,9 +35,9 @@ namespace Converter
         /// </summary>
         static ErrorLogSingleton()
         {
-			Instance = new ErrorLog.CSeErrorLogFile("2.3.2.119024",
-													"^/modules/Converter/Releases/CNV_2.3.2_release",
-													"d:\\Build\\workspace\\Converter_2.3.2_release", true, true);
+			Instance = new ErrorLog.CSeErrorLogFile(_calvoNor.VersionInformation.ProductVersionInfo,
+													_calvoNor.VersionInformation._Branch,
+													_calvoNor.VersionInformation._CompileRoot, true, true);
         }
 
         public static ErrorLog.CSeErrorLogFile Instance { get; private set; }
