@@ -62,8 +62,8 @@ namespace Converter
             // one embedded in the assembly.
             if (System.IO.File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "about-logo.png")))
             {
-                Uri url7 = new Uri(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "about-logo.png"), UriKind.RelativeOrAbsolute);
-                imageMain.Source = BitmapFrame.Create(url7);
+                Uri logoUri = new Uri(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "about-logo.png"), UriKind.RelativeOrAbsolute);
+                imageMain.Source = BitmapFrame.Create(logoUri);
             }
             else
             {

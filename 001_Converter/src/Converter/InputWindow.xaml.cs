@@ -58,16 +58,16 @@ namespace Converter
         /// </summary>
         private bool checkInput(string input)
         {
-            bool actualizedFileName = false;
+            bool hasInvalidCharacter = false;
             char[] filesystemcharacters = { '<', '>', ':', '"', '/', '\\', '|', '?', '*' };
             foreach (char c in filesystemcharacters)
             {
                 if (input.Contains(c))
                 {
-                    actualizedFileName = true;
+                    hasInvalidCharacter = true;
                 }
             }
-            return actualizedFileName;
+            return hasInvalidCharacter;
         }
     }
 }
