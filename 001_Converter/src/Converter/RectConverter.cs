@@ -41,8 +41,7 @@ namespace Converter
             double y = (double)values[1];
             
             // Rect throws ArgumentException for a negative width or height.
-            var s = new System.Windows.Rect(0, 0, x, y);
-            return s;
+            return new System.Windows.Rect(0, 0, x, y);
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)

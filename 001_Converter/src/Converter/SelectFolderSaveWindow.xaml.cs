@@ -72,7 +72,7 @@ namespace Converter
                     foreach (DirectoryInfo subDir in expandedDir.GetDirectories())
                     {
                         // Folders holding Slidedat.ini are slide data folders and stay hidden.
-                        if (!File.Exists(Path.Combine(subDir.FullName, "Slidedat.ini").ToString()))
+                        if (!File.Exists(Path.Combine(subDir.FullName, "Slidedat.ini")))
                             itemSource.Items.Add(CreateTreeItem(subDir));
                     }
                 }
@@ -151,9 +151,7 @@ namespace Converter
         /// </summary>
         public void selectFolder(string path)
         {
-            TreeView treeView = new TreeView();
-            treeView = treeFolderSelect;
-            ItemCollection items = treeView.Items;
+            ItemCollection items = treeFolderSelect.Items;
             string[] paths = path.Split(Path.DirectorySeparatorChar);
             paths[0] = paths[0] + "\\";
             foreach (string p in paths)

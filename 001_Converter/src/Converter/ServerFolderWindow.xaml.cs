@@ -123,10 +123,9 @@ namespace Converter
             FolderData item = e.Argument as FolderData;
             if (manualexpand)
             {
-                ObservableCollection<FolderData> il = tree.Subfolders(item, item.id);
                 // A new collection goes through the Items setter, which raises PropertyChanged, so
                 // the tree rebuilds this node's children.
-                item.Items = il;
+                item.Items = tree.Subfolders(item, item.id);
             }
             e.Result = item;
         }
@@ -376,8 +375,7 @@ namespace Converter
                 // null id, so the root itself is not in the list.
                 while ((refObj != null) && (refObj.id != null) && (refObj.id != "ROOTFOLDERGUID"))
                 {
-                    var folder = refObj;
-                    folders.Add(folder);
+                    folders.Add(refObj);
                     refObj = refObj.parent;
 
                 }
@@ -397,8 +395,7 @@ namespace Converter
                         if (fs != null)
                         {
                             fs.IsExpanded = true;
-                            ObservableCollection<FolderData> il = tree.Subfolders(fs, fs.id);
-                            fs.Items = il;
+                            fs.Items = tree.Subfolders(fs, fs.id);
                             // Marks the level as loaded, so the Expanded handler does not fetch it
                             // a second time.
                             fs.folderloaded = true;
