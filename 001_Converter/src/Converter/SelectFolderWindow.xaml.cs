@@ -82,7 +82,7 @@ namespace Converter
                     {
                         // Besides slide data folders, this hides any folder whose path contains
                         // "$recycle.bin" in any letter case.
-                        if (!File.Exists(Path.Combine(subDir.FullName, "Slidedat.ini").ToString()) && !subDir.FullName.ToLower().Contains("$recycle.bin"))
+                        if (!File.Exists(Path.Combine(subDir.FullName, "Slidedat.ini")) && !subDir.FullName.ToLower().Contains("$recycle.bin"))
                             itemSource.Items.Add(CreateTreeItem(subDir));
                     }
                 }

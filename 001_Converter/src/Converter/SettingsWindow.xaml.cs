@@ -23,7 +23,6 @@ namespace Converter
             licence = lic;
 
             panelSettings.Visibility = Visibility.Visible;
-            Loaded += (s, args) => { };
 
             logging.IsChecked = Properties.Settings.Default.Logging;
             autostart.IsChecked = Properties.Settings.Default.AutomaticStart;
@@ -176,7 +175,7 @@ namespace Converter
             // An empty path is rejected even with logging off, so Save needs a log folder in every
             // case. With logging on, the path must be rooted, must not end in '.', and must not
             // end in a character invalid in file names unless it is a drive root such as "C:\".
-            if (this.txtLog.Text == string.Empty || (logging.IsChecked == (Boolean?)true
+            if (this.txtLog.Text == string.Empty || (logging.IsChecked == true
                 && (this.txtLog.Text.Last() == '.'
                 || (Array.Exists(Path.GetInvalidFileNameChars(), c => c == this.txtLog.Text.Last())
                 && !this.txtLog.Text.EndsWith(":\\"))
@@ -190,7 +189,7 @@ namespace Converter
             {
                 colorDefault(txtLog);
             }
-            if (error == false && this.txtLog.Text != string.Empty && logging.IsChecked == (Boolean?)true)
+            if (error == false && this.txtLog.Text != string.Empty && logging.IsChecked == true)
             {
                 if (!Directory.Exists(this.txtLog.Text))
                 {
