@@ -21,7 +21,7 @@ namespace Converter
         /// The banner check below compares against this constant, so changing it away from RTM (in
         /// any letter case) shows the red unreleased-version banner.
         /// </summary>
-        private const string ReleaseType = "RTM";
+        private const string ReleaseType = _calvoNor.VersionInformation._StabilityFlag;
 
         public AboutWindow()
         {
@@ -31,7 +31,7 @@ namespace Converter
 
             if (App.buildVersion == null)
             {
-                txtBuild.Text = "Build: " + "2.3.2.119024 RTM";
+                txtBuild.Text = "Build: " + _calvoNor.VersionInformation.ProductVersionInfo + " " + _calvoNor.VersionInformation._StabilityFlag;
             }
             else
             {
@@ -49,7 +49,7 @@ namespace Converter
 
             if (App.userVersion == null)
             {
-                txtVersion.Text = "Version: " + "2.3.2";
+                txtVersion.Text = "Version: " + _calvoNor.VersionInformation._UserVersion;
             }
             else
             {
@@ -62,8 +62,8 @@ namespace Converter
             // one embedded in the assembly.
             if (System.IO.File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "about-logo.png")))
             {
-                Uri url7 = new Uri(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "about-logo.png"), UriKind.RelativeOrAbsolute);
-                imageMain.Source = BitmapFrame.Create(url7);
+                Uri logoUri = new Uri(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "about-logo.png"), UriKind.RelativeOrAbsolute);
+                imageMain.Source = BitmapFrame.Create(logoUri);
             }
             else
             {
