@@ -28,16 +28,16 @@ namespace Converter
         /// </summary>
         private bool convertSearchServerSlide(Command c, FolderData folder, string id)
         {
-            object m1 = null;
-            object m2 = null;
-            object m3 = null;
-            object m4 = null;
-            object m5 = null;
-            object m6 = null;
-            object m7 = null;
+            object ids = null;
+            object requestedTags = null;
+            object names = null;
+            object scanTypes = null;
+            object states = null;
+            object reserved = null;
+            object values = null;
             // These parameter ids select which columns GetFolderContent returns; the later casts
-            // of m1, m3, m4, m5 and m7 depend on this order, so changing the list shifts the
-            // meaning of every output.
+            // of ids, names, scanTypes, states and values depend on this order, so changing the
+            // list shifts the meaning of every output.
             int[] Params = { 14, 2001, 2002, 2004, 2007 };
 
             SeClientConnectionHandler conn = GetInputConnection(c);
@@ -49,7 +49,7 @@ namespace Converter
             // query is repeated once; a second failure throws without another attempt.
             try
             {
-                conn.GetFolderContent(folder.id, Params, out m1, out m2, out m3, out m4, out m5, out m6, out m7);
+                conn.GetFolderContent(folder.id, Params, out ids, out requestedTags, out names, out scanTypes, out states, out reserved, out values);
             }
             catch (Exception ex)
             {
@@ -65,9 +65,9 @@ namespace Converter
                 else
                 {
                     ConverterService.ConnectionPoolSingleton.Instance.RemoveConnection(c.InputSlide.servername, c.InputSlide.username, c.InputSlide.secureconnection);
-                    string sessionid, errorcode;
+                    string fullservername, sessionid;
                     ConverterService.ConnectionPool.ConnectionResult errorreason;
-                    conn = ConverterService.ConnectionPoolSingleton.Instance.ConnectServer(c.InputSlide.servername, c.InputSlide.username, c.InputSlide.password, c.InputSlide.secureconnection, out sessionid, out errorcode, out errorreason);
+                    conn = ConverterService.ConnectionPoolSingleton.Instance.ConnectServer(c.InputSlide.servername, c.InputSlide.username, c.InputSlide.password, c.InputSlide.secureconnection, out fullservername, out sessionid, out errorreason);
                 }
                 if (conn == null)
                 {
@@ -75,22 +75,19 @@ namespace Converter
                 }
                 try
                 {
-                    conn.GetFolderContent(folder.id, Params, out m1, out m2, out m3, out m4, out m5, out m6, out m7);
+                    conn.GetFolderContent(folder.id, Params, out ids, out requestedTags, out names, out scanTypes, out states, out reserved, out values);
                 }
                 catch
                 {
                     throw new Exception("GetFolderContent Failed");
                 }
             }
-            string[] sa1 = m1 as string[];
-            string[] sa2 = m3 as string[];
-            int[] na1 = m4 as int[];
-            object[,,] oa1 = m5 as object[,,];
-            // oa2 and oa3 both come from m7, so the type check on oa2 and the metadata read from
-            // oa3 use the same array.
-            object[,,] oa2 = m7 as object[,,];
-            object[,,] oa3 = m7 as object[,,];
-            if (sa1 != null)
+            string[] slideIds = ids as string[];
+            string[] slideNames = names as string[];
+            int[] slideTypes = scanTypes as int[];
+            object[,,] slideStates = states as object[,,];
+            object[,,] slideValues = values as object[,,];
+            if (slideIds != null)
             {
                 string saveOutput = m_strOutputFolder;
                 string saveOutputCorrected = m_strOutputFolderCorrected;
@@ -101,28 +98,28 @@ namespace Converter
                 var r = new System.Text.RegularExpressions.Regex(string.Format("[{0}]", System.Text.RegularExpressions.Regex.Escape(invalid)));
                 // Server output paths use forward slashes and local ones backslashes.
                 string path = c.OutputType == FileType.FT_SERVER ? "/" : "\\";
-                for (int i = 0; i < sa1.Count(); i++)
+                for (int i = 0; i < slideIds.Count(); i++)
                 {
                     // Checked per slide so a stop request ends the scan between commands rather
                     // than after the whole folder.
                     if (m_bStopAll)
                         return false;
                     // Only entries whose first type value reads "21" are considered; the index i
-                    // is assumed valid for every returned array, so arrays shorter than sa1 raise
-                    // IndexOutOfRangeException.
-                    if (oa1[1, 0, i].ToString() == "21")
+                    // is assumed valid for every returned array, so arrays shorter than slideIds
+                    // raise IndexOutOfRangeException.
+                    if (slideStates[1, 0, i].ToString() == "21")
                     {
-                        if (na1[i] == 41 || na1[i] == 45)
+                        if (slideTypes[i] == 41 || slideTypes[i] == 45)
                         {
                             // Slides are queued only when the folder grants both read and write
                             // access.
-                            if (oa2[1, 0, i].ToString() == "121" && folder.read == 1 && folder.write == 1)
+                            if (slideValues[1, 0, i].ToString() == "121" && folder.read == 1 && folder.write == 1)
                             {
                                 // m_strOutputFolder is temporarily extended with the slide name so
                                 // createCommand sees a per-slide target; the saved values are
                                 // restored after each slide so names do not accumulate across
                                 // iterations.
-                                m_strOutputFolder = m_strOutputFolder + path + sa2[i];
+                                m_strOutputFolder = m_strOutputFolder + path + slideNames[i];
                                 // An existing local folder with the same name gets a timestamp
                                 // appended so an earlier output is not overwritten; server targets
                                 // are not checked here.
@@ -133,16 +130,16 @@ namespace Converter
 
                                 // The corrected path uses the sanitised name and is timestamped
                                 // independently of the raw path.
-                                m_strOutputFolderCorrected = m_strOutputFolderCorrected + path + r.Replace(sa2[i], "_");
+                                m_strOutputFolderCorrected = m_strOutputFolderCorrected + path + r.Replace(slideNames[i], "_");
                                 if (c.OutputType == FileType.FT_LOCAL && Directory.Exists(m_strOutputFolderCorrected))
                                 {
                                     AddTimeStamp(ref m_strOutputFolderCorrected);
                                 }
 
                                 SlideData sd = new SlideData();
-                                sd.id = sa1[i];
-                                sd.name = sa2[i];
-                                sd.displayname = sa2[i];
+                                sd.id = slideIds[i];
+                                sd.name = slideNames[i];
+                                sd.displayname = slideNames[i];
                                 sd.inputtype = FileType.FT_SERVER;
                                 sd.path = folder.path + "/" + sd.name;
                                 sd.servername = folder.servername;
@@ -157,10 +154,10 @@ namespace Converter
                                 // Case metadata is read from fixed positions of the third
                                 // dimension: 1 staining, 2 organ, 3 description, 4 barcode. A null
                                 // cell throws NullReferenceException.
-                                sd.ccdata.organvalue = oa3[1, 2, i].ToString();
-                                sd.ccdata.stainingvalue = oa3[1, 1, i].ToString();
-                                sd.ccdata.description = oa3[1, 3, i].ToString();
-                                sd.ccdata.barcode = oa3[1, 4, i].ToString();
+                                sd.ccdata.organvalue = slideValues[1, 2, i].ToString();
+                                sd.ccdata.stainingvalue = slideValues[1, 1, i].ToString();
+                                sd.ccdata.description = slideValues[1, 3, i].ToString();
+                                sd.ccdata.barcode = slideValues[1, 4, i].ToString();
                                 sd.parentfolder = folder;
                                 createCommand(c, sd, id);
                                 m_strOutputFolder = saveOutput;
@@ -179,7 +176,7 @@ namespace Converter
         /// </summary>
         private void convertSearchServerSubfolder(Command c, FolderData folder, string outputserverfolderid)
         {
-            object m1, m2, m3, m4, m5, m6, m7;
+            object ids, names, rights, types, reserved1, reserved2, folderTypes;
             string id = folder.id;
             SeClientConnectionHandler conn = GetInputConnection(c);
             if (conn == null)
@@ -188,7 +185,7 @@ namespace Converter
             }
             try
             {
-                conn.GetSubFolderList(id, false, out m1, out m2, out m3, out m4, out m5, out m6, out m7);
+                conn.GetSubFolderList(id, false, out ids, out names, out rights, out types, out reserved1, out reserved2, out folderTypes);
             }
             catch (Exception ex)
             {
@@ -198,9 +195,9 @@ namespace Converter
                 else
                 {
                     ConverterService.ConnectionPoolSingleton.Instance.RemoveConnection(c.InputSlide.servername, c.InputSlide.username, c.InputSlide.secureconnection);
-                    string sessionid, errorcode;
+                    string fullservername, sessionid;
                     ConverterService.ConnectionPool.ConnectionResult errorreason;
-                    conn = ConverterService.ConnectionPoolSingleton.Instance.ConnectServer(c.InputSlide.servername, c.InputSlide.username, c.InputSlide.password, c.InputSlide.secureconnection, out sessionid, out errorcode, out errorreason);
+                    conn = ConverterService.ConnectionPoolSingleton.Instance.ConnectServer(c.InputSlide.servername, c.InputSlide.username, c.InputSlide.password, c.InputSlide.secureconnection, out fullservername, out sessionid, out errorreason);
                 }
                 if (conn == null)
                 {
@@ -208,39 +205,38 @@ namespace Converter
                 }
                 try
                 {
-                    conn.GetSubFolderList(id, false, out m1, out m2, out m3, out m4, out m5, out m6, out m7);
+                    conn.GetSubFolderList(id, false, out ids, out names, out rights, out types, out reserved1, out reserved2, out folderTypes);
                 }
                 catch
                 {
                     throw new Exception("GetSubFolderList Failed");
                 }
             }
-            string[] sa1 = m1 as string[];
-            string[] sa2 = m2 as string[];
-            int[] na1 = m7 as int[];
-            object[,,] oa1 = m3 as object[,,];
-            if (sa1 != null)
+            string[] folderIds = ids as string[];
+            string[] folderNames = names as string[];
+            int[] folderTypeIds = folderTypes as int[];
+            object[,,] folderRights = rights as object[,,];
+            if (folderIds != null)
             {
-                for (int i = 0; i < sa1.Length; i++)
+                for (int i = 0; i < folderIds.Length; i++)
                 {
                     if (m_bStopAll)
                         return;
                     // A value of "0" in the underdelete column means the folder is kept; folders
                     // marked for deletion are skipped entirely.
-                    if (oa1[1, 3, i].ToString() == "0")
+                    if (folderRights[1, 3, i].ToString() == "0")
                     {
-                        string s1 = sa1[i].ToString();
                         FolderData fd = new FolderData();
-                        fd.id = s1;
-                        fd.name = sa2[i];
-                        fd.displayname = sa2[i];
+                        fd.id = folderIds[i];
+                        fd.name = folderNames[i];
+                        fd.displayname = folderNames[i];
                         // The numeric folder type is cast straight to FolderType without a range
                         // check.
-                        fd.type = (FolderType)na1[i];
-                        fd.read = int.Parse(oa1[1, 0, i].ToString());
-                        fd.write = int.Parse(oa1[1, 1, i].ToString());
-                        fd.save = int.Parse(oa1[1, 2, i].ToString());
-                        fd.underdelete = int.Parse(oa1[1, 3, i].ToString());
+                        fd.type = (FolderType)folderTypeIds[i];
+                        fd.read = int.Parse(folderRights[1, 0, i].ToString());
+                        fd.write = int.Parse(folderRights[1, 1, i].ToString());
+                        fd.save = int.Parse(folderRights[1, 2, i].ToString());
+                        fd.underdelete = int.Parse(folderRights[1, 3, i].ToString());
                         fd.parent = folder;
                         fd.servername = c.InputServerFolder.servername;
                         fd.username = c.InputServerFolder.username;
@@ -261,10 +257,10 @@ namespace Converter
                         // InvalidCastException if the connection does not implement it.
                         ISeClientConnectionHandler2 conn2 = (ISeClientConnectionHandler2)conn;
                         int[] Params = { 1, 2, 3, 4, 5, 6, 7, 8 };
-                        object m8, m9, m10;
+                        object requestedFolderTags, folderParamValues, folderParamRights;
                         try
                         {
-                            conn2.GetFolderParams(fd.id, Params, out m8, out m9, out m10);
+                            conn2.GetFolderParams(fd.id, Params, out requestedFolderTags, out folderParamValues, out folderParamRights);
                         }
                         catch (Exception ex)
                         {
@@ -278,12 +274,12 @@ namespace Converter
                         int slidenk;
                         string slidedesc;
 
-                        object[,] oa3 = m9 as object[,];
+                        object[,] folderParams = folderParamValues as object[,];
 
                         // Column 6 is parsed as an integer and column 7 becomes the folder
                         // description; a non-numeric value throws FormatException.
-                        slidenk = int.Parse(oa3[1, 6].ToString());
-                        slidedesc = oa3[1, 7].ToString();
+                        slidenk = int.Parse(folderParams[1, 6].ToString());
+                        slidedesc = folderParams[1, 7].ToString();
 
                         fd.description = slidedesc;
 
@@ -623,8 +619,7 @@ namespace Converter
             #endregion
 
             #region Output
-            string foutput = string.Empty;
-            foutput = c.OutputFile;
+            string foutput = c.OutputFile;
 
             if (c.OutputType == FileType.FT_LOCAL)
             {
@@ -788,7 +783,7 @@ namespace Converter
                     foreach (var dir in di.GetDirectories())
                     {
                         //Check if folder includes Slidedat.ini, if yes, it's a mirax slide and shouldn't be added
-                        if (!File.Exists(Path.Combine(dir.FullName, "Slidedat.ini").ToString()))
+                        if (!File.Exists(Path.Combine(dir.FullName, "Slidedat.ini")))
                         {
                             item.Items.Add(m_TreeClass.CreateTreeItem(dir));
                         }
@@ -867,8 +862,7 @@ namespace Converter
         //Receives slide path and goes to that folder
         public void selectFolder(string path)
         {
-            TreeView treeView = new TreeView();
-            treeView = treeviewInputFolder;
+            TreeView treeView = treeviewInputFolder;
             ItemCollection itemCollection = treeView.Items;
             lastitem = false;
             // Splitting a drive path leaves the drive without its separator, so a backslash is
