@@ -78,7 +78,6 @@ namespace Converter
                             // name falls through to the plain extension match in the last branch.
                             if (sFormat == "roche tiff")
                             {
-                                List<string> list = new List<string>();
                                 foreach (var item in Directory.GetFiles(sDir, extension, SearchOption.TopDirectoryOnly).ToList())
                                 {
                                     FileInfo f = new FileInfo(item);
@@ -102,7 +101,6 @@ namespace Converter
                             }
                             else if (sFormat == "tiff")
                             {
-                                List<string> list = new List<string>();
                                 foreach (var item in Directory.GetFiles(sDir, extension, SearchOption.TopDirectoryOnly).ToList())
                                 {
                                     FileInfo f = new FileInfo(item);
@@ -133,7 +131,6 @@ namespace Converter
                             else if (sFormat == "image")
                             {
 
-                                List<string> list = new List<string>();
                                 foreach (var item in Directory.GetFiles(sDir, extension, SearchOption.TopDirectoryOnly).ToList())
                                 {
                                     FileInfo f = new FileInfo(item);
@@ -401,8 +398,7 @@ namespace Converter
                     {
                         case SlideFormat.MRXS:
                             {
-                                List<string> files = new List<string>();
-                                files = getFolders(sDir);
+                                List<string> files = getFolders(sDir);
                                 try
                                 {
                                     foreach (var item in files)
@@ -453,8 +449,7 @@ namespace Converter
                             break;
                         case SlideFormat.DICOM:
                             {
-                                List<string> files = new List<string>();
-                                files = getFolders(sDir);
+                                List<string> files = getFolders(sDir);
                                 try
                                 {
                                     foreach (var item in files)
@@ -662,8 +657,7 @@ namespace Converter
                     {
                         case "hamamatsu":
                             {
-                                List<string> list = new List<string>();
-                                list = getFiles(path, hamamatsu_ext);
+                                List<string> list = getFiles(path, hamamatsu_ext);
                                 try
                                 {
                                     foreach (var item in list)
@@ -700,8 +694,7 @@ namespace Converter
                             break;
                         case "aperio":
                             {
-                                List<string> list = new List<string>();
-                                list = getFiles(path, aperio_ext);
+                                List<string> list = getFiles(path, aperio_ext);
                                 try
                                 {
                                     foreach (var item in list)
@@ -736,8 +729,7 @@ namespace Converter
                             break;
                         case "roche tiff":
                             {
-                                List<string> list = new List<string>();
-                                list = getFiles(path, tiff_ext);
+                                List<string> list = getFiles(path, tiff_ext);
                                 try
                                 {
                                     foreach (var item in list)
@@ -785,8 +777,7 @@ namespace Converter
                         case "tiff":
                             {
 
-                                List<string> list = new List<string>();
-                                list = getFiles(path, tiff_ext);
+                                List<string> list = getFiles(path, tiff_ext);
                                 try
                                 {
                                     foreach (var item in list)
@@ -825,8 +816,7 @@ namespace Converter
                         case "image":
                             {
 
-                                List<string> list = new List<string>();
-                                list = getFiles(path, image_ext);
+                                List<string> list = getFiles(path, image_ext);
                                 try
                                 {
                                     foreach (var item in list)
@@ -946,7 +936,7 @@ namespace Converter
             CancelRecursiveSearch();
             if (btnSource.IsChecked != true)
             {
-                FilterInput(GetInputFormat(), Properties.Settings.Default.LastFolder.ToString());
+                FilterInput(GetInputFormat(), Properties.Settings.Default.LastFolder);
             }
             else if (selectedserverfolder != null)
             {
