@@ -152,14 +152,13 @@ namespace Converter
         /// </summary>
         public System.Collections.Generic.List<string> getFolders(string inputfolder)
         {
-            var inputdir = inputfolder;
             var listfolders = new System.Collections.Generic.List<string>();
 
             try
             {
-                foreach (var dir in Directory.GetDirectories(inputdir))
+                foreach (var dir in Directory.GetDirectories(inputfolder))
                 {
-                    listfolders.Add(System.IO.Path.GetFileName(dir).ToString());
+                    listfolders.Add(System.IO.Path.GetFileName(dir));
                 }  
             }
             catch (DirectoryNotFoundException)
@@ -194,7 +193,6 @@ namespace Converter
         /// </summary>
         public System.Collections.Generic.List<string> getFiles(string inputfolder, string[] fileformat)
         {
-            var inputdir = inputfolder;
             var listfiles = new System.Collections.Generic.List<string>();
 
             try 
@@ -202,9 +200,9 @@ namespace Converter
                 // The bare extensions are joined as regex alternatives tested, ignoring case,
                 // against the end of the name. For example, "svs" and "tif" become "\.(svs|tif)$".
                 var filter = @"\.(" + string.Join("|", fileformat) + ")$";
-                foreach (var file in Directory.GetFiles(inputdir).Where(s => System.Text.RegularExpressions.Regex.IsMatch(s, filter, System.Text.RegularExpressions.RegexOptions.IgnoreCase)).ToArray())
+                foreach (var file in Directory.GetFiles(inputfolder).Where(s => System.Text.RegularExpressions.Regex.IsMatch(s, filter, System.Text.RegularExpressions.RegexOptions.IgnoreCase)).ToArray())
                 {
-                    listfiles.Add(System.IO.Path.GetFileName(file).ToString());
+                    listfiles.Add(System.IO.Path.GetFileName(file));
                 }                
             }
             catch (FileNotFoundException)
