@@ -131,7 +131,6 @@ namespace Converter
                             default:
                                 if (outformat == ConverterService.SlideFormat.MRXS)
                                 {
-                                    string filepath = Path.GetFileNameWithoutExtension(orgfilename);
                                     string extnsn = Path.GetExtension(orgfilename);
                                     // Only the trailing extension is removed, so "x.svs.svs"
                                     // becomes "x.svs"; a name without one stays whole.
@@ -673,10 +672,10 @@ namespace Converter
             {
                 // Opens the first PDF whose name contains both "SlideConverter" and "_EN_"; if
                 // none is found, nothing happens.
-                var i = d.GetFiles("*.pdf").Where(x => x.Name.Contains("SlideConverter")).ToList().Where(y => y.Name.Contains("_EN_")).FirstOrDefault();
-                if (i != null && System.IO.File.Exists(i.FullName))
+                var guide = d.GetFiles("*.pdf").Where(x => x.Name.Contains("SlideConverter")).ToList().Where(y => y.Name.Contains("_EN_")).FirstOrDefault();
+                if (guide != null && System.IO.File.Exists(guide.FullName))
                 {
-                    System.Diagnostics.Process.Start(i.FullName);
+                    System.Diagnostics.Process.Start(guide.FullName);
                 }
             }
         }
@@ -774,9 +773,9 @@ namespace Converter
         private void btnSource_Checked(object sender, RoutedEventArgs e)
         {
             // The source toggle is made two-state again as soon as the user changes it. Checked
-            // shows the local view.
+            // shows the server view.
             btnSource.IsThreeState = false;
-            LocalView();
+            ServerInputView();
         }
 
         /// <summary>
@@ -785,7 +784,7 @@ namespace Converter
         private void btnSource_Unchecked(object sender, RoutedEventArgs e)
         {
             btnSource.IsThreeState = false;
-            ServerView();
+            LocalInputView();
         }
 
 
@@ -793,7 +792,7 @@ namespace Converter
         /// <summary>
         /// Shows the server input content
         /// </summary>
-        private void LocalView()
+        private void ServerInputView()
         {
             CancelRecursiveSearch();
 
@@ -838,7 +837,7 @@ namespace Converter
                     InitSelectAll();
                 }
             }
-            // This dereferences m_ServerTree without a null check, unlike ServerView, so it must
+            // This dereferences m_ServerTree without a null check, unlike LocalInputView, so it must
             // already exist here.
             m_connectionSelectedInput = m_ServerTree.m_connectionServer;
             if (m_ServerTree.IsLoggedIn)
@@ -863,7 +862,7 @@ namespace Converter
         /// <summary>
         /// Shows the local input content
         /// </summary>
-        private void ServerView()
+        private void LocalInputView()
         {
             CancelRecursiveSearch();
             if (loader.Visibility != Visibility.Visible)
