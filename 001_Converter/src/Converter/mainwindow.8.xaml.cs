@@ -96,8 +96,7 @@ namespace Converter
             // The trailing separator makes this a whole-segment prefix test: "C:\a" is not a
             // parent of "C:\ab\x", but is of "C:\a\b". Both sides are normalised to backslashes
             // first, so mixed separators compare equal; the match ignores case.
-            var result = newPath.StartsWith(baseDir + System.IO.Path.DirectorySeparatorChar, System.StringComparison.OrdinalIgnoreCase);
-            return result;
+            return newPath.StartsWith(baseDir + System.IO.Path.DirectorySeparatorChar, System.StringComparison.OrdinalIgnoreCase);
         }
 
         #endregion Private functions
@@ -182,10 +181,9 @@ namespace Converter
                     // Both invalid file name and invalid path characters go into a single regex
                     // character class; Regex.Escape keeps characters such as "\" and "]" from
                     // ending or changing the class.
-                    var nameWithOffendingCharacters = new string(System.IO.Path.GetInvalidFileNameChars()) + new string(System.IO.Path.GetInvalidPathChars());
-                    var offendingCharacters = new System.Text.RegularExpressions.Regex(string.Format("[{0}]", System.Text.RegularExpressions.Regex.Escape(nameWithOffendingCharacters)));
-                    var sanitizedServerFolderName = offendingCharacters.Replace(str, "_");
-                    str = sanitizedServerFolderName;
+                    var offendingCharacters = new string(System.IO.Path.GetInvalidFileNameChars()) + new string(System.IO.Path.GetInvalidPathChars());
+                    var offendingCharacterPattern = new System.Text.RegularExpressions.Regex(string.Format("[{0}]", System.Text.RegularExpressions.Regex.Escape(offendingCharacters)));
+                    str = offendingCharacterPattern.Replace(str, "_");
 
                 }
             }
@@ -331,11 +329,11 @@ namespace Converter
             if (c.InputType == FileType.FT_SERVER)
             {
                 // when input is a server, connect it
-                string strError = string.Empty;
+                string strFullServerName = string.Empty;
                 string newSessionID = string.Empty;
                 ConverterService.ConnectionPool.ConnectionResult result = ConverterService.ConnectionPool.ConnectionResult.Ok;
 
-                ClCHand.wrapper.SeClientConnectionHandler newClient = ConverterService.ConnectionPoolSingleton.Instance.ConnectServer(c.InputSlide.servername, c.InputSlide.username, c.InputSlide.password, c.InputSlide.secureconnection, out strError, out newSessionID, out result);
+                ClCHand.wrapper.SeClientConnectionHandler newClient = ConverterService.ConnectionPoolSingleton.Instance.ConnectServer(c.InputSlide.servername, c.InputSlide.username, c.InputSlide.password, c.InputSlide.secureconnection, out strFullServerName, out newSessionID, out result);
                 if (newClient == null)
                 {
                     c.Status = ConvertStatus.NotConnected;
@@ -349,11 +347,11 @@ namespace Converter
             if (c.OutputType == FileType.FT_SERVER)
             {
                 // and the same goes for the output connection
-                string strError = string.Empty;
+                string strFullServerName = string.Empty;
                 string newSessionID = string.Empty;
                 ConverterService.ConnectionPool.ConnectionResult result = ConverterService.ConnectionPool.ConnectionResult.Ok;
 
-                ClCHand.wrapper.SeClientConnectionHandler newClient = ConverterService.ConnectionPoolSingleton.Instance.ConnectServer(c.OutputServerFolder.servername, c.OutputServerFolder.username, c.OutputServerFolder.password, c.OutputServerFolder.secureconnection, out strError, out newSessionID, out result);
+                ClCHand.wrapper.SeClientConnectionHandler newClient = ConverterService.ConnectionPoolSingleton.Instance.ConnectServer(c.OutputServerFolder.servername, c.OutputServerFolder.username, c.OutputServerFolder.password, c.OutputServerFolder.secureconnection, out strFullServerName, out newSessionID, out result);
                 if (newClient == null)
                 {
                     c.Status = ConvertStatus.NotConnected;
@@ -822,12 +820,12 @@ namespace Converter
                                     }
                                     if (c.OutputConnection != null)
                                     {
-                                        ClCHand.wrapper.SeClientConnectionHandler client1 = ConverterService.ConnectionPoolSingleton.Instance.GetConnection(c.OutputConnection.server,
+                                        ClCHand.wrapper.SeClientConnectionHandler client = ConverterService.ConnectionPoolSingleton.Instance.GetConnection(c.OutputConnection.server,
                                                                                      c.OutputConnection.username,
                                                                                      c.OutputConnection.secure);
-                                        if (client1 != null)
+                                        if (client != null)
                                         {
-                                            c.OutputConnection.client = client1;
+                                            c.OutputConnection.client = client;
                                         }
                                     }
                                     c.InputSlide.username = loginInfoInput.username;
