@@ -82,16 +82,13 @@ namespace Converter
                         // Both comma and dot decimal separators are accepted, by normalising to a
                         // dot and then parsing invariantly. For example, "1,5" and "1.5" both give
                         // 1.5.
-                        double swhamabrightness = Convert.ToDouble(prop.PropertyValue.ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
-                        c.swHamaBrightness = swhamabrightness;
+                        c.swHamaBrightness = Convert.ToDouble(prop.PropertyValue.ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
                         break;
                     case "hamamatsucontrast":
-                        double swhamacontrast = Convert.ToDouble(prop.PropertyValue.ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
-                        c.swHamaContrast = swhamacontrast;
+                        c.swHamaContrast = Convert.ToDouble(prop.PropertyValue.ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
                         break;
                     case "hamamatsugamma":
-                        double swhamagamma = Convert.ToDouble(prop.PropertyValue.ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
-                        c.swHamaGamma = swhamagamma;
+                        c.swHamaGamma = Convert.ToDouble(prop.PropertyValue.ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
                         break;
                     case "rotate":
                         c.swRotate = Convert.ToBoolean(prop.PropertyValue);
@@ -359,21 +356,21 @@ namespace Converter
                                 }
                                 s.annotationdata = anno;
 
-                                XmlNode ouput = annotation["output"];
-                                if (ouput != null)
+                                XmlNode output = annotation["output"];
+                                if (output != null)
                                 {
                                     string outputpath;
                                     string outputfile;
                                     ConverterService.SlideFormat outputformat;
 
-                                    outputpath = ouput.Attributes["folder"].Value;
-                                    outputfile = ouput.Attributes["file"].Value;
+                                    outputpath = output.Attributes["folder"].Value;
+                                    outputfile = output.Attributes["file"].Value;
                                     // When output attributes are missing, this catch drops just
                                     // this annotation, with an entry in the error log. The rest of
                                     // the file is still parsed.
                                     try
                                     {
-                                        switch (ouput.Attributes["format"].Value)
+                                        switch (output.Attributes["format"].Value)
                                         {
                                             case "TDH_FF_NOT_IMPLEMENTED":
                                                 outputformat = ConverterService.SlideFormat.NOT_IMPLEMENTED;
@@ -450,11 +447,10 @@ namespace Converter
                                         // is not appended to the output name. The spot name
                                         // becomes the slide name instead.
                                         s.annotationdata.annotationname = "";
-                                        s.name = ouput.Attributes["spotname"].Value;
+                                        s.name = output.Attributes["spotname"].Value;
 
                                         // Enforce "MIVATIX" pass-"annotation"
-                                        Tuple<SlideData, bool, string, string, ConverterService.SlideFormat> Tuple = new Tuple<SlideData, bool, string, string, ConverterService.SlideFormat>(s, true, outputpath, outputfile, outputformat);
-                                        slides.Add(Tuple);
+                                        slides.Add(new Tuple<SlideData, bool, string, string, ConverterService.SlideFormat>(s, true, outputpath, outputfile, outputformat));
                                     }
                                     catch (Exception ex)
                                     {
@@ -467,8 +463,7 @@ namespace Converter
                                     s.caller = CallerApp.CaseViewer;
 
                                     // Enforce "CaseViewer" pass - "annotation"
-                                    Tuple<SlideData, bool, string, string, ConverterService.SlideFormat> Tuple = new Tuple<SlideData, bool, string, string, ConverterService.SlideFormat>(s, false, "", "", ConverterService.SlideFormat.MRXS);
-                                    slides.Add(Tuple);
+                                    slides.Add(new Tuple<SlideData, bool, string, string, ConverterService.SlideFormat>(s, false, "", "", ConverterService.SlideFormat.MRXS));
                                 }
                             }
                         }
@@ -483,8 +478,7 @@ namespace Converter
 
                             s.caller = CallerApp.Scanner;
 
-                            Tuple<SlideData, bool, string, string, ConverterService.SlideFormat> Tuple = new Tuple<SlideData, bool, string, string, ConverterService.SlideFormat>(s, true, "", "", ConverterService.SlideFormat.MRXS);
-                            slides.Add(Tuple);
+                            slides.Add(new Tuple<SlideData, bool, string, string, ConverterService.SlideFormat>(s, true, "", "", ConverterService.SlideFormat.MRXS));
                         }
                     }
                     return slides;
@@ -507,7 +501,7 @@ namespace Converter
             try
             {
                 string parameter = args[1];
-                System.IO.FileInfo outputFile = new System.IO.FileInfo(parameter);
+                System.IO.FileInfo inputFile = new System.IO.FileInfo(parameter);
                 ConverterService.SlideFormat format = m_FormatChecker.GetSlideFormat(parameter);
                 Command cmd = new Command();
                 cmd.ID = counter;
@@ -517,8 +511,8 @@ namespace Converter
                 cmd.ProgressText = returnStatusText(ConvertStatus.Queued);
                 cmd.finishedsuccess = false;
                 SlideData slidedata = new SlideData();
-                slidedata.displayname = outputFile.Name;
-                slidedata.name = outputFile.Name;
+                slidedata.displayname = inputFile.Name;
+                slidedata.name = inputFile.Name;
                 slidedata.id = null;
                 slidedata.inputtype = FileType.FT_LOCAL;
                 slidedata.path = parameter;
@@ -827,7 +821,7 @@ namespace Converter
             {
                 if (appSettings.Settings["defaultLanguage"] != null)
                 {
-                    return appSettings.Settings["defaultLanguage"].Value.ToString();
+                    return appSettings.Settings["defaultLanguage"].Value;
                 }
                 else
                 {
@@ -856,7 +850,7 @@ namespace Converter
                 {
                     if (appSettings.Settings["oem"] != null)
                     {
-                        return appSettings.Settings["oem"].Value.ToString();
+                        return appSettings.Settings["oem"].Value;
                     }
                     else
                     {
@@ -884,7 +878,7 @@ namespace Converter
             {
                 if (appSettings.Settings["userVersion"] != null)
                 {
-                    return appSettings.Settings["userVersion"].Value.ToString();
+                    return appSettings.Settings["userVersion"].Value;
                 }
                 else
                 {
@@ -907,7 +901,7 @@ namespace Converter
             {
                 if (appSettings.Settings["buildVersion"] != null)
                 {
-                    return appSettings.Settings["buildVersion"].Value.ToString();
+                    return appSettings.Settings["buildVersion"].Value;
                 }
                 else
                 {
@@ -930,7 +924,7 @@ namespace Converter
             {
                 if (appSettings.Settings["copyright"] != null)
                 {
-                    return appSettings.Settings["copyright"].Value.ToString();
+                    return appSettings.Settings["copyright"].Value;
                 }
                 else
                 {
@@ -1301,8 +1295,8 @@ namespace Converter
                                     loadParameters(cmd, MrxsInput.Default);
                                     
                                     // OUTPUT SETTINGS
-                                    Tuple<bool, int> ouputResult = ResolveOutputExternalCall(cmd);
-                                    if (!ouputResult.Item1)
+                                    Tuple<bool, int> outputResult = ResolveOutputExternalCall(cmd);
+                                    if (!outputResult.Item1)
                                     {
                                         ErrorLogSingleton.Instance.AddStringLogToFile("##### Failed to resolve output for external call.");
                                         // A failure here ends processing of the whole handoff, so
