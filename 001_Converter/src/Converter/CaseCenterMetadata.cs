@@ -22,7 +22,7 @@ namespace Converter
                 if (slide.inputtype == FileType.FT_LOCAL)
                 {
                     FileInfo fileslide = new FileInfo(slide.path);
-                    FileInfo fileText = new FileInfo(System.IO.Path.Combine(fileslide.DirectoryName, System.IO.Path.GetFileNameWithoutExtension(fileslide.FullName).ToString()) + ".xml");
+                    FileInfo fileText = new FileInfo(System.IO.Path.Combine(fileslide.DirectoryName, System.IO.Path.GetFileNameWithoutExtension(fileslide.FullName)) + ".xml");
 
                     if (fileText.Exists)
                     {
@@ -94,7 +94,7 @@ namespace Converter
         public object[] readFolderData(String path)
         {
             FileInfo filefolder = new FileInfo(path);
-            FileInfo fileText = new FileInfo(System.IO.Path.Combine(filefolder.DirectoryName, System.IO.Path.GetFileNameWithoutExtension(filefolder.FullName).ToString()) + ".xml");
+            FileInfo fileText = new FileInfo(System.IO.Path.Combine(filefolder.DirectoryName, System.IO.Path.GetFileNameWithoutExtension(filefolder.FullName)) + ".xml");
 
             if (fileText.Exists)
             {

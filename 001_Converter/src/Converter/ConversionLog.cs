@@ -291,8 +291,8 @@ namespace Converter
             if (c.InputFormat == ConverterService.SlideFormat.JPG || c.InputFormat == ConverterService.SlideFormat.TIFF)
             {
                 XElement resolution = new XElement(IMAGE_RESOLUTION);
-                resolution.Add(new XElement("X", c.swXResolution.ToString()));
-                resolution.Add(new XElement("Y", c.swYResolution.ToString()));
+                resolution.Add(new XElement(IMAGE_RESOLUTION_X, c.swXResolution.ToString()));
+                resolution.Add(new XElement(IMAGE_RESOLUTION_Y, c.swYResolution.ToString()));
                 properties.Add(resolution);
             }
 
@@ -323,7 +323,7 @@ namespace Converter
             // Error message from command log if needed
             if (c.errormessage != null && c.errormessage != String.Empty)
             {
-                log.Add(new XAttribute(ERROR_MESSAGE, c.errormessage.ToString()));
+                log.Add(new XAttribute(ERROR_MESSAGE, c.errormessage));
             }
 
             // Logs if needed
