@@ -249,7 +249,7 @@ namespace Converter
                                 break;
                             }
 
-                            nums.Add((long)int.Parse(ai.Substring(0, seppos)));
+                            nums.Add(int.Parse(ai.Substring(0, seppos)));
                             ai = ai.Substring(seppos + 1);
                         }
 
@@ -625,8 +625,8 @@ namespace Converter
                     {
                         // The password is left out on purpose. Load restores it as an empty
                         // string.
-                        nodeXML.Add(new XAttribute("output_server", c.OutputConnection.server.ToString()));
-                        nodeXML.Add(new XAttribute("output_user_name", c.OutputConnection.username.ToString()));
+                        nodeXML.Add(new XAttribute("output_server", c.OutputConnection.server));
+                        nodeXML.Add(new XAttribute("output_user_name", c.OutputConnection.username));
                         nodeXML.Add(new XAttribute("output_secure_connection", (c.OutputConnection.secure == true ? 1 : 0)));
                     }
 
@@ -821,10 +821,10 @@ namespace Converter
                 return false;
             }
 
-            XAttribute errorattribute = XMLNode.Attribute("prop_delete");
-            if (errorattribute != null)
+            XAttribute deleteattribute = XMLNode.Attribute("prop_delete");
+            if (deleteattribute != null)
             {
-                errorattribute.SetValue(c.swDeleteInput);
+                deleteattribute.SetValue(c.swDeleteInput);
             }
 
             return true;
