@@ -54,7 +54,7 @@ namespace Converter
                     {
                         ConverterService.ConnectionPoolSingleton.Instance.RemoveConnectionIfSlotExpiredOrDoesNotExist((uint)ex.HResult, client);
                         client = ConverterService.ConnectionPoolSingleton.Instance.AttachServer(s.servername, s.username,s.secureconnection, s.sessionid);
-                        if ((object)client == null)
+                        if (client == null)
                         {
                             client = null;
                             // The HRESULT of the first failure is returned, not that of the retry,
@@ -212,7 +212,7 @@ namespace Converter
             iHResult = 0;
             #region ConnectServer
             SeClientConnectionHandler client = ConverterService.ConnectionPoolSingleton.Instance.ConnectServer(servername, username, password, secureconnection,out string servernameB, out string sessionIDB, out ConverterService.ConnectionPool.ConnectionResult connectionResultB);
-            if (client == (SeClientConnectionHandler)null) { return null; }
+            if (client == null) { return null; }
             #endregion
             FolderData folder = new FolderData();
 
@@ -246,7 +246,7 @@ namespace Converter
                             ConverterService.ConnectionPoolSingleton.Instance.RemoveConnection(servername, username,secureconnection);
                             client = ConverterService.ConnectionPoolSingleton.Instance.ConnectServer(servername, username, password, secureconnection, out string sname, out string sessid, out ConverterService.ConnectionPool.ConnectionResult updconn);
                         }
-                        if (client == (SeClientConnectionHandler)null) { return null; }
+                        if (client == null) { return null; }
                         client2 = (ISeClientConnectionHandler2)client;
                         try {
                             client2.GetFolderParams(folderguid, pars, out ids, out content, out rights);
@@ -369,7 +369,7 @@ namespace Converter
                     ConverterService.ConnectionPoolSingleton.Instance.RemoveConnection(sc.server, sc.username, sc.secure);
                     #region ConnectServer
                     SeClientConnectionHandler client = ConverterService.ConnectionPoolSingleton.Instance.ConnectServer(sc.server, sc.username, sc.password, sc.secure, out string server, out string sessionID, out ConverterService.ConnectionPool.ConnectionResult connectionResult);
-                    if (client == (SeClientConnectionHandler)null) { return null; }
+                    if (client == null) { return null; }
                     #endregion
                     client2 = (ISeClientConnectionHandler2)client;
                     try {

@@ -161,17 +161,17 @@ namespace Converter
             {
                 ClCHand.wrapper.ISeClientConnectionHandler2 cch = (ISeClientConnectionHandler2)m_connectionServer.client;
                 // get root folder info
-                object a = null;
-                object b = null;
-                object ad = null;
+                object ids = null;
+                object content = null;
+                object rights = null;
 
                 // These tags are passed unchanged to both GetFolderParams calls, so the first
                 // request and the retry ask for the same data.
-                int[] requestedTags3 = { 1, 2, 3, 4, 5, 6, 7, 8 };
+                int[] requestedTags = { 1, 2, 3, 4, 5, 6, 7, 8 };
 
                 try
                 {
-                    cch.GetFolderParams("ROOTFOLDERGUID", requestedTags3, out a, out b, out ad);
+                    cch.GetFolderParams("ROOTFOLDERGUID", requestedTags, out ids, out content, out rights);
 
                 }
                 catch(Exception e2)
@@ -183,8 +183,8 @@ namespace Converter
 
                     ClCHand.wrapper.SeClientConnectionHandler cnew = ConverterService.ConnectionPoolSingleton.Instance.ConnectServer(
                         m_connectionServer.server, m_connectionServer.username, m_connectionServer.password, m_connectionServer.secure,
-                        out string errmsg,
-                        out string errdescr,
+                        out string fullServerName,
+                        out string sessionID,
                         out ConverterService.ConnectionPool.ConnectionResult cresult);
                     if (cnew == null)
                         return null;
@@ -194,7 +194,7 @@ namespace Converter
                     try
                     {
                         // Only one retry is made; a second failure gives up with null.
-                        cch.GetFolderParams("ROOTFOLDERGUID", requestedTags3, out a, out b, out ad);
+                        cch.GetFolderParams("ROOTFOLDERGUID", requestedTags, out ids, out content, out rights);
 
                     }
                     catch
@@ -208,11 +208,11 @@ namespace Converter
 
                 }
 
-                // The as casts give null if the server returns another shape. A null ad keeps the
-                // default read, write and save values; a null b throws at the name lookup below,
+                // The as casts give null if the server returns another shape. A null rights keeps the
+                // default read, write and save values; a null content throws at the name lookup below,
                 // and the outer catch turns that into null.
-                object[,] adRootFolder = ad as object[,];
-                object[,] attr3RootFolder = b as object[,];
+                object[,] adRootFolder = rights as object[,];
+                object[,] attr3RootFolder = content as object[,];
 
                 // set security attributes based on ownership
                 if (adRootFolder != null)
@@ -460,9 +460,7 @@ namespace Converter
         /// <param name="e"></param>
         void bwroot_DoWork(object sender, DoWorkEventArgs e)
         {
-            FolderData rootfolder = initRoot();
-
-            e.Result = rootfolder;
+            e.Result = initRoot();
         }
 
         /// <summary>
