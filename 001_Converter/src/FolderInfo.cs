@@ -12,10 +12,10 @@ public class FolderInfo
     public FolderData getDefaultFolder(string servername, bool secureconnection, string username, string password, string folderguid)
     {
         SeClientConnectionHandler sclient;
-        string errstring = "";
-        string ips = "";
+        string fullServerName = "";
+        string sessionID = "";
         ConverterService.ConnectionPool.ConnectionResult cres;
-        sclient = ConnectionPoolSingleton.Instance.ConnectServer(servername, username, password, secureconnection, out errstring, out ips, out cres);
+        sclient = ConnectionPoolSingleton.Instance.ConnectServer(servername, username, password, secureconnection, out fullServerName, out sessionID, out cres);
         if (sclient == null)
             return null;
         FolderData folder = new FolderData();

@@ -75,7 +75,7 @@ namespace Converter
                 }
 
                 // Try to create the directory.
-                DirectoryInfo di = Directory.CreateDirectory(newfolder);
+                Directory.CreateDirectory(newfolder);
                 Console.WriteLine("The directory was created successfully at {0}.", Directory.GetCreationTime(newfolder));
 
             }
