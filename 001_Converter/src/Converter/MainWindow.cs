@@ -77,7 +77,7 @@ namespace Converter
             // run and stamped with the current version.
             if (settingsVersion == 0)
             {
-                Settings.Default.SettingsVersion = VersionInformation.ProductVersionDouble.ToString("R");
+                Settings.Default.SettingsVersion = currentVersion.ToString("R");
             }
             else if (currentVersion < settingsVersion)
             {
@@ -99,7 +99,7 @@ namespace Converter
             if (File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Resources","toolbar-logo.png")))
             {
                 Uri resourceUri = new Uri(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "toolbar-logo.png"), UriKind.RelativeOrAbsolute);
-                imageToolbar.Source = (ImageSource)BitmapFrame.Create(resourceUri);
+                imageToolbar.Source = BitmapFrame.Create(resourceUri);
             }
             else
             {
@@ -113,7 +113,7 @@ namespace Converter
             if (File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "viewer-background.png")))
             {
                 Uri resourceUri = new Uri(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "viewer-background.png"), UriKind.RelativeOrAbsolute);
-                msgCaseViewerInput.Source = (ImageSource)BitmapFrame.Create(resourceUri);
+                msgCaseViewerInput.Source = BitmapFrame.Create(resourceUri);
             }
             else
             {
@@ -242,9 +242,7 @@ namespace Converter
                 {
                     string myProtocol = (Settings.Default.DefaultOutputSecureConnection ? "https://" : "http://");
 
-                    string strDefaultValue1 = myProtocol + Settings.Default.DefaultOutputServer + " (" + Settings.Default.DefaultOutputUsername + ")";
-
-                    txtOutputServer.Text = strDefaultValue1;
+                    txtOutputServer.Text = myProtocol + Settings.Default.DefaultOutputServer + " (" + Settings.Default.DefaultOutputUsername + ")";
                 }
 
 
@@ -364,7 +362,7 @@ namespace Converter
                 // preferred input format.
                 default:
                     this.comboboxInputFormat.SelectedValue = "inMrxs";
-                    Settings.Default.PreferredInputFormat = (int) 100;
+                    Settings.Default.PreferredInputFormat = (int)ConverterService.SlideFormat.MRXS;
                     Settings.Default.Save();
                     break;
             }
@@ -418,14 +416,14 @@ namespace Converter
 
                     default:
                         this.comboboxOutputFormat.SelectedValue = "outMrxs";
-                        Settings.Default.PreferredOutputFormat = (int) 100;
+                        Settings.Default.PreferredOutputFormat = (int)ConverterService.SlideFormat.MRXS;
                         Settings.Default.Save();
                         break;
                 }
             }
             else
             {
-                Settings.Default.PreferredOutputFormat = (int)100;
+                Settings.Default.PreferredOutputFormat = (int)ConverterService.SlideFormat.MRXS;
                 Settings.Default.Save();
             } 
         }
@@ -565,7 +563,7 @@ namespace Converter
 
                 // The flag is only true when the queue is not empty and at least one server failed
                 // to connect.
-                QueueHasNotConnectedItems = m_Commands.Count == 0 ? false : failedServers.Count == 0 ? false : true;
+                QueueHasNotConnectedItems = m_Commands.Count > 0 && failedServers.Count > 0;
             }
         }
 
@@ -610,8 +608,8 @@ namespace Converter
 
         System.Console.WriteLine("all " + m_Commands.Count);
 
-             int height = m_Commands.Count(x => x.Status == ConvertStatus.Finished);
-            progressAllValue.Tag = height + "/" + m_Commands.Count;
+             int finished = m_Commands.Count(x => x.Status == ConvertStatus.Finished);
+            progressAllValue.Tag = finished + "/" + m_Commands.Count;
             progressAllValue.Maximum = m_Commands.Count;
         }
 
