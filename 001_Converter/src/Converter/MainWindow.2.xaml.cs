@@ -114,8 +114,8 @@ namespace Converter
                 // 1000 and 1001 are the server enum groups for staining and organ. The numeric
                 // values are turned into names here, while the connection is open, so they are
                 // available when the metadata is written on export.
-                c.InputSlide.ccdata.staining = ServerSlideHandling.GetEnumName(client, 1000, c.InputSlide.ccdata.stainingvalue);
-                c.InputSlide.ccdata.organ = ServerSlideHandling.GetEnumName(client, 1001, c.InputSlide.ccdata.organvalue);
+                c.InputSlide.ccdata.staining = ServerSlideHandling.GetEnumName(client, ServerSlideHandling.staining_id, c.InputSlide.ccdata.stainingvalue);
+                c.InputSlide.ccdata.organ = ServerSlideHandling.GetEnumName(client, ServerSlideHandling.organ_id, c.InputSlide.ccdata.organvalue);
 
             }
 
@@ -485,24 +485,24 @@ namespace Converter
         {
             object[,] newSlideState = new object[2, 6];
 
-            newSlideState[0, 0] = (int)5; //SSK_STATE
+            newSlideState[0, 0] = 5; //SSK_STATE
             newSlideState[1, 0] = eScanningState; //SSK_STATE
 
-            newSlideState[0, 1] = (int)8; //SSK_ERROR_CODE
-            newSlideState[1, 1] = (long)lErrorCode; //SSK_ERROR_CODE
+            newSlideState[0, 1] = 8; //SSK_ERROR_CODE
+            newSlideState[1, 1] = lErrorCode; //SSK_ERROR_CODE
 
 
-            newSlideState[0, 2] = (int)9; //SSK_ERROR_DESCRIPTION
+            newSlideState[0, 2] = 9; //SSK_ERROR_DESCRIPTION
             newSlideState[1, 2] = strErrorDescription; //SSK_ERROR_DESCRIPTION
 
-            newSlideState[0, 3] = (int)6; //SSK_PROGRESS
+            newSlideState[0, 3] = 6; //SSK_PROGRESS
             newSlideState[1, 3] = dProgressPercent; //SSK_PROGRESS
 
-            newSlideState[0, 4] = (int)7; //SSK_IMPORT_STEP
+            newSlideState[0, 4] = 7; //SSK_IMPORT_STEP
             newSlideState[1, 4] = strProgressDescription; //SSK_IMPORT_STEP
 
-            newSlideState[0, 5] = (int)13; //SSK_CLIENT_TYPE
-            newSlideState[1, 5] = (int)77; //Converter
+            newSlideState[0, 5] = 13; //SSK_CLIENT_TYPE
+            newSlideState[1, 5] = 77; //Converter
 
             try
             {
@@ -562,11 +562,9 @@ namespace Converter
 
         private void OnConverterMessage(double dTimeIsSec, string strMessage)
         {
-            string strLabel = strMessage;
-            
             // A progress value of 0 means the bar is not changed. The message is logged, because
             // the tag is not "progress".
-            m_bwConvert.ReportProgress(0, strLabel);
+            m_bwConvert.ReportProgress(0, strMessage);
         }
         private void OnConversionSuccessful()
         {

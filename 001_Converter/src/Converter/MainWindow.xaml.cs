@@ -76,10 +76,10 @@ namespace Converter
             this.m_SlideConverter = new SlideConverter
             {
                 ProgressAction = OnProgressChanged,
-                MessageAction = new Action<double, string>(OnConverterMessage),
+                MessageAction = OnConverterMessage,
                 ConversionSuccessfulAction = OnConversionSuccessful,
                 ConversionStoppedAction = OnConversionStopped,
-                ConversionResultAction = new Action<PROC_RESULT_SEVERITY, long>(OnConversionResult)
+                ConversionResultAction = OnConversionResult
             };
 
             // BackgroundWorker captures the current SynchronizationContext when RunWorkerAsync is
@@ -89,7 +89,6 @@ namespace Converter
 
             // Fresh workers are built on every call (InitConverter runs once per slide), so
             // handlers attach to new instances and never stack up on a reused worker.
-            m_bwConvert = null;
             m_bwConvert = new BackgroundWorker { WorkerSupportsCancellation = true, WorkerReportsProgress = true };
             m_bwConvert.DoWork += new DoWorkEventHandler(bwConvert_DoWork);
             m_bwConvert.ProgressChanged += new ProgressChangedEventHandler(bwConvert_ProgressChanged);
@@ -250,7 +249,7 @@ namespace Converter
                     else
                     {
                         int hresult = ServerSlideHandling.GetSlideAndFolderParams(inputConnection, c.InputSlide);
-                        infoSuccess = (hresult == 0) ? true : false;
+                        infoSuccess = hresult == 0;
                         if (!infoSuccess)
                         {
                             // An expired or missing connection slot is shown as NotConnected
@@ -478,7 +477,7 @@ namespace Converter
                 slideParamsCreateHelp[0, 5] = 13;
                 slideParamsCreateHelp[1, 5] = 67;
 
-                slideParamsCreateHelp[0, 6] = 2007;
+                slideParamsCreateHelp[0, 6] = (int)ServerSlideParameters.ssParameterBarcode;
                 barcode = "";
                 if (c.InputFormat == SlideFormat.MRXS)
                 {
@@ -486,7 +485,7 @@ namespace Converter
                     {
                         Object outSlideParams = null;
                         Object keysSlideParams = null;
-                        int[] arrSlideParamsLookUp = new int[] { 2007 };
+                        int[] arrSlideParamsLookUp = new int[] { (int)ServerSlideParameters.ssParameterBarcode };
 
                         try
                         {
@@ -510,7 +509,7 @@ namespace Converter
                     else
                     {
                         // use sdpf barcode from c.InputSlide.path in case of multi slide file, otherwise barcode_value
-                        if (c.OutputBarcodeSource == 0 || c.OutputServerFolderType == ServerFolderType.SFT_CCFOLDER)
+                        if (c.OutputBarcodeSource == BarcodeSource.BS_SERVERPARSING || c.OutputServerFolderType == ServerFolderType.SFT_CCFOLDER)
                         {
                             if (c.InputSlide.ccdata != null)
                             {
@@ -568,19 +567,19 @@ namespace Converter
                 {
                     if (c.InputSlide.ccdata.organ != null && c.InputSlide.ccdata.organ != "")
                     {
-                        slideParamsCreateHelp[0, 7] = 2002;
+                        slideParamsCreateHelp[0, 7] = (int)ServerSlideParameters.ssParameterOrgan;
                         slideParamsCreateHelp[1, 7] = null;
 
                         // An existing enum entry is reused, and a new one is created only when the
                         // lookup finds none. A zero id from creation leaves the value null.
-                        var free_text_id_null = ServerSlideHandling.GetEnumId(outputConnection, 1001, c.InputSlide.ccdata.organ);
+                        var free_text_id_null = ServerSlideHandling.GetEnumId(outputConnection, ServerSlideHandling.organ_id, c.InputSlide.ccdata.organ);
                         if (free_text_id_null != null)
                         {
                             slideParamsCreateHelp[1, 7] = free_text_id_null;
                         }
                         else
                         {
-                            int free_text_id = ServerSlideHandling.CreateEnum(c, outputConnection, 1001, c.InputSlide.ccdata.organ);
+                            int free_text_id = ServerSlideHandling.CreateEnum(c, outputConnection, ServerSlideHandling.organ_id, c.InputSlide.ccdata.organ);
                             if (free_text_id != 0)
                             {
                                 slideParamsCreateHelp[1, 7] = free_text_id;
@@ -590,17 +589,17 @@ namespace Converter
 
                     if (c.InputSlide.ccdata.staining != null && c.InputSlide.ccdata.staining != string.Empty)
                     {
-                        slideParamsCreateHelp[0, 8] = 2001;
+                        slideParamsCreateHelp[0, 8] = (int)ServerSlideParameters.ssParameterStaining;
                         slideParamsCreateHelp[1, 8] = null;
 
-                        var free_text_id_null = ServerSlideHandling.GetEnumId(outputConnection, 1000, c.InputSlide.ccdata.staining);
+                        var free_text_id_null = ServerSlideHandling.GetEnumId(outputConnection, ServerSlideHandling.staining_id, c.InputSlide.ccdata.staining);
                         if (free_text_id_null != null)
                         {
                             slideParamsCreateHelp[1, 8] = free_text_id_null;
                         }
                         else
                         {
-                            int free_text_id = ServerSlideHandling.CreateEnum(c, outputConnection, 1000, c.InputSlide.ccdata.staining);
+                            int free_text_id = ServerSlideHandling.CreateEnum(c, outputConnection, ServerSlideHandling.staining_id, c.InputSlide.ccdata.staining);
                             if (free_text_id != 0)
                             {
                                 slideParamsCreateHelp[1, 8] = free_text_id;
@@ -612,7 +611,7 @@ namespace Converter
                 //add description as free test if desired (only for no direct server transfer) and exists in ccdata
                 if (c.OutputServerFolderType != ServerFolderType.SFT_CCBARCODEPARSE && c.InputSlide.ccdata != null && c.InputSlide.ccdata.description != null && c.InputSlide.ccdata.description != string.Empty)
                 {
-                    slideParamsCreateHelp[0, 9] = 2004;
+                    slideParamsCreateHelp[0, 9] = (int)ServerSlideParameters.ssParameterDescription;
                     slideParamsCreateHelp[1, 9] = c.InputSlide.ccdata.description;
                 }
 
@@ -675,7 +674,7 @@ namespace Converter
                         // Get the corrected name
                         Object outSlideParamsAdd = null;
                         Object keysSlideParamsAdd = null;
-                        int[] arrSlideParamsAddLookUp = { 1, 2, 3 };
+                        int[] arrSlideParamsAddLookUp = { (int)ServerSlideParameters.ssParameterID, (int)ServerSlideParameters.ssParameterHierarchyUUID, (int)ServerSlideParameters.ssParameterName };
                         outputConnection.GetSlideParams(m_strOutputSlideID, arrSlideParamsAddLookUp, out keysSlideParamsAdd, out outSlideParamsAdd);
                         var arrKeypairs = keysSlideParamsAdd as object[,];
                         // The server may change the name, so the stored name is replaced by the
@@ -685,12 +684,12 @@ namespace Converter
 
                         // Get folder structure data
                         FolderData FolderDirect = new FolderData();
-                        ISeClientConnectionHandler2 tmpTwo = (ISeClientConnectionHandler2)outputConnection;
+                        ISeClientConnectionHandler2 folderConnection = (ISeClientConnectionHandler2)outputConnection;
                         int[] folderParamNames = new int[3] { 1, 2, 3 };
                         object pvarFolderKeys = null;
                         object pvarUniqueKeys = null;
                         object pvarFolderInfo = null;
-                        tmpTwo.GetFolderParams(arrKeypairs[1, 1].ToString(), folderParamNames, out pvarFolderKeys, out pvarUniqueKeys, out pvarFolderInfo);
+                        folderConnection.GetFolderParams(arrKeypairs[1, 1].ToString(), folderParamNames, out pvarFolderKeys, out pvarUniqueKeys, out pvarFolderInfo);
                         var fullPath = c.OutputServerFolder.serverpath + "/" + "Root directory";
                         var arrFolderKeypairs = pvarUniqueKeys as object[,];
                         FolderDirect.name = arrFolderKeypairs[1, 1].ToString();
@@ -707,9 +706,9 @@ namespace Converter
                         {
                             while (parent_id != "ROOTFOLDERGUID")
                             {
-                                tmpTwo.GetFolderParams(parent_id, folderParamNames, out pvarFolderKeys, out pvarUniqueKeys, out pvarFolderInfo);
+                                folderConnection.GetFolderParams(parent_id, folderParamNames, out pvarFolderKeys, out pvarUniqueKeys, out pvarFolderInfo);
                                 arrFolderKeypairs = pvarUniqueKeys as object[,];
-                                string parent_directory = "/" + arrFolderKeypairs[1, 1].ToString().ToString();
+                                string parent_directory = "/" + arrFolderKeypairs[1, 1].ToString();
                                 subpath = subpath.Insert(0, parent_directory);
                                 parent_id = arrFolderKeypairs[1, 2].ToString();
                             }
