@@ -171,12 +171,12 @@ namespace Converter
             e.Result = c;
         }
 
-        private void bwbwLister_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        private void bwLister_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
 
         }
 
-        private void bwbwLister_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void bwLister_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             Command c = e.Result as Command;
             
@@ -227,7 +227,7 @@ namespace Converter
             {
                 m_bIsConverting = true;
                 progressAllValue.Value = 0;
-                progressAllValue.Maximum = (double)m_Commands.Count();
+                progressAllValue.Maximum = m_Commands.Count();
                 progressAllValue.Tag = 0 + "/" + m_Commands.Count();
                 // Entry 0 gets the same start and skip rules as ConvertNext applies to every later
                 // entry.
@@ -478,12 +478,12 @@ namespace Converter
         /// directory, the other formats expect a file, matched by extension list or by a content
         /// check. Paths inside the recycle bin and unlisted formats always give false.
         /// </summary>
-        private bool isSlideValid(System.String path, SlideFormat tDH_FILE_FORMAT)
+        private bool isSlideValid(string path, SlideFormat format)
         {
             bool retval = false;
             if (!path.ToLower().Contains("$recycle.bin"))
             {
-                switch (tDH_FILE_FORMAT)
+                switch (format)
                 {
                     case SlideFormat.MRXS:
                         DirectoryInfo info = new DirectoryInfo(path);
@@ -631,14 +631,14 @@ namespace Converter
             {
                 if (c.InputType == FileType.FT_LOCAL)
                 {
-                    if (c.finishcommands.Count(x => x.ToString() == pc.InputSlide.path) > 0)
+                    if (c.finishcommands.Count(x => x == pc.InputSlide.path) > 0)
                     {
                         bAlreadyConverted = true;
                     }
                 }
                 else
                 {
-                    if (c.finishcommands.Count(x => x.ToString() == pc.InputSlide.id) > 0)
+                    if (c.finishcommands.Count(x => x == pc.InputSlide.id) > 0)
                     {
                         bAlreadyConverted = true;
                     }
@@ -673,14 +673,14 @@ namespace Converter
                 {
                     if (c.InputType == FileType.FT_LOCAL)
                     {
-                        if (c.finishcommands.Count(x => x.ToString() == pc.InputSlide.path) == 0)
+                        if (c.finishcommands.Count(x => x == pc.InputSlide.path) == 0)
                         {
                             c.finishcommands.Add(pc.InputSlide.path);
                         }
                     }
                     else
                     {
-                        if (c.finishcommands.Count(x => x.ToString() == pc.InputSlide.id) == 0)
+                        if (c.finishcommands.Count(x => x == pc.InputSlide.id) == 0)
                         {
                             c.finishcommands.Add(pc.InputSlide.id);
                         }

@@ -95,8 +95,8 @@ namespace Converter
             m_bwConvert.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bwConvert_RunWorkerCompleted);
             m_bwLister = new BackgroundWorker { WorkerSupportsCancellation = true, WorkerReportsProgress = true };
             m_bwLister.DoWork += new DoWorkEventHandler(bwLister_DoWork);
-            m_bwLister.ProgressChanged += new ProgressChangedEventHandler(bwbwLister_ProgressChanged);
-            m_bwLister.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bwbwLister_RunWorkerCompleted);
+            m_bwLister.ProgressChanged += new ProgressChangedEventHandler(bwLister_ProgressChanged);
+            m_bwLister.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bwLister_RunWorkerCompleted);
         }
 
         private void btnStopCom_Click(object sender, RoutedEventArgs e)
