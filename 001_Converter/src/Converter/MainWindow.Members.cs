@@ -289,21 +289,21 @@ namespace Converter
             }
             folders.Reverse();
 
-            FolderData sourceag = root;
-            sourceag.Items = m_ServerTree.Subfolders(root, root.id);
-            sourceag.folderloaded = true;
+            FolderData deepestFolder = root;
+            deepestFolder.Items = m_ServerTree.Subfolders(root, root.id);
+            deepestFolder.folderloaded = true;
             foreach (var f in folders)
             {
-                FolderData fs = sourceag.Items.FirstOrDefault(x => x.id == f.id);
+                FolderData fs = deepestFolder.Items.FirstOrDefault(x => x.id == f.id);
                 if (fs != null)
                 {
                     fs.IsExpanded = true;
                     fs.Items = m_ServerTree.Subfolders(fs, fs.id);
                     fs.folderloaded = true;
-                    sourceag = fs;
+                    deepestFolder = fs;
                 }
             }
-            e.Result = sourceag;
+            e.Result = deepestFolder;
         }
 
         private void comboboxInputFormat_SelectionChanged(object sender, SelectionChangedEventArgs e)
