@@ -75,7 +75,7 @@ namespace Converter
         public List<SubCommand> errorcommands { get; set; }
         public List<string> finishcommands { get; set; }
         public bool isWarning { get; set; }
-        public String isWarningMessage { get; set; }
+        public String warningMessage { get; set; }
 
         public string OutputFile
         {

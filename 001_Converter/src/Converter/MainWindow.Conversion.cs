@@ -1018,7 +1018,7 @@ namespace Converter
             if (c.isWarning)
             {
                 c.Status = ConvertStatus.Warning;
-                AddWarningText(c, c.isWarningMessage);
+                AddWarningText(c, c.warningMessage);
                 c.ProgressText = App.returnStatusText(c.Status);
             }
 

@@ -738,7 +738,7 @@ namespace Converter
                 pc.OutputFile = Path.Combine(pc.OutputFolder, filenameonly);
             }
 
-            pc.OutputFile += SetOutputExtension(pc.OutputFormat);
+            pc.OutputFile += GetOutputExtension(pc.OutputFormat);
         }
 
         /// <summary>

@@ -548,7 +548,7 @@ namespace Converter
                     {
                         if (newCmd.InputSlide.annotationdata != null)
                         {
-                            newCmd.OutputFile = outputPath + " - " + annotationname + SetOutputExtension(switchesDialog.m_cmdEdit.OutputFormat);
+                            newCmd.OutputFile = outputPath + " - " + annotationname + GetOutputExtension(switchesDialog.m_cmdEdit.OutputFormat);
                         }
                         else
                         {
@@ -558,7 +558,7 @@ namespace Converter
                             }
                             else
                             {
-                                newCmd.OutputFile = outputPath + SetOutputExtension(switchesDialog.m_cmdEdit.OutputFormat);
+                                newCmd.OutputFile = outputPath + GetOutputExtension(switchesDialog.m_cmdEdit.OutputFormat);
                             }
                         
                         }                            

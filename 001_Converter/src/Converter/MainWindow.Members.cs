@@ -78,7 +78,7 @@ namespace Converter
         /// Only the single-file outputs get an extension; MRXS, DICOM and tiled TIFF are written
         /// as folders named after the slide.
         /// </summary>
-        public string SetOutputExtension(SlideFormat outputformat)
+        public string GetOutputExtension(SlideFormat outputformat)
         {
             switch (outputformat)
             {

@@ -235,7 +235,7 @@ namespace Converter
                 // When folderadd is true the caller wants a bare path without the format
                 // extension.
                 if (!folderadd)
-                    destination += SetOutputExtension(outformat);
+                    destination += GetOutputExtension(outformat);
                 outpath[0] = folderonly;
                 outpath[1] = destination;
                 return outpath;
@@ -342,14 +342,14 @@ namespace Converter
             // Settings are only saved after every check has passed, so invalid input never
             // overwrites the stored defaults.
             if (chbxLocalOutput.IsChecked == true)
-                Settings.Default.DefaultOutputType = 0;
+                Settings.Default.DefaultOutputType = (int)FileType.FT_LOCAL;
             else if (chbxServerOutput.IsChecked == true)
-                Settings.Default.DefaultOutputType = 1;
+                Settings.Default.DefaultOutputType = (int)FileType.FT_SERVER;
 
             if (chbxServerDirectFolder.IsChecked == true)
-                Settings.Default.DefaultOutputServerType = 0;
+                Settings.Default.DefaultOutputServerType = (int)ServerFolderType.SFT_CCFOLDER;
             else
-                Settings.Default.DefaultOutputServerType = 1;
+                Settings.Default.DefaultOutputServerType = (int)ServerFolderType.SFT_CCBARCODEPARSE;
 
             Settings.Default.DefaultOutputFolder = txtOutputFolder.Text.Trim();
 
@@ -728,14 +728,14 @@ namespace Converter
         public void SaveDefaults()
         {
             if (chbxLocalOutput.IsChecked == true)
-                Settings.Default.DefaultOutputType = 0;
+                Settings.Default.DefaultOutputType = (int)FileType.FT_LOCAL;
             else if (chbxServerOutput.IsChecked == true)
-                Settings.Default.DefaultOutputType = 1;
+                Settings.Default.DefaultOutputType = (int)FileType.FT_SERVER;
 
             if (chbxServerDirectFolder.IsChecked == true)
-                Settings.Default.DefaultOutputServerType = 0;
+                Settings.Default.DefaultOutputServerType = (int)ServerFolderType.SFT_CCFOLDER;
             else
-                Settings.Default.DefaultOutputServerType = 1;
+                Settings.Default.DefaultOutputServerType = (int)ServerFolderType.SFT_CCBARCODEPARSE;
 
             Settings.Default.DefaultOutputFolder = txtOutputFolder.Text.Trim();
 

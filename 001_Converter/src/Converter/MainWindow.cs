@@ -191,7 +191,7 @@ namespace Converter
                 sliderThreadNumber.ValueChanged += sliderThreadNumber_ValueChanged;
                 sliderThreadPriority.ValueChanged += sliderThreadPriority_ValueChanged;
 
-                if (Settings.Default.DefaultOutputType == 0)
+                if (Settings.Default.DefaultOutputType == (int)FileType.FT_LOCAL)
                 {
                     chbxLocalOutput.IsChecked = true;
                 }
@@ -202,7 +202,7 @@ namespace Converter
 
                 txtOutputFolder.Text = Settings.Default.DefaultOutputFolder;
 
-                if (Settings.Default.DefaultOutputServerType == 0)
+                if (Settings.Default.DefaultOutputServerType == (int)ServerFolderType.SFT_CCFOLDER)
                 {
                     chbxServerDirectFolder.IsChecked = true;
                 }

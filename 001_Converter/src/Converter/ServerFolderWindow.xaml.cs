@@ -382,16 +382,16 @@ namespace Converter
                 // Turns the list into root-first order. For example, target C under B under A
                 // gives [C, B, A], which becomes [A, B, C].
                 folders.Reverse();
-                FolderData sourceag = root;
-                sourceag.Items = tree.Subfolders(root, root.id);
+                FolderData deepestFolder = root;
+                deepestFolder.Items = tree.Subfolders(root, root.id);
                 foreach (var f in folders)
                 {
                     // Matches by id, not by reference, because Subfolders returns new FolderData
                     // objects that differ from the remembered ones. If a level is missing, the
                     // search keeps going in the last folder that matched.
-                    if (sourceag.Items.Where(x => x.id == f.id).Count() > 0)
+                    if (deepestFolder.Items.Where(x => x.id == f.id).Count() > 0)
                     {
-                        FolderData fs = sourceag.Items.ToList().Where(x => x.id == f.id).First();
+                        FolderData fs = deepestFolder.Items.ToList().Where(x => x.id == f.id).First();
                         if (fs != null)
                         {
                             fs.IsExpanded = true;
@@ -400,11 +400,11 @@ namespace Converter
                             // a second time.
                             fs.folderloaded = true;
                         }
-                        sourceag = fs;
+                        deepestFolder = fs;
                     }                     
                 }
                 // The deepest folder reached. If nothing matched, this is the root.
-                e.Result = sourceag;
+                e.Result = deepestFolder;
             }
         }
     }

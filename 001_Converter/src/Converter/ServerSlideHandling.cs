@@ -472,7 +472,7 @@ namespace Converter
             catch (Exception ex)
             {
                 c.isWarning = true;
-                c.isWarningMessage = Properties.Resources.labelWarningEnumCreationFailed;
+                c.warningMessage = Properties.Resources.labelWarningEnumCreationFailed;
                 ConverterService.ConnectionPoolSingleton.Instance.RemoveConnectionIfSlotExpiredOrDoesNotExist((uint)ex.HResult, client);
                 return 0;
             }
