@@ -227,7 +227,7 @@ namespace Converter
                     if (folderRights[1, 3, i].ToString() == "0")
                     {
                         FolderData fd = new FolderData();
-                        fd.id = folderIds[i];
+                        fd.id = folderIds[i].ToString();
                         fd.name = folderNames[i];
                         fd.displayname = folderNames[i];
                         // The numeric folder type is cast straight to FolderType without a range

@@ -631,14 +631,14 @@ namespace Converter
             {
                 if (c.InputType == FileType.FT_LOCAL)
                 {
-                    if (c.finishcommands.Count(x => x == pc.InputSlide.path) > 0)
+                    if (c.finishcommands.Count(x => x.ToString() == pc.InputSlide.path) > 0)
                     {
                         bAlreadyConverted = true;
                     }
                 }
                 else
                 {
-                    if (c.finishcommands.Count(x => x == pc.InputSlide.id) > 0)
+                    if (c.finishcommands.Count(x => x.ToString() == pc.InputSlide.id) > 0)
                     {
                         bAlreadyConverted = true;
                     }
@@ -673,14 +673,14 @@ namespace Converter
                 {
                     if (c.InputType == FileType.FT_LOCAL)
                     {
-                        if (c.finishcommands.Count(x => x == pc.InputSlide.path) == 0)
+                        if (c.finishcommands.Count(x => x.ToString() == pc.InputSlide.path) == 0)
                         {
                             c.finishcommands.Add(pc.InputSlide.path);
                         }
                     }
                     else
                     {
-                        if (c.finishcommands.Count(x => x == pc.InputSlide.id) == 0)
+                        if (c.finishcommands.Count(x => x.ToString() == pc.InputSlide.id) == 0)
                         {
                             c.finishcommands.Add(pc.InputSlide.id);
                         }

@@ -936,7 +936,7 @@ namespace Converter
             CancelRecursiveSearch();
             if (btnSource.IsChecked != true)
             {
-                FilterInput(GetInputFormat(), Properties.Settings.Default.LastFolder);
+                FilterInput(GetInputFormat(), Properties.Settings.Default.LastFolder.ToString());
             }
             else if (selectedserverfolder != null)
             {
