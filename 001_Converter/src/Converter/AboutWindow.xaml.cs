@@ -18,8 +18,8 @@ namespace Converter
     public partial class AboutWindow : Window
     {
         /// <summary>
-        /// The banner check below compares against this constant, so changing it away from RTM (in
-        /// any letter case) shows the red unreleased-version banner.
+        /// The program's stability flag; the banner check below shows the red unreleased-version
+        /// banner for any value but RTM (in any letter case).
         /// </summary>
         private const string ReleaseType = _calvoNor.VersionInformation._StabilityFlag;
 

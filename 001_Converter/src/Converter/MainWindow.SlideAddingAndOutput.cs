@@ -837,8 +837,8 @@ namespace Converter
                     InitSelectAll();
                 }
             }
-            // This dereferences m_ServerTree without a null check, unlike LocalInputView, so it must
-            // already exist here.
+            // This dereferences m_ServerTree without a null check, unlike LocalInputView, so it
+            // must already exist here.
             m_connectionSelectedInput = m_ServerTree.m_connectionServer;
             if (m_ServerTree.IsLoggedIn)
             {

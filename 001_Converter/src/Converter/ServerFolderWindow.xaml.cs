@@ -1,29 +1,13 @@
 using ClCHand.wrapper;
-using Microsoft.Win32;
-using SlideConverter2Interface.wrapper;
-using SlideIOModuleInterface.wrapper;
-using SlideReaderTDHInterface.wrapper;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Data;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Input;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Interop;
-using System.Globalization;
-using System.Windows.Data;
-using System.Windows.Media.TextFormatting;
 using System.Collections.ObjectModel;
-using System.Reflection;
-using Microsoft.Win32.SafeHandles;
 
 namespace Converter
 {

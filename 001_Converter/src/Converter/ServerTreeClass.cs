@@ -208,9 +208,9 @@ namespace Converter
 
                 }
 
-                // The as casts give null if the server returns another shape. A null rights keeps the
-                // default read, write and save values; a null content throws at the name lookup below,
-                // and the outer catch turns that into null.
+                // The as casts give null if the server returns another shape. If rights is null,
+                // the default read, write and save values are kept; if content is null, the name
+                // lookup below throws, and the outer catch turns that into null.
                 object[,] adRootFolder = rights as object[,];
                 object[,] attr3RootFolder = content as object[,];
 

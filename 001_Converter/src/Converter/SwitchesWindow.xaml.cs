@@ -453,12 +453,12 @@ namespace Converter
 
                     // Output type 0 is local and 1 is server. Other values leave the radio buttons
                     // as they are.
-                    if (DefaultParameters.MrxsInput.Default.MrxsInput_outputtype == (int)FileType.FT_LOCAL) // LOCAL OUTPUT
+                    if (DefaultParameters.MrxsInput.Default.MrxsInput_outputtype == (int)FileType.FT_LOCAL)
                     {
                         chbxLocalOutput.IsChecked = true;
                         chbxServerDirectFolder.IsChecked = true;
                     }
-                    else if (DefaultParameters.MrxsInput.Default.MrxsInput_outputtype == (int)FileType.FT_SERVER) // SERVER OUTPUT
+                    else if (DefaultParameters.MrxsInput.Default.MrxsInput_outputtype == (int)FileType.FT_SERVER)
                     {
                         chbxServerOutput.IsChecked = true;
 
@@ -547,11 +547,11 @@ namespace Converter
                         secure = DefaultParameters.AperioInput.Default.AperioInput_outputsecureconnection,
                         client = null
                     };
-                    if (DefaultParameters.AperioInput.Default.AperioInput_outputtype == (int)FileType.FT_LOCAL) // LOCAL OUTPUT
+                    if (DefaultParameters.AperioInput.Default.AperioInput_outputtype == (int)FileType.FT_LOCAL)
                     {
                         chbxLocalOutput.IsChecked = true;
                     }
-                    else if (DefaultParameters.AperioInput.Default.AperioInput_outputtype == (int)FileType.FT_SERVER) //  SERVER OUTPUT
+                    else if (DefaultParameters.AperioInput.Default.AperioInput_outputtype == (int)FileType.FT_SERVER)
                     {
                         chbxServerOutput.IsChecked = true;
                         ConverterService.ConnectionPoolSingleton.Instance.BeginConnectServer(
@@ -593,12 +593,12 @@ namespace Converter
                         secure = DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputsecureconnection,
                         client = null
                     };
-                    if (DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputtype == (int)FileType.FT_LOCAL) // LOCAL OUTPUT
+                    if (DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputtype == (int)FileType.FT_LOCAL)
                     {
                         chbxLocalOutput.IsChecked = true;
                         chbxServerDirectFolder.IsChecked = true;
                     }
-                    else if (DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputtype == (int)FileType.FT_SERVER) //  SERVER OUTPUT
+                    else if (DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputtype == (int)FileType.FT_SERVER)
                     {
                         chbxServerOutput.IsChecked = true;
                         ConverterService.ConnectionPoolSingleton.Instance.BeginConnectServer(
@@ -643,12 +643,12 @@ namespace Converter
                         secure = DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputsecureconnection,
                         client = null
                     };
-                    if (DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputtype == (int)FileType.FT_LOCAL) // LOCAL OUTPUT
+                    if (DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputtype == (int)FileType.FT_LOCAL)
                     {
                         chbxLocalOutput.IsChecked = true;
                         chbxServerDirectFolder.IsChecked = true;
                     }
-                    else if (DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputtype == (int)FileType.FT_SERVER) //  SERVER OUTPUT
+                    else if (DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputtype == (int)FileType.FT_SERVER)
                     {
                         chbxServerOutput.IsChecked = true;
                         ConverterService.ConnectionPoolSingleton.Instance.BeginConnectServer(
@@ -687,12 +687,12 @@ namespace Converter
                         secure = DefaultParameters.TiffInput.Default.TiffInput_outputsecureconnection,
                         client = null
                     };
-                    if (DefaultParameters.TiffInput.Default.TiffInput_outputtype == (int)FileType.FT_LOCAL) // LOCAL OUTPUT
+                    if (DefaultParameters.TiffInput.Default.TiffInput_outputtype == (int)FileType.FT_LOCAL)
                     {
                         chbxLocalOutput.IsChecked = true;
                         chbxServerDirectFolder.IsChecked = true;
                     }
-                    else if (DefaultParameters.TiffInput.Default.TiffInput_outputtype == (int)FileType.FT_SERVER) //  SERVER OUTPUT
+                    else if (DefaultParameters.TiffInput.Default.TiffInput_outputtype == (int)FileType.FT_SERVER)
                     {
                         chbxServerOutput.IsChecked = true;
                         ConverterService.ConnectionPoolSingleton.Instance.BeginConnectServer(
@@ -735,12 +735,12 @@ namespace Converter
                         secure = DefaultParameters.ImageInput.Default.ImageInput_outputsecureconnection,
                         client = null
                     };
-                    if (DefaultParameters.ImageInput.Default.ImageInput_outputtype == (int)FileType.FT_LOCAL) // LOCAL OUTPUT
+                    if (DefaultParameters.ImageInput.Default.ImageInput_outputtype == (int)FileType.FT_LOCAL)
                     {
                         chbxLocalOutput.IsChecked = true;
                         chbxServerDirectFolder.IsChecked = true;
                     }
-                    else if (DefaultParameters.ImageInput.Default.ImageInput_outputtype == (int)FileType.FT_SERVER) //  SERVER OUTPUT
+                    else if (DefaultParameters.ImageInput.Default.ImageInput_outputtype == (int)FileType.FT_SERVER)
                     {
                         chbxServerOutput.IsChecked = true;
                         ConverterService.ConnectionPoolSingleton.Instance.BeginConnectServer(
@@ -828,7 +828,7 @@ namespace Converter
                                 DefaultParameters.MrxsInput.Default.MrxsInput_outputusername = string.Empty;
                                 DefaultParameters.MrxsInput.Default.MrxsInput_outputpassword = string.Empty;
                             }
-                            DefaultParameters.MrxsInput.Default.MrxsInput_outputtype = (int)FileType.FT_SERVER; // SERVER OUTPUT
+                            DefaultParameters.MrxsInput.Default.MrxsInput_outputtype = (int)FileType.FT_SERVER;
 
                             // Server type 0 is a direct folder and also stores the folder id. Type
                             // 1 is barcode-parsed.
@@ -844,12 +844,12 @@ namespace Converter
                         }
                         else
                         {
-                            DefaultParameters.MrxsInput.Default.MrxsInput_outputtype = (int)FileType.FT_LOCAL; // LOCAL OUTPUT
+                            DefaultParameters.MrxsInput.Default.MrxsInput_outputtype = (int)FileType.FT_LOCAL;
                         }
                     }
                     else // tiff output session
                     {
-                        DefaultParameters.MrxsInput.Default.MrxsInput_outputtype = (int)FileType.FT_LOCAL; // LOCAL OUTPUT
+                        DefaultParameters.MrxsInput.Default.MrxsInput_outputtype = (int)FileType.FT_LOCAL;
                     }
                     DefaultParameters.MrxsInput.Default.MrxsInput_outputformat = (int)getOutputFormat();
                     DefaultParameters.MrxsInput.Default.MrxsInput_outputfolder = getOutputFolder();
@@ -912,7 +912,7 @@ namespace Converter
                             DefaultParameters.AperioInput.Default.AperioInput_outputusername = string.Empty;
                             DefaultParameters.AperioInput.Default.AperioInput_outputpassword = string.Empty;
                         }
-                        DefaultParameters.AperioInput.Default.AperioInput_outputtype = (int)FileType.FT_SERVER; // SERVER OUTPUT
+                        DefaultParameters.AperioInput.Default.AperioInput_outputtype = (int)FileType.FT_SERVER;
                         if (chbxServerDirectFolder.IsChecked == true)
                         {
                             DefaultParameters.AperioInput.Default.AperioInput_outputservertype = (int)ServerFolderType.SFT_CCFOLDER;
@@ -925,7 +925,7 @@ namespace Converter
                     }
                     else
                     {
-                        DefaultParameters.AperioInput.Default.AperioInput_outputtype = (int)FileType.FT_LOCAL; // LOCAL OUTPUT
+                        DefaultParameters.AperioInput.Default.AperioInput_outputtype = (int)FileType.FT_LOCAL;
                     }
                     DefaultParameters.AperioInput.Default.AperioInput_outputformat = (int)getOutputFormat();
                     DefaultParameters.AperioInput.Default.AperioInput_outputfolder = getOutputFolder();
@@ -957,7 +957,7 @@ namespace Converter
                             DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputusername = string.Empty;
                             DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputpassword = string.Empty;
                         }
-                        DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputtype = (int)FileType.FT_SERVER; // SERVER OUTPUT
+                        DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputtype = (int)FileType.FT_SERVER;
                         if (chbxServerDirectFolder.IsChecked == true)
                         {
                             DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputservertype = (int)ServerFolderType.SFT_CCFOLDER;
@@ -970,7 +970,7 @@ namespace Converter
                     }
                     else
                     {
-                        DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputtype = (int)FileType.FT_LOCAL; // LOCAL OUTPUT
+                        DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputtype = (int)FileType.FT_LOCAL;
                     }
                     DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputformat = (int)getOutputFormat();
                     DefaultParameters.HamamatsuInput.Default.HamamatsuInput_outputfolder = getOutputFolder();
@@ -1005,7 +1005,7 @@ namespace Converter
                             DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputusername = string.Empty;
                             DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputpassword = string.Empty;
                         }
-                        DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputtype = (int)FileType.FT_SERVER; // SERVER OUTPUT
+                        DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputtype = (int)FileType.FT_SERVER;
                         if (chbxServerDirectFolder.IsChecked == true)
                         {
                             DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputservertype = (int)ServerFolderType.SFT_CCFOLDER;
@@ -1018,7 +1018,7 @@ namespace Converter
                     }
                     else
                     {
-                        DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputtype = (int)FileType.FT_LOCAL; // LOCAL OUTPUT
+                        DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputtype = (int)FileType.FT_LOCAL;
                     }
                     DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputformat = (int)getOutputFormat();
                     DefaultParameters.RocheTiffInput.Default.RocheTiffInput_outputfolder = getOutputFolder();
@@ -1048,7 +1048,7 @@ namespace Converter
                             DefaultParameters.TiffInput.Default.TiffInput_outputusername = string.Empty;
                             DefaultParameters.TiffInput.Default.TiffInput_outputpassword = string.Empty;
                         }
-                        DefaultParameters.TiffInput.Default.TiffInput_outputtype = (int)FileType.FT_SERVER; // SERVER OUTPUT
+                        DefaultParameters.TiffInput.Default.TiffInput_outputtype = (int)FileType.FT_SERVER;
                         if (chbxServerDirectFolder.IsChecked == true)
                         {
                             DefaultParameters.TiffInput.Default.TiffInput_outputservertype = (int)ServerFolderType.SFT_CCFOLDER;
@@ -1061,7 +1061,7 @@ namespace Converter
                     }
                     else
                     {
-                        DefaultParameters.TiffInput.Default.TiffInput_outputtype = (int)FileType.FT_LOCAL; // LOCAL OUTPUT
+                        DefaultParameters.TiffInput.Default.TiffInput_outputtype = (int)FileType.FT_LOCAL;
                     }
                     DefaultParameters.TiffInput.Default.TiffInput_outputformat = (int)getOutputFormat();
                     DefaultParameters.TiffInput.Default.TiffInput_outputfolder = getOutputFolder();
@@ -1093,7 +1093,7 @@ namespace Converter
                             DefaultParameters.ImageInput.Default.ImageInput_outputusername = string.Empty;
                             DefaultParameters.ImageInput.Default.ImageInput_outputpassword = string.Empty;
                         }
-                        DefaultParameters.ImageInput.Default.ImageInput_outputtype = (int)FileType.FT_SERVER; // SERVER OUTPUT
+                        DefaultParameters.ImageInput.Default.ImageInput_outputtype = (int)FileType.FT_SERVER;
                         if (chbxServerDirectFolder.IsChecked == true)
                         {
                             DefaultParameters.ImageInput.Default.ImageInput_outputservertype = (int)ServerFolderType.SFT_CCFOLDER;
@@ -1106,7 +1106,7 @@ namespace Converter
                     }
                     else
                     {
-                        DefaultParameters.ImageInput.Default.ImageInput_outputtype = (int)FileType.FT_LOCAL; // LOCAL OUTPUT
+                        DefaultParameters.ImageInput.Default.ImageInput_outputtype = (int)FileType.FT_LOCAL;
                     }
                     DefaultParameters.ImageInput.Default.ImageInput_outputformat = (int)getOutputFormat();
                     DefaultParameters.ImageInput.Default.ImageInput_outputfolder = getOutputFolder();
